@@ -247,7 +247,7 @@ namespace Hoard.Pure
                 v = Displayed(sr.Stat, v);
                 // Both bounds are inclusive. Every comparison other than AtLeast acts as an upper
                 // bound.
-                if (sr.Cmp == Comparison.AtLeast ? v < sr.Value : v > sr.Value) return false;
+                if (sr.Cmp == StatCmp.AtLeast ? v < sr.Value : v > sr.Value) return false;
             }
 
             // Empty text passes at once, and no names are resolved for the row.

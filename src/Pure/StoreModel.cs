@@ -35,6 +35,7 @@ namespace Hoard.Pure
         /// dropped, so a flood cannot grow anything without bound.
         /// </summary>
         public const int MaxOutcomesPerPlayer = 100000;
+        public const uint SharedId = 0;   // the shared store's id
 
         /// <summary>
         /// Per-player record count beyond which the model surfaces a soft cap-crossing — the host warns
@@ -422,7 +423,7 @@ namespace Hoard.Pure
                     if (bound != null) return string.Format(
                         "{0} is already store {1}'s", e.Binding, bound.Id);
                     return null;
-                case BindKind.Rebind:
+                case BindKind.Reattach:
                 case BindKind.Claim:
                     // Store 0 can be neither rebound nor claimed.
                     if (e.StoreId == 0) return "the shared store is never rebound";
@@ -475,7 +476,7 @@ namespace Hoard.Pure
                 history.Tier = store.Tier;
                 store.AddHistory(history);
             }
-            // Only a Claim with a request ID writes an outcome; New and Rebind lines write none.
+            // Only a Claim with a request ID writes an outcome; New and Reattach lines write none.
             if (e.BindKind == BindKind.Claim && e.ReqId != 0)
                 SetOutcome(e, OpKind.Claim, OutcomeState.Accepted, 0, null, "", store.Id);
         }

@@ -107,7 +107,7 @@ namespace Hoard.Pure
 		/// </summary>
 		public static StoreLookup? NoStores( StoreBinding b )
 		{
-			return b.Kind == StoreKind.General ? new StoreLookup(0, 0L, 0L) : (StoreLookup?)null;
+			return b.Kind == BindingKind.Shared ? new StoreLookup(0, 0L, 0L) : (StoreLookup?)null;
 		}
 
 		/// <summary>

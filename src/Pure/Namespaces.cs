@@ -1,0 +1,4 @@
+// Namespaces that some files import but take nothing from.
+namespace Hoard.ModelData { }
+
+namespace HoardText { }
