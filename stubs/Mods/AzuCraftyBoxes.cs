@@ -1,0 +1,157 @@
+// Stand-in for AzuCraftyBoxes (crafting and building from the containers near the player): its
+// API.GetNearbyContainers / CanItemBePulled over the world's containers and item drawers, the
+// IContainer wrappers, the range and leave-one settings, the ward check and its EpicLoot exact-item
+// removal. The pulling during crafting itself is not stood in for.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using BepInEx;
+using BepInEx.Configuration;
+using UnityEngine;
+using AzuCraftyBoxes.IContainers;
+
+namespace AzuCraftyBoxes
+{
+    [BepInPlugin("Azumatt.AzuCraftyBoxes", "AzuCraftyBoxes", "1.8.0")]
+    public class AzuCraftyBoxesPlugin : BaseUnityPlugin
+    {
+        public enum Toggle { Off = 0, On = 1 }
+
+        public static ConfigEntry<float> mRange;
+        public static ConfigEntry<Toggle> leaveOne;
+        public static ConfigEntry<Toggle> pullInWards;
+
+        /// <summary>Per container prefab: item prefabs that may not be pulled from it.</summary>
+        public static readonly Dictionary<string, HashSet<string>> Excluded = new Dictionary<string, HashSet<string>>();
+
+        private void Awake()
+        {
+            mRange = Config.Bind("General", "Container Range", 20f, "How far away containers are pulled from.");
+            leaveOne = Config.Bind("General", "Leave One Item", Toggle.Off, "Leave one of each item in a container.");
+            pullInWards = Config.Bind("General", "Pull In Foreign Wards", Toggle.Off, "Pull from containers while inside a ward the player has no access to.");
+        }
+    }
+
+    public static class API
+    {
+        /// <summary>The world's containers within range of gameObject (any component), as IContainer.</summary>
+        public static List<IContainer> GetNearbyContainers<T>(T gameObject, float rangeToUse) where T : Component
+        {
+            var list = new List<IContainer>();
+            if (gameObject == null) return list;
+            Vector3 at = gameObject.transform.position;
+            foreach (Container c in Object.FindObjectsByType<Container>(FindObjectsSortMode.None))
+            {
+                if (c.GetInventory() == null || Vector3.Distance(c.transform.position, at) > rangeToUse) continue;
+                list.Add(new VanillaContainer(c));
+            }
+            foreach (APIs.ItemDrawers_API.Drawer d in APIs.ItemDrawers_API.AllDrawers)
+                if (d.m_nview != null && d.m_nview.IsValid() && Vector3.Distance(d.m_nview.transform.position, at) <= rangeToUse)
+                    list.Add(new kgDrawer(d));
+            return list;
+        }
+
+        /// <summary>False when prefab is on the container's exclusion list.</summary>
+        public static bool CanItemBePulled(string container, string prefab) =>
+            !(AzuCraftyBoxesPlugin.Excluded.TryGetValue(container ?? "", out HashSet<string> no) && no.Contains(prefab));
+
+        /// <summary>Adds an item prefab to a container prefab's exclusion list.</summary>
+        public static void ExcludeItem(string container, string prefab)
+        {
+            if (!AzuCraftyBoxesPlugin.Excluded.TryGetValue(container, out HashSet<string> no))
+                AzuCraftyBoxesPlugin.Excluded[container] = no = new HashSet<string>();
+            no.Add(prefab);
+        }
+    }
+}
+
+namespace AzuCraftyBoxes.IContainers
+{
+    public interface IContainer
+    {
+        int ItemCount(string name);
+        string GetPrefabName();
+        Inventory GetInventory();
+    }
+
+    /// <summary>A game Container.</summary>
+    public class VanillaContainer : IContainer
+    {
+        private readonly Container _container;
+        public VanillaContainer(Container container) { _container = container; }
+        public int ItemCount(string name) => _container.GetInventory()?.CountItems(name, -1, true) ?? 0;
+        public string GetPrefabName() => global::Utils.GetPrefabName(_container.gameObject);
+        public Inventory GetInventory() => _container.GetInventory();
+    }
+
+    /// <summary>An item drawer: one item kind, counted in its ZDO int "Amount"; no inventory.</summary>
+    public class kgDrawer : IContainer
+    {
+        private readonly APIs.ItemDrawers_API.Drawer _drawer;
+        public kgDrawer(APIs.ItemDrawers_API.Drawer drawer) { _drawer = drawer; }
+
+        public int ItemCount(string name)
+        {
+            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(_drawer.Prefab) : null;
+            ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+            if (drop == null || drop.m_itemData.m_shared.m_name != name || !_drawer.m_nview.IsValid()) return 0;
+            return _drawer.m_nview.GetZDO().GetInt("Amount", 0);
+        }
+
+        public string GetPrefabName() => global::Utils.GetPrefabName(_drawer.m_nview.gameObject);
+        public Inventory GetInventory() => null;
+    }
+}
+
+namespace AzuCraftyBoxes.APIs
+{
+    public static class ItemDrawers_API
+    {
+        /// <summary>The drawers in the world (the start adds any it builds).</summary>
+        public static readonly List<Drawer> AllDrawers = new List<Drawer>();
+
+        public class Drawer
+        {
+            public string Prefab;
+            private readonly ZNetView _view;
+            public Drawer(ZNetView view, string prefab) { _view = view; Prefab = prefab; }
+            public ZNetView m_nview => _view;
+        }
+    }
+}
+
+namespace AzuCraftyBoxes.Util.Functions
+{
+    public static class MiscFunctions
+    {
+        /// <summary>True when pulling is off: no local player, or it stands in a ward it may not open (unless allowed by config).</summary>
+        public static bool ShouldPrevent()
+        {
+            Player p = Player.m_localPlayer;
+            if (p == null) return true;
+            if (AzuCraftyBoxesPlugin.pullInWards != null && AzuCraftyBoxesPlugin.pullInWards.Value == AzuCraftyBoxesPlugin.Toggle.On) return false;
+            return !PrivateArea.CheckAccess(p.transform.position, 0f, false, false);
+        }
+    }
+}
+
+namespace AzuCraftyBoxes.Compatibility
+{
+    public static class EpicLootCompat
+    {
+        /// <summary>Removes up to amount of this exact stack from the nearby container holding it; returns how many went.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static int RemoveExactItem(ItemDrop.ItemData itemData, int amount)
+        {
+            Player p = Player.m_localPlayer;
+            if (p == null || itemData == null || amount <= 0) return 0;
+            foreach (IContainer c in API.GetNearbyContainers(p, AzuCraftyBoxesPlugin.mRange?.Value ?? 20f))
+            {
+                Inventory inv = c.GetInventory();
+                if (inv == null || !inv.ContainsItem(itemData)) continue;
+                int n = System.Math.Min(amount, itemData.m_stack);
+                return inv.RemoveItem(itemData, n) ? n : 0;
+            }
+            return 0;
+        }
+    }
+}
