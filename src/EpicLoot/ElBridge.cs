@@ -67,7 +67,7 @@ namespace Hoard.EpicLoot
             if (ApiBound) return;
             try
             {
-                if (!Chainloader.PluginInfos.TryGetValue("sampleauthor.mods.epicloot", out BepInEx.PluginInfo plugin) || plugin?.Instance == null)
+                if (!Chainloader.PluginInfos.TryGetValue(Plugin.EpicLootGuid, out BepInEx.PluginInfo plugin) || plugin?.Instance == null)
                 {
                     Status = "EpicLoot is not installed";
                     Log.Warn("bind", Status + ": nothing can be stored in the Hoard, and the Rune Cache accepts anything");

@@ -158,7 +158,7 @@ namespace Hoard.Pieces
         }
 
         // the snapshot of one item handed to the pure rules
-        internal static ShelfItem Describe(ItemDrop.ItemData it, int id)
+        internal static ShelfItem Describe(ItemDrop.ItemData it, int id = -1)
         {
             AdmissionFacts admission = ElBridge.Admission(it);
             if (RuneCacheRules.ForceApiOffForTest) admission.ApiAvailable = false;
@@ -323,7 +323,7 @@ namespace Hoard.Pieces
             for (int i = 0; i < plan.Steps.Count; i++)
             {
                 AddStep s = plan.Steps[i];
-                if (s.Kind == AddStepKind.Gather && s.Target >= 0 && s.Target < grid.Items.Count)
+                if (s.Kind == StepKind.TopUp && s.Target >= 0 && s.Target < grid.Items.Count)
                 {
                     int id = grid.Items[s.Target].Id;
                     // An Id outside the list leaves a null, so that gather step does nothing.
@@ -338,7 +338,7 @@ namespace Hoard.Pieces
             for (int i = 0; i < plan.Steps.Count && item.m_stack > 0; i++)
             {
                 AddStep s = plan.Steps[i];
-                if (s.Kind == AddStepKind.Gather)
+                if (s.Kind == StepKind.TopUp)
                 {
                     ItemDrop.ItemData occupant = occupants[i];
                     // The occupant must still sit in the planned cell, or the step is skipped.

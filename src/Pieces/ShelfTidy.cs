@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using Hoard.Pure;
@@ -61,7 +62,7 @@ namespace Hoard.Pieces
                 _dragItem = Bind.FieldRef<InventoryGui, ItemDrop.ItemData>("m_dragItem");
 
                 var setInUse = Bind.Method(typeof(Container), "SetInUse", new[] { typeof(bool) },
-                    typeof(void), required: false);
+                    typeof(void), false);
                 // Priority 800 runs this prefix ahead of prefixes at normal priority.
                 harmony.Patch(setInUse, prefix: new HarmonyMethod(AccessTools.Method(typeof(ShelfTidy),
                     nameof(SetInUsePrefix)), 800));

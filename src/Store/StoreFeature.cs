@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.Threading;
+using Hoard.Items;
 using Hoard.Pure;
 using HarmonyLib;
 using UnityEngine;

@@ -190,7 +190,7 @@ sealed class EnchantPicker
         _empty.gameObject.SetActive(_all.Count == 0);
         _list.SetCount(_shown.Count);
         // Each new filter starts from the top.
-        _list.ScrollTo(0, instant: false);
+        _list.ScrollTo(0);
     }
 
     void ToggleMode()
@@ -213,7 +213,7 @@ sealed class EnchantPicker
     {
         _spec.Enchants.Clear();
         // Redrawn so the checkboxes match the emptied spec.
-        _list.Refresh(resetFocus: true);
+        _list.Refresh();
         _changed();
     }
 
@@ -314,7 +314,7 @@ sealed class EnchantPicker
             _spec.Enchants.Add(new EnchantPick(type, min));
         }
 
-        _list.Refresh(resetFocus: true);
+        _list.Refresh();
         _changed();
     }
 
@@ -350,7 +350,7 @@ sealed class EnchantPicker
             return;
         }
 
-        _list.Refresh(resetFocus: true);
+        _list.Refresh();
         _changed();
     }
 }

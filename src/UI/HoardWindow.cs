@@ -36,7 +36,7 @@ namespace Hoard.UI
                 bool connected = ClientSession.IsOpen;
                 bool shown = Shown;
                 if (connected && !shown) Open();
-                else if (!connected && shown) _view.Close(silent: true);
+                else if (!connected && shown) _view.Close(hideInventory: false);
             }
             // This runs once a frame, so a failure is reported only once. A window that could
             // not be updated is closed, and the link to the server with it.
@@ -49,7 +49,7 @@ namespace Hoard.UI
                 // dropped.
                 try
                 {
-                    if (_view != null) _view.Close(silent: false);
+                    if (_view != null) _view.Close(hideInventory: false);
                     if (ClientSession.IsOpen) ClientSession.Close();
                 }
                 catch { }
@@ -136,7 +136,7 @@ namespace Hoard.UI
         internal static void OnInventoryHidden()
         {
             // Whenever the inventory closes, the window closes with it.
-            try { if (_view != null) _view.Close(silent: false); }
+            try { if (_view != null) _view.Close(hideInventory: false); }
             catch (Exception ex) { ReportPatch("InventoryGui.Hide", ex); }
         }
 

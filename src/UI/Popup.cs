@@ -123,7 +123,7 @@ namespace Hoard.UI
         public void Tick()
         {
             if (!IsOpen) return;
-            _list.Tick(rowsPerClick: 2);
+            _list.Tick(2);
             if (ZInput.GetKeyDown(KeyCode.Escape, true)) Close();
         }
 

@@ -17,7 +17,7 @@ internal sealed class UiKit
     readonly TMP_Text _text;         // the labels' font / material / settings template
     readonly GameObject _button;     // the vanilla button template (may be null: we build a flat one)
 
-    public UiKit(TMP_Text textTemplate, GameObject buttonTemplate)
+    public UiKit(TMP_Text textTemplate, GameObject buttonTemplate = null)
     {
         _text = textTemplate;
         _button = buttonTemplate;

@@ -80,14 +80,16 @@ internal sealed class VList
     public void Show(int index)
         => ScrollTo(Pure.UiLogic.ScrollToShow(index, _first, Visible, _count));
 
-    public void Refresh(bool updateBar = true)
+    /// <summary>Rebinds every frame; relayout false only rebinds (new frames are still placed).</summary>
+    public void Refresh(bool updateBar = true, bool relayout = true)
     {
         var vis = Visible;
+        var placed = _slots.Count;
         while (_slots.Count < vis) _slots.Add(_create(_slots.Count));
         for (var i = 0; i < _slots.Count; i++)
         {
             var rt = _slots[i];
-            UiKit.Place(rt, 0f, i * _rowH, _viewport.rect.width, _rowH);
+            if (relayout || i >= placed) UiKit.Place(rt, 0f, i * _rowH, _viewport.rect.width, _rowH);
             var global = _first + i;
             // The 0.5 in Visible tolerates rounding. For example, height 199.6 with 20 px rows
             // gives 10 rows, not 9.
