@@ -180,7 +180,7 @@ namespace Hoard.Admin
                 Reply(reply, "hoard: " + req.Error + "\nusage: hoard stats | hoard journal <player name|player ID|item ID|request ID> [store:<store ID>] | hoard restore <item ID|request ID> [player ID] | hoard export | hoard verify | hoard stores [orphans|<player name|player ID>] | hoard reattach <store ID> [transfer [<player name|player ID>]] [force]");
                 return;
             }
-            if (req.Verb == AdminVerb.None)
+            if (req.Verb == AdminVerb.None || req.Verb == AdminVerb.Help)
             {
                 Reply(reply, "usage: hoard stats | hoard journal <player name|player ID|item ID|request ID> [store:<store ID>] | hoard restore <item ID|request ID> [player ID] | hoard export | hoard verify | hoard stores [orphans|<player name|player ID>] | hoard reattach <store ID> [transfer [<player name|player ID>]] [force]");
                 return;

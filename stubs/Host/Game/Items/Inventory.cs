@@ -10,7 +10,7 @@ using UnityEngine;
 public class Inventory
 {
     /// <summary>Version written by <see cref="Save"/>; from 108 on the item count is a ushort, before an int.</summary>
-    public const int CurrentVersion = 106;
+    public const int CurrentVersion = 109;
 
     /// <summary>Raised after every change (a Container saves itself on it).</summary>
     public Action m_onChanged;
@@ -292,12 +292,12 @@ public class Inventory
 
     // ---- bytes ----
 
-    /// <summary>Writes the version, the item count (an int below version 108) and each item that has a prefab.</summary>
+    /// <summary>Writes the version, the item count (a ushort from version 108 on) and each item that has a prefab.</summary>
     public void Save(ZPackage pkg)
     {
         List<ItemDrop.ItemData> items = m_inventory.FindAll(i => i.m_dropPrefab != null);
         pkg.Write(CurrentVersion);
-        pkg.Write(items.Count);
+        pkg.Write((ushort)items.Count);
         foreach (ItemDrop.ItemData item in items) WriteItem(pkg, item);
     }
 
@@ -316,61 +316,71 @@ public class Inventory
         Changed(false, false);
     }
 
-    /// <summary>One item's bytes: prefab name, stack, durability, cell, equipped, quality, variant, crafter id and
-    /// name, custom data, world level, picked up, cheated.</summary>
+    /// <summary>One item's bytes: durability (float bits), cell, world level, a flags byte saying which of the
+    /// following are present (picked up 1, equipped 2, quality 4, stack 8, variant 16, crafter 32, prefab hash 64,
+    /// custom data 128), those fields, then the cheated byte.</summary>
     internal static void WriteItem(ZPackage pkg, ItemDrop.ItemData item)
     {
-        pkg.Write(item.m_dropPrefab.name);
-        pkg.Write(item.m_stack);
-        pkg.Write(item.m_durability);
-        pkg.Write(item.m_gridPos);
-        pkg.Write(item.m_equipped);
-        pkg.Write(item.m_quality);
-        pkg.Write(item.m_variant);
-        pkg.Write(item.m_crafterID);
-        pkg.Write(item.m_crafterName ?? "");
         Dictionary<string, string> data = item.m_customData ?? new Dictionary<string, string>();
-        pkg.Write(data.Count);
-        foreach (KeyValuePair<string, string> kv in data)
+        int hash = item.m_dropPrefab.name.GetStableHashCode();
+        int flags = (item.m_pickedUp ? 1 : 0) | (item.m_equipped ? 2 : 0) | (item.m_quality != 1 ? 4 : 0)
+            | (item.m_stack != 1 ? 8 : 0) | (item.m_variant != 0 ? 16 : 0) | (item.m_crafterID != 0 ? 32 : 0)
+            | (hash != 0 ? 64 : 0) | (data.Count > 0 ? 128 : 0);
+        pkg.Write(BitConverter.SingleToInt32Bits(item.m_durability));
+        pkg.Write((byte)item.m_gridPos.x);
+        pkg.Write((byte)item.m_gridPos.y);
+        pkg.Write((byte)item.m_worldLevel);
+        pkg.Write((byte)flags);
+        if ((flags & 4) != 0) pkg.Write((ushort)item.m_quality);
+        if ((flags & 8) != 0) pkg.Write((ushort)item.m_stack);
+        if ((flags & 16) != 0) pkg.Write(item.m_variant);
+        if ((flags & 32) != 0) { pkg.Write(item.m_crafterID); pkg.Write(item.m_crafterName ?? ""); }
+        if ((flags & 64) != 0) pkg.Write(hash);
+        if ((flags & 128) != 0)
         {
-            pkg.Write(kv.Key);
-            pkg.Write(kv.Value ?? "");
+            if (data.Count < 128) pkg.Write((byte)data.Count);
+            else { pkg.Write((byte)(data.Count >> 8 | 128)); pkg.Write((byte)data.Count); }
+            foreach (KeyValuePair<string, string> kv in data) { pkg.Write(kv.Key); pkg.Write(kv.Value ?? ""); }
         }
-        pkg.Write(item.m_worldLevel);
-        pkg.Write(item.m_pickedUp);
-        pkg.Write(item.m_cheated);
+        pkg.Write((byte)(item.m_cheated ? 1 : 0));
     }
 
     /// <summary>Reads what <see cref="WriteItem"/> wrote; null (bytes consumed) when the prefab is unknown.</summary>
     internal static ItemDrop.ItemData ReadItem(ZPackage pkg)
     {
-        string name = pkg.ReadString();
-        int stack = pkg.ReadInt();
-        float durability = pkg.ReadSingle();
-        Vector2i pos = pkg.ReadVector2i();
-        bool equipped = pkg.ReadBool();
-        int quality = pkg.ReadInt();
-        int variant = pkg.ReadInt();
-        long crafterID = pkg.ReadLong();
-        string crafterName = pkg.ReadString();
+        float durability = BitConverter.Int32BitsToSingle(pkg.ReadInt());
+        var pos = new Vector2i(pkg.ReadByte(), pkg.ReadByte());
+        int worldLevel = pkg.ReadByte();
+        int flags = pkg.ReadByte();
+        int quality = (flags & 4) != 0 ? pkg.ReadUShort() : 1;
+        int stack = (flags & 8) != 0 ? pkg.ReadUShort() : 1;
+        int variant = (flags & 16) != 0 ? pkg.ReadInt() : 0;
+        long crafterID = 0;
+        string crafterName = "";
+        if ((flags & 32) != 0) { crafterID = pkg.ReadLong(); crafterName = pkg.ReadString(); }
+        int hash = (flags & 64) != 0 ? pkg.ReadInt() : 0;
         var data = new Dictionary<string, string>();
-        for (int n = pkg.ReadInt(); n > 0; n--) data[pkg.ReadString()] = pkg.ReadString();
-        int worldLevel = pkg.ReadInt();
-        bool pickedUp = pkg.ReadBool();
-        bool cheated = pkg.ReadBool();
-        ItemDrop.ItemData item = NewItem(name);
+        if ((flags & 128) != 0)
+        {
+            int n = pkg.ReadByte();
+            if ((n & 128) != 0) n = (n & 127) << 8 | pkg.ReadByte();
+            for (; n > 0; n--) data[pkg.ReadString()] = pkg.ReadString();
+        }
+        bool cheated = (pkg.ReadByte() & 1) != 0;
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(hash) : null;
+        ItemDrop.ItemData item = prefab != null ? NewItem(prefab.name) : null;
         if (item == null) return null;
         item.m_stack = stack;
         item.m_durability = durability;
         item.m_gridPos = pos;
-        item.m_equipped = equipped;
+        item.m_equipped = (flags & 2) != 0;
         item.m_quality = quality;
         item.m_variant = variant;
         item.m_crafterID = crafterID;
         item.m_crafterName = crafterName;
         item.m_customData = data;
         item.m_worldLevel = worldLevel;
-        item.m_pickedUp = pickedUp;
+        item.m_pickedUp = (flags & 1) != 0;
         item.m_cheated = cheated;
         return item;
     }

@@ -210,6 +210,17 @@ public class InventoryGui : MonoBehaviour
         foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(from.GetAllItems())) player.GetInventory().MoveItemToThis(from, item);
     }
 
+    /// <summary>Place stacks: every unequipped stack of an item the container already holds goes into it.</summary>
+    private void OnStackAll()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null || m_currentContainer == null) return;
+        SetupDragItem(null, null, 1);
+        Inventory to = m_currentContainer.GetInventory(), from = player.GetInventory();
+        foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(from.GetAllItems()))
+            if (!item.m_equipped && to.CountItems(item.m_shared.m_name) > 0) to.MoveItemToThis(from, item);
+    }
+
     /// <summary>Stand-in only (the craft button): crafts <paramref name="recipe"/>, or upgrades
     /// <paramref name="upgradeItem"/> by it when one is given.</summary>
     public void Craft(Player player, Recipe recipe, ItemDrop.ItemData upgradeItem = null)
@@ -331,6 +342,7 @@ public class InventoryGui : MonoBehaviour
         var chestGroup = chest.gameObject.AddComponent<UIGroupHandler>();
         chest.gameObject.SetActive(false);
         gui.m_takeAllButton.onClick.AddListener(gui.OnTakeAll);
+        gui.m_stackAllButton.onClick.AddListener(gui.OnStackAll);
 
         RectTransform split = Rect(root, "SplitDialog", 760f, 440f, 400f, 200f);
         Fill(split, new Color(0f, 0f, 0f, 0.9f));
