@@ -1,11 +1,13 @@
 // Stand-in for AzuCraftyBoxes (crafting and building from the containers near the player): its
 // API.GetNearbyContainers / CanItemBePulled over the world's containers and item drawers, the
-// IContainer wrappers, the range and leave-one settings, the ward check and its EpicLoot exact-item
-// removal. The pulling during crafting itself is not stood in for.
+// IContainer wrappers, the range and leave-one settings, the ward check, its EpicLoot exact-item
+// removal, and the pulling when a cost is paid (Player.ConsumeResources): what the inventory lacks is
+// taken from the nearby containers.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
+using HarmonyLib;
 using UnityEngine;
 using AzuCraftyBoxes.IContainers;
 
@@ -28,6 +30,37 @@ namespace AzuCraftyBoxes
             mRange = Config.Bind("General", "Container Range", 20f, "How far away containers are pulled from.");
             leaveOne = Config.Bind("General", "Leave One Item", Toggle.Off, "Leave one of each item in a container.");
             pullInWards = Config.Bind("General", "Pull In Foreign Wards", Toggle.Off, "Pull from containers while inside a ward the player has no access to.");
+            new Harmony(Info.Metadata.GUID).Patch(AccessTools.Method(typeof(Player), nameof(Player.ConsumeResources)),
+                prefix: new HarmonyMethod(AccessTools.Method(typeof(AzuCraftyBoxesPlugin), nameof(ConsumeResourcesPrefix))));
+        }
+
+        /// <summary>Pays each requirement from the local player's inventory first, the rest from the nearby
+        /// containers it may be pulled from (leaving one when set); unless pulling is prevented here.</summary>
+        private static bool ConsumeResourcesPrefix(Player __instance, Piece.Requirement[] requirements, int qualityLevel, int itemQuality, int multiplier)
+        {
+            if (__instance != Player.m_localPlayer || Util.Functions.MiscFunctions.ShouldPrevent()) return true;
+            Inventory inv = __instance.GetInventory();
+            List<IContainer> near = API.GetNearbyContainers(__instance, mRange.Value);
+            foreach (Piece.Requirement req in requirements ?? new Piece.Requirement[0])
+            {
+                if (req?.m_resItem == null) continue;
+                string name = req.m_resItem.m_itemData.m_shared.m_name;
+                int left = req.GetAmount(qualityLevel) * multiplier;
+                int own = System.Math.Min(left, inv.CountItems(name, itemQuality));
+                if (own > 0) inv.RemoveItem(name, own, itemQuality);
+                left -= own;
+                foreach (IContainer c in near)
+                {
+                    Inventory box = c.GetInventory();
+                    if (left <= 0) break;
+                    if (box == null || !API.CanItemBePulled(c.GetPrefabName(), req.m_resItem.name)) continue;
+                    int take = System.Math.Min(left, box.CountItems(name, itemQuality) - (leaveOne.Value == Toggle.On ? 1 : 0));
+                    if (take <= 0) continue;
+                    box.RemoveItem(name, take, itemQuality);
+                    left -= take;
+                }
+            }
+            return false;
         }
     }
 

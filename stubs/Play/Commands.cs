@@ -26,7 +26,7 @@ namespace Hoard.Play
   inv                              the inventory with grid positions
   build <piece> <x> <z>            place a Hammer piece (workbench needed in range; costs resources)
   remove <x> <z> | remove <id>     deconstruct the piece there (or by ZDO id user:id)
-  ward <x> <z> [owner=<name>] [permit=a,b] [on|off]   put up or change a ward
+  ward <x> <z> [owner=<name>] [permit=a,b] [radius=<m>] [on|off]   put up or change a ward
   move <x> <z>                     walk there
   hover [<x> <z>] / use [<x> <z>]  look at / press E on the piece nearest the player (or that point)
   ui [<name>]                      the visible windows: names, texts, buttons, fields
@@ -34,10 +34,14 @@ namespace Hoard.Play
   point <name or text>             move the pointer onto it (tooltips)
   type <field> <text>              type into an input field and leave it
   drag <x> <y> / ctrl <x> <y>      click / Ctrl-click a cell of the player's inventory grid
+  cdrag <x> <y> / cctrl <x> <y>    the same on the open container's grid     chest  its items with grid positions
+  fav <x> <y>                      favourite a slot of the player's inventory (QuickStackStore)
+  sort | reclaim                   press QuickStackStore's Sort / Recycle_N_Reclaim's Reclaim all on the open container
   input <button|key>               press a button (Inventory, Use...) or key (Escape)
   pad <button>                     press a gamepad button (JoyButtonA, JoyTabLeft...)
   console <line> | hoard ...       run a console line as typed in the F5 console
   key <globalkey>                  set a world key (e.g. defeated_eikthyr)
+  craft <item> [<x> <y>]           press Craft on the item's recipe (or upgrade the item in that cell)
   save | logout | login            save character and world / leave the world / come back
   frames <n> | wait <seconds>      let the game run
   quit | kill                      shut down with save and exit / exit at once (a crash)";
@@ -78,10 +82,17 @@ namespace Hoard.Play
                     case "type": TypeInto(w, rest); break;
                     case "drag": Cell(w, InventoryGrid.Modifier.Select); break;
                     case "ctrl": Cell(w, InventoryGrid.Modifier.Move); break;
+                    case "cdrag": Cell(w, InventoryGrid.Modifier.Select, chest: true); break;
+                    case "cctrl": Cell(w, InventoryGrid.Modifier.Move, chest: true); break;
+                    case "chest": Chest(); break;
+                    case "fav": Fav(w); break;
+                    case "sort": QuickStackStore.SortModule.Sort(OpenChest().GetInventory()); Say("sorted " + L(OpenChest().m_name)); Settle(6); break;
+                    case "reclaim": Recycle_N_Reclaim.GamePatches.Recycling.Reclaimer.RecycleInventoryForAllRecipes(OpenChest().GetInventory(), L(OpenChest().m_name), P); Say("reclaim all on " + L(OpenChest().m_name)); Settle(6); break;
                     case "input": Input(rest, pad: false); break;
                     case "pad": Input(rest, pad: true); break;
                     case "console": RunConsole(rest); break;
                     case "hoard": RunConsole(line); break;
+                    case "craft": Craft(w); break;
                     case "key": World().SetGlobalKey(rest); Say("world key " + rest + " set"); Settle(3); break;
                     case "save": Save(); break;
                     case "logout": _b.LeaveWorld(true); Say("left the world"); break;
@@ -131,6 +142,21 @@ namespace Hoard.Play
             }
             Say("gave " + given + " " + prefab.name);
             Settle(2);
+        }
+
+        void Craft(string[] w)
+        {
+            NeedPlayer();
+            if (w.Length < 2) throw new PlayError("craft <item> [<x> <y>]");
+            InventoryGui gui = InventoryGui.instance ?? throw new PlayError("no inventory screen here (headless)");
+            Recipe recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r.m_item != null && string.Equals(r.m_item.gameObject.name, w[1], StringComparison.OrdinalIgnoreCase))
+                ?? throw new PlayError("no recipe makes '" + w[1] + "'");
+            ItemDrop.ItemData upgrade = null;
+            if (w.Length >= 4) upgrade = P.GetInventory().GetItemAt((int)F(w, 2), (int)F(w, 3)) ?? throw new PlayError("no item in that cell");
+            int before = P.GetInventory().NrOfItems();
+            gui.Craft(P, recipe, upgrade);
+            Say((upgrade != null ? "upgrade " : "craft ") + recipe.m_item.gameObject.name + " pressed; " + P.GetInventory().NrOfItems() + " stacks (was " + before + ")");
+            Settle(3);
         }
 
         void Inv()
@@ -214,6 +240,7 @@ namespace Hoard.Play
             }
             foreach (string name in (Opt(w, "permit") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries))
                 ward.AddPermitted(PlayerId(name), name);
+            if (Opt(w, "radius") is string r) ward.SetRadius(float.Parse(r, CultureInfo.InvariantCulture));
             if (w.Contains("on")) ward.SetEnabled(true);
             if (w.Contains("off")) ward.SetEnabled(false);
             Say("ward owner " + ward.GetCreatorName() + ", " + (ward.IsEnabled() ? "on" : "off") + ", permitted: "
@@ -335,17 +362,41 @@ namespace Hoard.Play
             Settle(6);
         }
 
-        void Cell(string[] w, InventoryGrid.Modifier mod)
+        void Cell(string[] w, InventoryGrid.Modifier mod, bool chest = false)
         {
             NeedPlayer();
             InventoryGui gui = InventoryGui.instance ?? throw new PlayError("no inventory screen here (headless)");
             if (!InventoryGui.IsVisible()) throw new PlayError("the inventory is closed (input Inventory, or use a Hoard)");
             ZInput.GamepadActive = false;
             var cell = new Vector2i((int)F(w, 1), (int)F(w, 2));
-            ItemDrop.ItemData item = P.GetInventory().GetItemAt(cell.x, cell.y);
-            gui.m_playerGrid.Click(cell, mod);
+            Inventory inv = chest ? OpenChest().GetInventory() : P.GetInventory();
+            ItemDrop.ItemData item = inv.GetItemAt(cell.x, cell.y);
+            (chest ? gui.m_containerGrid : gui.m_playerGrid).Click(cell, mod);
             Say((mod == InventoryGrid.Modifier.Move ? "ctrl-clicked" : "clicked") + " cell (" + cell.x + "," + cell.y + ")" + (item != null ? ": " + L(item.m_shared.m_name) : " (empty)"));
             Settle(6);
+        }
+
+        /// <summary>The container open in the inventory screen.</summary>
+        static Container OpenChest() =>
+            InventoryGui.IsVisible() && InventoryGui.instance.IsContainerOpen()
+                ? (Container)typeof(InventoryGui).GetField("m_currentContainer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(InventoryGui.instance)
+                : throw new PlayError("no container is open (use one)");
+
+        void Chest()
+        {
+            Container c = OpenChest();
+            Inventory inv = c.GetInventory();
+            Say(L(c.m_name) + " " + inv.GetWidth() + "x" + inv.GetHeight() + ", " + inv.NrOfItems() + " stacks");
+            foreach (ItemDrop.ItemData i in inv.GetAllItemsInGridOrder()) System.Console.WriteLine("  " + Describe(i));
+        }
+
+        /// <summary>QuickStackStore's favourite toggle on a slot of the player's inventory.</summary>
+        void Fav(string[] w)
+        {
+            NeedPlayer();
+            var slot = new Vector2i((int)F(w, 1), (int)F(w, 2));
+            QuickStackStore.UserConfig.GetPlayerConfig(P.GetPlayerID()).SetSlotFavorited(slot, true);
+            Say("slot (" + slot.x + "," + slot.y + ") favourited");
         }
 
         void Input(string name, bool pad)

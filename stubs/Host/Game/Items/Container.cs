@@ -78,9 +78,9 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         SetLid(inUse);
     }
 
-    /// <summary>Only an empty chest can be deconstructed.</summary>
+    /// <summary>A chest can be deconstructed (its items drop) unless another player has it open.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool CanBeRemoved() => m_inventory == null || m_inventory.NrOfItems() == 0;
+    public bool CanBeRemoved() => m_inUse || !IsInUse();
 
     public string GetHoverName() => m_name;
 

@@ -23,15 +23,22 @@ public class World
         m_fileSource = fileSource;
     }
 
-    /// <summary>Stand-in only: the world of that name, with its saved uid when a save exists, else a new uid.</summary>
+    /// <summary>Stand-in only: the world of that name, with its saved uid when a save exists, else a new uid, which
+    /// is written at once to the world's meta file (&lt;name&gt;.fwl), as the game does when it creates a world.</summary>
     public static World GetCreateWorld(string name, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Local)
     {
         World world = new World(name, Utils.GenerateUID(), fileSource);
-        string path = world.GetDBPath();
+        string path = world.GetDBPath(), meta = Path.ChangeExtension(path, ".fwl");
         if (File.Exists(path))
         {
             ZPackage pkg = new ZPackage(File.ReadAllBytes(path));
             ReadHeader(pkg, out world.m_uid, out _);
+        }
+        else if (File.Exists(meta)) world.m_uid = long.Parse(File.ReadAllText(meta).Trim());
+        else
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(meta));
+            File.WriteAllText(meta, world.m_uid.ToString());
         }
         return world;
     }
