@@ -141,7 +141,7 @@ internal static class Loc
             ["hoard_stat_maxdurability"] = "Max durability", ["hoard_stat_weight"] = "Weight",
             ["hoard_stat_movement"] = "Movement",
             ["hoard_group_weapons"] = "Weapons", ["hoard_group_shields"] = "Shields",
-            ["hoard_group_armor"] = "Armor", ["hoard_group_other"] = "Other",
+            ["hoard_group_armor"] = "Armor", ["hoard_group_tools"] = "Tools", ["hoard_group_other"] = "Other",
             ["hoard_unclassified"] = "Unclassified", ["hoard_unknown_item"] = "Unknown item",
             ["hoard_refuse_noepicloot"] = "The Hoard needs EpicLoot to recognise enchanted gear.",
             ["hoard_refuse_material"] = "Materials go in a Rune Cache.",

@@ -30,6 +30,9 @@ public class Localization
         m_instance.AddWord("msg_cantremovenow", "Can't remove this now");
         m_instance.AddWord("inventory_takeall", "Take all");
         m_instance.AddWord("inventory_stackall", "Place stacks");
+        string[] biomes = { "meadows", "Meadows", "blackforest", "Black Forest", "swamp", "Swamp", "mountain", "Mountains",
+            "plains", "Plains", "mistlands", "Mistlands", "ashlands", "Ashlands", "deepnorth", "Deep North" };
+        for (int i = 0; i < biomes.Length; i += 2) m_instance.AddWord("biome_" + biomes[i], biomes[i + 1]);
     }
 
     /// <summary>Registers (or replaces) a word; the key is the token without its "$".</summary>
