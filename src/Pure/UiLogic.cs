@@ -830,13 +830,13 @@ namespace Hoard.Pure
         }
 
         /// <summary>
-        /// The panel footer line under a ward's grid, shown only when there are no
-        /// unwarded hoards; empty otherwise.
+        /// The panel footer line under a ward's grid, shown only when unwarded hoards open
+        /// the shared store; empty otherwise.
         /// </summary>
         public static string WardFooter(ViewKind kind, UnwardedHoards unwarded,
             Func<string, string> L)
         {
-            return kind == ViewKind.Ward && unwarded == UnwardedHoards.None
+            return kind == ViewKind.Ward && unwarded == UnwardedHoards.Vanilla
                 ? L("$hoard_ui_footer_shared")
                 : "";
         }

@@ -1,0 +1,119 @@
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Hoard.Tests.Jobs
+{
+    /// <summary>J43-J50: the `hoard` console command on the host, from the start (spot x 300..315 and z 60..90).</summary>
+    [Collection("game")]
+    public sealed class AdminTests
+    {
+        readonly Game _g;
+        public AdminTests(Game g) { _g = g; }
+
+        /// <summary>Deposits a new magic sword at the Hoard at (x, z) and returns its store item ID.</summary>
+        string Deposit(string effects, float x = 303, float z = 42)
+        {
+            Kit.Hoard(_g, x, z);
+            ItemDrop.ItemData sword = Kit.Give(_g, "SwordBronze magic=1 effects=" + effects);
+            string o = _g.Run("use " + x + " " + z, "ctrl " + Kit.Cell(sword), "input Escape");
+            return Regex.Match(o, @"\] PUT .* item (\d+) '").Groups[1].Value;
+        }
+
+        // J43: `hoard` alone prints the usage; an unknown verb is named, with the usage.
+        [Fact]
+        public void HelpAndUnknownVerbsPrintTheUsage()
+        {
+            Assert.Contains("[console] usage: hoard stats | hoard journal", _g.Run("hoard"));
+            string o = _g.Run("hoard frobnicate");
+            Assert.Contains("[console] hoard: ", o);
+            Assert.Contains("[console] usage: hoard stats", o);
+        }
+
+        // J44: stats counts the stored items.
+        [Fact]
+        public void StatsCountsTheStoredItems()
+        {
+            Deposit("AddFireDamage:1");
+            int Items() => int.Parse(Regex.Match(_g.Run("hoard stats"), @"\[console\] hoard stats: PlayWorld\.hoard: (\d+) items").Groups[1].Value);
+            int before = Items();
+            Deposit("AddFireDamage:2");
+            Assert.Equal(before + 1, Items());
+        }
+
+        // J45: journal lists an item's lines, narrowed to a store; a filter nothing matches says so.
+        [Fact]
+        public void JournalListsAnItemsLines()
+        {
+            string id = Deposit("AddFireDamage:3");
+            string o = _g.Run("hoard journal " + id, "frames 10");
+            Assert.Contains("[console] hoard journal '" + id + "': 1 line(s)", o);
+            Assert.Contains("PUT", o);
+            Assert.Contains("no matching line", _g.Run("hoard journal 0x7fffffff", "frames 10"));
+            // store:<id> keeps only that store's lines
+            string store = Regex.Match(_g.Output, @"\] PUT .* item " + id + @" '.* store (\d+)").Groups[1].Value;
+            Assert.Contains("1 line(s)", _g.Run("hoard journal " + id + " store:" + store, "frames 10"));
+            Assert.Contains("no matching line", _g.Run("hoard journal " + id + " store:" + (int.Parse(store) + 1000), "frames 10"));
+        }
+
+        // J46: restore grants the journal's copy to the player, noting the item is still in the Hoard; an absent player gets it later.
+        [Fact]
+        public void RestoreGrantsTheJournalsCopy()
+        {
+            string id = Deposit("AddFireDamage:4");
+            int before = Kit.Count(Kit.Inv, "SwordBronze");
+            string o = _g.Run("hoard restore " + id, "wait 1");
+            Assert.Contains("granted to Player", o);
+            Assert.Contains("still in the Hoard", o);
+            Assert.Equal(before + 1, Kit.Count(Kit.Inv, "SwordBronze"));
+            // to a player who isn't here: kept for their next join
+            Assert.Contains("delivered when they next join", _g.Run("hoard restore " + id + " 4242", "wait 1"));
+        }
+
+        // J47: export writes one line per stored item.
+        [Fact]
+        public void ExportWritesEveryItem()
+        {
+            string id = Deposit("AddFireDamage:5");
+            string o = _g.Run("hoard export", "frames 10");
+            string path = Regex.Match(o, @"\[console\] hoard export: \d+ item\(s\) written to (.+?) \(one line").Groups[1].Value;
+            Assert.Contains(File.ReadAllLines(path), l => l.Split('\t')[1] == id);
+        }
+
+        // J48: verify reads every stored item back through the game.
+        [Fact]
+        public void VerifyReadsEveryItemBack()
+        {
+            Deposit("AddFireDamage:6");
+            string o = _g.Run("hoard verify", "wait 1");
+            Assert.Matches(@"\[console\] hoard verify: \d+ stored item\(s\)", o);
+            Assert.DoesNotContain("PROBLEM", o);
+        }
+
+        // J49: stores lists a player's store with its owner and binding.
+        [Fact]
+        public void StoresListsThePlayersStore()
+        {
+            Deposit("AddFireDamage:7");
+            string o = _g.Run("hoard stores Player");
+            Assert.Matches(@"\[console\] hoard stores: \d+ of \d+ store\(s\) \(owner 'Player'\)", o);
+            Assert.Matches(@"store \d+: personal, owner Player \(\d+\)", o);
+        }
+
+        // J50: reattach moves a switched-off ward's store to the ward where the admin stands; a live ward needs force.
+        [Fact]
+        public void ReattachMovesAWardStoreToTheAdminsWard()
+        {
+            _g.Run("move 305 80", "ward 305 80 radius=6", "wait 1.2");   // the ward scan sees it
+            Deposit("AddFireDamage:8", 305, 82);
+            string store = Regex.Match(_g.Output, @"BIND store (\d+) -> ward \S+ of \d+ at \(305\.00").Groups[1].Value;
+            _g.Run("move 330 80", "ward 330 80 radius=6", "wait 1.2");
+            Assert.Contains("ward is still there and on", _g.Run("hoard reattach " + store));
+            _g.Run("move 305 80", "ward 305 80 off", "move 330 80", "wait 1.2");
+            string o = _g.Run("hoard reattach " + store, "frames 10");
+            Assert.Contains("[console] hoard reattached store " + store, o);
+            Assert.Contains("ward at 330", _g.Run("hoard stores Player"));
+        }
+    }
+}
