@@ -1,0 +1,128 @@
+using System.IO;
+using Xunit;
+
+namespace Hoard.Tests.Jobs
+{
+    /// <summary>J34-J38: the character's ledger (&lt;data&gt;/Hoard/*.hjl) across crashes, crafting and worlds.</summary>
+    [Collection("game")]
+    public sealed class ClientTests
+    {
+        readonly Game _g;
+        public ClientTests(Game g) { _g = g; }
+
+        /// <summary>A crash: the game goes without saving the character or the world.</summary>
+        void Crash() => _g.Boot.LeaveWorld(false);
+
+        // J34, J35, J27: the plug-in saves the character before a deposit (the world's save has the vault,
+        // not the sword); after a crash the next session asks the server, which kept the sword, and
+        // removes it from the character.
+        [Fact]
+        public void DepositSurvivesCrash()
+        {
+            ServerKit.Vault(_g, 230, 60);
+            _g.Run("save");
+            string cell = ServerKit.GiveCell(_g, "SwordBronze magic=1");
+            int swords = ServerKit.Count("SwordBronze");
+            try
+            {
+                Assert.Contains("PUT Player", _g.Run("use 230 60", "ctrl " + cell, "input Escape"));
+                Crash();
+                Assert.Contains("removed 1", _g.Run("login"));
+                Assert.Equal(swords - 1, ServerKit.Count("SwordBronze"));
+                _g.Run("move 230 60", "use 230 60", "click Rare Bronze sword");
+                Assert.Equal(swords, ServerKit.Count("SwordBronze"));
+            }
+            finally { _g.Run("input Escape"); if (!_g.Boot.InWorld) _g.Run("login"); }
+        }
+
+        // J35: in a session that saves nothing no save can hold the item, so depositing is off.
+        [Fact]
+        public void NoDepositWhenNothingIsSaved()
+        {
+            ServerKit.Vault(_g, 235, 40);
+            string cell = ServerKit.GiveCell(_g, "AxeBronze magic=2");
+            int axes = ServerKit.Count("AxeBronze");
+            SaveSystem.SetSessionFlag(SaveSystemSessionFlags.DisableChanges, true);
+            try
+            {
+                string o = _g.Run("use 235 40", "ctrl " + cell);
+                Assert.Contains("[msg] This game doesn't save your character, so depositing is off.", o);
+                Assert.DoesNotContain("PUT Player", o);
+                Assert.Equal(axes, ServerKit.Count("AxeBronze"));
+            }
+            finally { SaveSystem.SetSessionFlag(SaveSystemSessionFlags.DisableChanges, false); _g.Run("input Escape"); }
+        }
+
+        // J36: a sword taken back and then upgraded is followed to its upgraded copy, so the ledger keeps
+        // it until a save holds it: after a crash (the last save predates the take) it is given back.
+        [Fact]
+        public void UpgradedItemIsFollowed()
+        {
+            ServerKit.Vault(_g, 230, 80);
+            string cell = ServerKit.GiveCell(_g, "SwordIron magic=3");
+            _g.Run("give Iron 10", "give Wood 1", "give LeatherScraps 1");
+            int swords = ServerKit.Count("SwordIron");
+            try
+            {
+                _g.Run("save", "use 230 80", "ctrl " + cell, "click Legendary Iron sword", "input Escape");
+                Assert.Contains("q2", _g.Run("craft SwordIron " + ServerKit.CellOf("SwordIron"), "inv"));
+                _g.Run("wait 6");   // past the ledger's retry: an item it lost track of is released by now
+                Crash();
+                Assert.Contains("re-added 1", _g.Run("login"));
+                Assert.Equal(swords, ServerKit.Count("SwordIron"));
+            }
+            finally { _g.Run("input Escape"); if (!_g.Boot.InWorld) _g.Run("login"); }
+        }
+
+        // J37: a deposit made in another world before a crash is settled when the character comes back here.
+        [Fact]
+        public void OtherWorldDepositIsSettled()
+        {
+            int before = ServerKit.Count("CapeDeerHide");
+            try
+            {
+                _g.Boot.Opt.World = "OtherWorld";
+                _g.Run("logout", "login");
+                ServerKit.Vault(_g, 240, 60);
+                string cell = ServerKit.GiveCell(_g, "CapeDeerHide magic=2");
+                Assert.Contains("PUT Player", _g.Run("use 240 60", "ctrl " + cell, "input Escape"));
+                Crash();
+                _g.Boot.Opt.World = "PlayWorld";
+                string o = _g.Run("login");
+                Assert.Contains("stored in another world's Hoard", o);
+                Assert.Equal(before, ServerKit.Count("CapeDeerHide"));
+            }
+            finally
+            {
+                _g.Run("input Escape");
+                if (_g.Boot.Opt.World != "PlayWorld") { _g.Boot.Opt.World = "PlayWorld"; _g.Run("logout"); }
+                if (!_g.Boot.InWorld) _g.Run("login");
+            }
+        }
+
+        // J38: deposits and takes over sessions (each start settles what the last one left) make the
+        // ledger compact itself: the .hjl file shrinks.
+        [Fact]
+        public void LedgerCompacts()
+        {
+            string file = Path.Combine(_g.Data, "Hoard", Player.m_localPlayer.GetPlayerID() + "_" + ZNet.instance.GetWorldUID() + ".hjl");
+            ServerKit.Vault(_g, 205, 80);
+            ServerKit.GiveCell(_g, "Bow magic=0");
+            _g.Run("save");
+            long largest = 0, len = 0;
+            var sizes = new System.Collections.Generic.List<long>();
+            try
+            {
+                for (int i = 0; i < 48 && len >= largest; i++)
+                {
+                    largest = len;
+                    if (i % 12 == 11) _g.Run("input Escape", "logout", "login", "move 205 80");
+                    else _g.Run("use 205 80", "ctrl " + ServerKit.CellOf("Bow"), "click Magic Crude bow", "input Escape");
+                    sizes.Add(len = File.Exists(file) ? new FileInfo(file).Length : 0);
+                }
+                Assert.True(len < largest, "the ledger never shrank: " + string.Join(" ", sizes));
+            }
+            finally { _g.Run("input Escape"); }
+        }
+    }
+}
