@@ -1,7 +1,8 @@
-// Stand-in for MultiUserChest: finds which container or player inventory holds an item
-// (InventoryOwner), honours the "MUC_Ignore" ZDO flag (InventoryIgnore), and puts its Harmony
-// prefixes on both Inventory.AddItem overloads, where the real mod routes adds to a chest another
-// player has open. Here every add goes ahead locally.
+// Stand-in for MultiUserChest: lets a player open a chest another player has open (the opener
+// stays its owner), finds which container or player inventory holds an item (InventoryOwner),
+// honours the "MUC_Ignore" ZDO flag (InventoryIgnore), and puts its Harmony prefixes on both
+// Inventory.AddItem overloads, where the real mod routes adds to a chest another player has open.
+// Here every add goes ahead locally (the chest's ZDO carries it to the owner).
 using System.Reflection;
 using BepInEx;
 using HarmonyLib;
@@ -23,6 +24,24 @@ namespace MultiUserChest
             var prefix = new HarmonyMethod(AccessTools.Method(typeof(MultiUserChestPlugin), nameof(AddItemPrefix)));
             harmony.Patch(publicAdd, prefix: prefix);
             harmony.Patch(privateAdd, prefix: prefix);
+            harmony.Patch(AccessTools.Method(typeof(Container), "Interact"), prefix: new HarmonyMethod(AccessTools.Method(typeof(MultiUserChestPlugin), nameof(InteractPrefix))));
+        }
+
+        static readonly AccessTools.FieldRef<Container, bool> OpenHere = AccessTools.FieldRefAccess<Container, bool>("m_inUse");
+
+        /// <summary>A chest open on another player's game (which the game refuses as in use) opens here too,
+        /// without taking it over; the ward and privacy checks stay the game's.</summary>
+        private static bool InteractPrefix(Container __instance, Humanoid character, bool hold, ref bool __result)
+        {
+            if (hold || !__instance.IsInUse() || OpenHere(__instance)) return true;
+            Player player = character as Player;
+            Piece piece = __instance.GetComponentInParent<Piece>();
+            if (__instance.m_checkGuardStone && !PrivateArea.CheckAccess(__instance.transform.position, 0f, false, false)) return true;
+            if (__instance.m_privacy == Container.PrivacySetting.Private && piece != null && player != null && piece.GetCreator() != 0L
+                && piece.GetCreator() != player.GetPlayerID()) return true;
+            if (player == Player.m_localPlayer && InventoryGui.instance != null) InventoryGui.instance.Show(__instance, 1);
+            __result = true;
+            return false;
         }
 
         /// <summary>Lets the add run: in one process every inventory is local.</summary>

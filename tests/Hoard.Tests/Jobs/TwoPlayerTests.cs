@@ -75,6 +75,24 @@ namespace Hoard.Tests.Jobs
                 Assert.All(new[] { put2, take1, take2 }, l => Assert.EndsWith(store, l));
                 Assert.Contains("[txn] reconciled", a.Text);          // each client runs its session...
                 Assert.DoesNotContain("[txn] reconciled", srv.Text);  // ...the dedicated server none
+
+                // J60 MultiUserChest: Bob opens the Rune Cache Alice has open (she stays its owner); his adds come from
+                // his own inventory, an owned one, so they go in (else "Someone else is using this Rune Cache.").
+                foreach (string give in new[] { "give Wood 10", "give FineWood 30", "give SurtlingCore 1", "give GreydwarfEye 10", "give DustMagic 5" }) a.Do(give, "[play] gave");
+                a.Do("move 20 0", "[play] at");
+                foreach (string build in new[] { "piece_workbench 18 0", "piece_enchantingtable 22 0", "hoard_runecache 20 3" }) a.Do("build " + build, "[play] built");
+                a.Do("use 20 3", "[play] used hoard_runecache");
+                b.Do("give DustRare 3", "[play] gave");                                    // at (1,0)
+                b.Do("give ShardEpic 2", "[play] gave");                                   // at (2,0)
+                b.Do("move 20 1", "[play] at");
+                b.Until("hover 20 3", "[E] Open");
+                b.Do("use 20 3", "[play] used hoard_runecache");
+                b.Do("ctrl 1 0", "[play] ctrl-clicked cell (1,0): Rare dust");
+                b.Do("drag 2 0", "[play] clicked cell (2,0): Epic shard");
+                b.Do("cdrag 7 7", "[play] clicked cell (7,7)");
+                a.Until("chest", "(3,2) Epic shard [ShardEpic] x2");                      // routed to its shelf cell
+                a.Until("chest", "Rare dust [DustRare] x3");
+                Assert.DoesNotContain("Someone else is using this Rune Cache.", b.Text);
             }
             finally
             {

@@ -91,6 +91,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     }
 
     /// <summary>Opens the chest in the inventory window, when the player may (ward, privacy, not in use).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || m_inventory == null) return false;
