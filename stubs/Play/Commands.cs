@@ -86,8 +86,8 @@ namespace Hoard.Play
                     case "cctrl": Cell(w, InventoryGrid.Modifier.Move, chest: true); break;
                     case "chest": Chest(); break;
                     case "fav": Fav(w); break;
-                    case "sort": QuickStackStore.SortModule.Sort(OpenChest().GetInventory()); Say("sorted " + L(OpenChest().m_name)); Settle(6); break;
-                    case "reclaim": Recycle_N_Reclaim.GamePatches.Recycling.Reclaimer.RecycleInventoryForAllRecipes(OpenChest().GetInventory(), L(OpenChest().m_name), P); Say("reclaim all on " + L(OpenChest().m_name)); Settle(6); break;
+                    case "sort": OnChest("sorted", c => QuickStackStore.SortModule.Sort(c.GetInventory())); break;
+                    case "reclaim": OnChest("reclaim all on", c => Recycle_N_Reclaim.GamePatches.Recycling.Reclaimer.RecycleInventoryForAllRecipes(c.GetInventory(), L(c.m_name), P)); break;
                     case "input": Input(rest, pad: false); break;
                     case "pad": Input(rest, pad: true); break;
                     case "console": RunConsole(rest); break;
@@ -381,6 +381,15 @@ namespace Hoard.Play
             InventoryGui.IsVisible() && InventoryGui.instance.IsContainerOpen()
                 ? (Container)typeof(InventoryGui).GetField("m_currentContainer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(InventoryGui.instance)
                 : throw new PlayError("no container is open (use one)");
+
+        /// <summary>A mod's button pressed on the open container.</summary>
+        void OnChest(string what, Action<Container> press)
+        {
+            Container c = OpenChest();
+            press(c);
+            Say(what + " " + L(c.m_name));
+            Settle(6);
+        }
 
         void Chest()
         {

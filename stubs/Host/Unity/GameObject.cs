@@ -109,7 +109,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => Live.OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => Live.FirstOrDefault(type.IsInstanceOfType);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => Live.OfType<T>().ToArray();
         public Component[] GetComponents(Type type) => Live.Where(type.IsInstanceOfType).ToArray();
 
@@ -169,9 +168,6 @@ namespace UnityEngine
             destroyed = true;
             all.Remove(this);
         }
-
-        public static GameObject Find(string name) =>
-            all.FirstOrDefault(g => !g.destroyed && g.activeInHierarchy && g.name == name);
     }
 
     /// <summary>Base of everything attached to a GameObject.</summary>
@@ -184,7 +180,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
