@@ -40,6 +40,7 @@ namespace Hoard.Play
   input <button|key>               press a button (Inventory, Use...) or key (Escape)
   pad <button>                     press a gamepad button (JoyButtonA, JoyTabLeft...)
   console <line> | hoard ...       run a console line as typed in the F5 console
+  complete <line>                  the console's tab completions for a typed line (e.g. complete hoard re)
   key <globalkey>                  set a world key (e.g. defeated_eikthyr)
   craft <item> [<x> <y>]           press Craft on the item's recipe (or upgrade the item in that cell)
   save | logout | login            save character and world / leave the world / come back
@@ -92,6 +93,7 @@ namespace Hoard.Play
                     case "pad": Input(rest, pad: true); break;
                     case "console": RunConsole(rest); break;
                     case "hoard": RunConsole(line); break;
+                    case "complete": Say("completions: " + string.Join(" ", (Console.instance ?? throw new PlayError("no console")).TabOptions(rest))); break;
                     case "craft": Craft(w); break;
                     case "key": World().SetGlobalKey(rest); Say("world key " + rest + " set"); Settle(3); break;
                     case "save": Save(); break;

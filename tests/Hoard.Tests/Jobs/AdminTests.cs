@@ -21,7 +21,7 @@ namespace Hoard.Tests.Jobs
             return Regex.Match(o, @"\] PUT .* item (\d+) '").Groups[1].Value;
         }
 
-        // J43: `hoard` alone prints the usage; an unknown verb is named, with the usage.
+        // J43: `hoard` alone prints the usage; an unknown verb is named, with the usage; Tab offers the verbs.
         [Fact]
         public void HelpAndUnknownVerbsPrintTheUsage()
         {
@@ -29,6 +29,7 @@ namespace Hoard.Tests.Jobs
             string o = _g.Run("hoard frobnicate");
             Assert.Contains("[console] hoard: ", o);
             Assert.Contains("[console] usage: hoard stats", o);
+            Assert.Contains("[play] completions: restore reattach", _g.Run("complete hoard re"));
         }
 
         // J44: stats counts the stored items.

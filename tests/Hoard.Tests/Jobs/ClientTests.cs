@@ -53,6 +53,34 @@ namespace Hoard.Tests.Jobs
             finally { SaveSystem.SetSessionFlag(SaveSystemSessionFlags.DisableChanges, false); _g.Run("input Escape"); }
         }
 
+        // J35: a save whose cloud write fails is dumped to a local file and doesn't count as saved, so the
+        // deposit it was made for is refused; once the cloud takes writes again the deposit goes through.
+        [Fact]
+        public void NoDepositWhenTheCloudSaveFails()
+        {
+            ServerKit.Vault(_g, 215, 45);
+            string cell = ServerKit.GiveCell(_g, "SwordBronze magic=1");
+            int swords = ServerKit.Count("SwordBronze");
+            PlayerProfile profile = global::Game.instance.GetPlayerProfile();
+            byte[] local = File.ReadAllBytes(profile.GetPath());
+            profile.m_fileSource = FileHelpers.FileSource.Cloud;
+            FileHelpers.CloudWritesFail = true;
+            try
+            {
+                string o = _g.Run("use 215 45", "ctrl " + cell);
+                Assert.Contains("[msg] Your character couldn't be saved, so that deposit didn't happen.", o);
+                Assert.Contains("its cloud write failed", o);
+                Assert.DoesNotContain("PUT Player", o);
+                Assert.Equal(swords, ServerKit.Count("SwordBronze"));
+                Assert.False(File.Exists(profile.GetPath()));
+                profile.m_fileSource = FileHelpers.FileSource.Local;
+                Assert.NotEqual(local, File.ReadAllBytes(profile.GetPath()));   // the dump holds the sword
+                FileHelpers.CloudWritesFail = false;
+                Assert.Contains("PUT Player", _g.Run("ctrl " + cell));
+            }
+            finally { FileHelpers.CloudWritesFail = false; profile.m_fileSource = FileHelpers.FileSource.Local; _g.Run("input Escape"); }
+        }
+
         // J36: a sword taken back and then upgraded is followed to its upgraded copy, so the ledger keeps
         // it until a save holds it: after a crash (the last save predates the take) it is given back.
         [Fact]
