@@ -2,8 +2,9 @@
 // API.GetNearbyContainers / CanItemBePulled over the world's containers and item drawers, the
 // IContainer wrappers, the range and leave-one settings, the ward check, its EpicLoot exact-item
 // removal, and the pulling when a cost is paid (Player.ConsumeResources): what the inventory lacks is
-// taken from the nearby containers.
+// taken from the nearby containers and item drawers.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
@@ -52,11 +53,14 @@ namespace AzuCraftyBoxes
                 foreach (IContainer c in near)
                 {
                     Inventory box = c.GetInventory();
+                    var drawer = c as kgDrawer;
                     if (left <= 0) break;
-                    if (box == null || !API.CanItemBePulled(c.GetPrefabName(), req.m_resItem.name)) continue;
-                    int take = System.Math.Min(left, box.CountItems(name, itemQuality) - (leaveOne.Value == Toggle.On ? 1 : 0));
+                    if (box == null && drawer == null || !API.CanItemBePulled(c.GetPrefabName(), req.m_resItem.name)) continue;
+                    int has = box != null ? box.CountItems(name, itemQuality) : drawer.ItemCount(name);
+                    int take = System.Math.Min(left, has - (leaveOne.Value == Toggle.On ? 1 : 0));
                     if (take <= 0) continue;
-                    box.RemoveItem(name, take, itemQuality);
+                    if (box != null) box.RemoveItem(name, take, itemQuality);
+                    else drawer.Take(take);
                     left -= take;
                 }
             }
@@ -132,6 +136,13 @@ namespace AzuCraftyBoxes.IContainers
 
         public string GetPrefabName() => global::Utils.GetPrefabName(_drawer.m_nview.gameObject);
         public Inventory GetInventory() => null;
+
+        /// <summary>Takes n out of the drawer: its "Amount" drops by n.</summary>
+        public void Take(int n)
+        {
+            ZDO zdo = _drawer.m_nview.GetZDO();
+            zdo.Set("Amount", zdo.GetInt("Amount", 0) - n);
+        }
     }
 }
 
@@ -139,8 +150,14 @@ namespace AzuCraftyBoxes.APIs
 {
     public static class ItemDrawers_API
     {
-        /// <summary>The drawers in the world (the start adds any it builds).</summary>
-        public static readonly List<Drawer> AllDrawers = new List<Drawer>();
+        /// <summary>The item-drawer mod's piece (its prefab name). Its ZDO holds the item's prefab name
+        /// ("Prefab") and how many it holds ("Amount").</summary>
+        public const string Piece = "piece_itemdrawer";
+
+        /// <summary>The item drawers standing in the world.</summary>
+        public static List<Drawer> AllDrawers =>
+            Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Where(v => v.IsValid() && v.GetPrefabName() == Piece)
+                .Select(v => new Drawer(v, v.GetZDO().GetString("Prefab"))).ToList();
 
         public class Drawer
         {
@@ -171,20 +188,27 @@ namespace AzuCraftyBoxes.Compatibility
 {
     public static class EpicLootCompat
     {
-        /// <summary>Removes up to amount of this exact stack from the nearby container holding it; returns how many went.</summary>
+        /// <summary>Removes up to amount of an item for EpicLoot from the nearby containers: stacks like it (same
+        /// item, quality and magic data), in the order the containers are found, until amount went; returns how many went.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static int RemoveExactItem(ItemDrop.ItemData itemData, int amount)
         {
             Player p = Player.m_localPlayer;
             if (p == null || itemData == null || amount <= 0) return 0;
+            int left = amount;
             foreach (IContainer c in API.GetNearbyContainers(p, AzuCraftyBoxesPlugin.mRange?.Value ?? 20f))
             {
                 Inventory inv = c.GetInventory();
-                if (inv == null || !inv.ContainsItem(itemData)) continue;
-                int n = System.Math.Min(amount, itemData.m_stack);
-                return inv.RemoveItem(itemData, n) ? n : 0;
+                if (inv == null) continue;
+                foreach (ItemDrop.ItemData i in inv.GetAllItems().ToList())
+                {
+                    if (left <= 0 || i.m_shared.m_name != itemData.m_shared.m_name || i.m_quality != itemData.m_quality
+                        || EpicLoot.API.GetMagicItemJson(i) != EpicLoot.API.GetMagicItemJson(itemData)) continue;
+                    int n = System.Math.Min(left, i.m_stack);
+                    if (inv.RemoveItem(i, n)) left -= n;
+                }
             }
-            return 0;
+            return amount - left;
         }
     }
 }

@@ -2,7 +2,7 @@
 // carried as JSON in ItemData.m_customData under MagicItemComponent.Key, the enchanting materials
 // (runestones, shards, dust, essences, reagents) recognised by prefab name, and the API,
 // tooltip, damage, classifier and gating helpers the plug-in binds by name. LootRoller.MakeMagic
-// is the start's way to make magic items.
+// is the start's way to make magic items, EnchantingTable.Sacrifice its way to sacrifice them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -193,6 +193,29 @@ namespace EpicLoot
             MagicItem m = item.GetMagicItem() ?? throw new ArgumentException("not a magic item");
             m.IsUnidentified = false;
             item.SaveMagicItem(m);
+        }
+    }
+
+    /// <summary>The sacrifice at the enchanting table (the start's way to sacrifice): magic gear and enchanting
+    /// materials break down into dust of their rarity, one for each item; dust gives nothing back.</summary>
+    public static class EnchantingTable
+    {
+        /// <summary>Sacrifices up to amount of the stack where it lies: the player's inventory, or a container
+        /// nearby (taken through AzuCraftyBoxes' exact removal). Needs an enchanting table in range and every
+        /// registered filter's consent; returns how many went.</summary>
+        public static int Sacrifice(Player player, ItemDrop.ItemData item, int amount)
+        {
+            string prefab = item.PrefabName(), kind = EnchantingMaterials.KindOf(prefab);
+            string rarity = kind != null ? prefab.Substring(kind.Length) : item.GetMagicItem()?.Rarity.ToString();
+            string no = CraftingStation.HaveBuildStationInRange("$piece_enchantingtable", player.transform.position) == null ? "Sacrifices are made at an enchanting table."
+                : rarity == null ? "Only magic gear and enchanting materials can be sacrificed."
+                : !API.SacrificeAllowed(item) ? "This item is kept from sacrifice." : null;
+            if (no != null) { player.Message(MessageHud.MessageType.Center, no); return 0; }
+            Inventory inv = player.GetInventory();
+            int n = Math.Min(amount, item.m_stack);
+            n = inv.ContainsItem(item) ? (inv.RemoveItem(item, n) ? n : 0) : AzuCraftyBoxes.Compatibility.EpicLootCompat.RemoveExactItem(item, n);
+            if (n > 0 && kind != "Dust") inv.AddItem("Dust" + rarity, n, 1, 0, 0L, "");
+            return n;
         }
     }
 

@@ -1,5 +1,5 @@
 // The start: plays the game's part. Boot brings the game up the way the game does (save folder,
-// localization, console, inventory screen, the plug-in loader, the game's prefabs, the world, the
+// localization, console, inventory screen, the plug-in loader, the game's prefabs and the item-drawer mod's piece, the world, the
 // character) and then drives frames at a fixed 1/30 s. Tests use it as well as the console program.
 using System;
 using System.Collections.Generic;
@@ -78,7 +78,18 @@ namespace Hoard.Play
             Chainloader.Load(asms, data);
             Frames(1);                                    // Start: the plug-in patches
             GameContent.Create();                         // the game's prefabs, ObjectDB and ZNetScene
+            ItemDrawer();
             PrefabManager.RaiseVanillaPrefabsAvailable(); // Jotunn: custom pieces go in
+        }
+
+        /// <summary>The item-drawer mod's piece, as that mod adds it: a plain piece whose ZDO holds one item and its count.</summary>
+        static void ItemDrawer()
+        {
+            var go = new GameObject(AzuCraftyBoxes.APIs.ItemDrawers_API.Piece);
+            go.transform.SetParent(GameContent.Holder.transform, false);
+            go.AddComponent<ZNetView>().m_persistent = true;
+            go.AddComponent<Piece>().m_name = "Item drawer";
+            ZNetScene.instance.AddPrefab(go);
         }
 
         /// <summary>Loads the character (not on a dedicated server), starts or joins the world and spawns the player.</summary>

@@ -42,6 +42,8 @@ namespace Hoard.Play
   console <line> | hoard ...       run a console line as typed in the F5 console
   key <globalkey>                  set a world key (e.g. defeated_eikthyr)
   craft <item> [<x> <y>]           press Craft on the item's recipe (or upgrade the item in that cell)
+  sacrifice <item> [count] [<x> <z>]   EpicLoot's sacrifice at the enchanting table: a stack carried, or in the container there
+  drawer <x> <z> [<item> <count>]  put up (or fill) an item drawer holding count of one item; without item: what it holds
   save | logout | login            save character and world / leave the world / come back
   frames <n> | wait <seconds>      let the game run
   quit | kill                      shut down with save and exit / exit at once (a crash)";
@@ -93,6 +95,8 @@ namespace Hoard.Play
                     case "console": RunConsole(rest); break;
                     case "hoard": RunConsole(line); break;
                     case "craft": Craft(w); break;
+                    case "sacrifice": Sacrifice(w); break;
+                    case "drawer": Drawer(w); break;
                     case "key": World().SetGlobalKey(rest); Say("world key " + rest + " set"); Settle(3); break;
                     case "save": Save(); break;
                     case "logout": _b.LeaveWorld(true); Say("left the world"); break;
@@ -156,6 +160,38 @@ namespace Hoard.Play
             int before = P.GetInventory().NrOfItems();
             gui.Craft(P, recipe, upgrade);
             Say((upgrade != null ? "upgrade " : "craft ") + recipe.m_item.gameObject.name + " pressed; " + P.GetInventory().NrOfItems() + " stacks (was " + before + ")");
+            Settle(3);
+        }
+
+        /// <summary>EpicLoot's sacrifice of the first stack of the item carried, or lying in the container at (x, z).</summary>
+        void Sacrifice(string[] w)
+        {
+            NeedPlayer();
+            if (w.Length < 2 || w.Length == 4) throw new PlayError("sacrifice <item> [count] [<x> <z>]");
+            Inventory inv = w.Length < 5 ? P.GetInventory()
+                : (PieceAt(new Vector3(F(w, 3), 0f, F(w, 4)), 1.5f)?.GetComponent<Container>() ?? throw new PlayError("no container there")).GetInventory();
+            ItemDrop.ItemData item = inv.GetAllItems().FirstOrDefault(i => string.Equals(i.m_dropPrefab?.name, w[1], StringComparison.OrdinalIgnoreCase))
+                ?? throw new PlayError("no " + w[1] + " there");
+            int n = EnchantingTable.Sacrifice(P, item, w.Length >= 3 ? (int)F(w, 2) : 1);
+            Say(n > 0 ? "sacrificed " + n + " " + item.m_dropPrefab.name : "nothing sacrificed");
+            Settle(3);
+        }
+
+        /// <summary>An item drawer (the item-drawer mod's piece) at (x, z): put up or filled when an item is given.</summary>
+        void Drawer(string[] w)
+        {
+            if (w.Length != 3 && w.Length != 5) throw new PlayError("drawer <x> <z> [<item> <count>]");
+            var at = new Vector3(F(w, 1), 0f, F(w, 2));
+            ZNetView v = AzuCraftyBoxes.APIs.ItemDrawers_API.AllDrawers.Select(d => d.m_nview).FirstOrDefault(d => Utils.DistanceXZ(d.transform.position, at) < 1f);
+            if (w.Length == 5)
+            {
+                GameObject item = ObjectDB.instance.GetItemPrefab(w[3]) ?? throw new PlayError("no item '" + w[3] + "'");
+                v ??= ZNetScene.instance.Create(ZNetScene.instance.GetPrefab(AzuCraftyBoxes.APIs.ItemDrawers_API.Piece), at, Quaternion.identity).GetComponent<ZNetView>();
+                v.GetZDO().Set("Prefab", item.name);
+                v.GetZDO().Set("Amount", (int)F(w, 4));
+            }
+            if (v == null) throw new PlayError("no item drawer there");
+            Say("item drawer at (" + w[1] + ", " + w[2] + ") id " + Id(v.gameObject) + ": " + v.GetZDO().GetInt("Amount") + " " + v.GetZDO().GetString("Prefab"));
             Settle(3);
         }
 

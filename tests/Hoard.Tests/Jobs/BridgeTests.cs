@@ -46,7 +46,8 @@ namespace Hoard.Tests.Jobs
             Assert.Matches("\"\\d+ Damage\"", o);
         }
 
-        // J58: AzuCraftyBoxes: the upgrade counts the materials in a nearby chest (less one with leave-one) and pays from it.
+        // J58: AzuCraftyBoxes: the upgrade counts the materials in a nearby chest and item drawer (less one each with
+        // leave-one) and pays from them.
         [Fact]
         public void UpgradeCountsAndPaysFromNearbyChests()
         {
@@ -54,7 +55,9 @@ namespace Hoard.Tests.Jobs
             _g.Run("move 372 50", "ward 370 50 radius=6", "wait 1.2");
             Kit.Hoard(_g, 372, 50);
             Kit.Build(_g, "piece_chest_wood", 370, 53);
-            var cost = new[] { ("DeerHide", 10), ("HardAntler", 1), ("DustMagic", 5), ("EssenceMagic", 2) };
+            _g.Run("drawer 374 53 DeerHide 6");
+            // what goes in the chest: the cost, less the 4 hides the drawer pays
+            var cost = new[] { ("DeerHide", 6), ("HardAntler", 1), ("DustMagic", 5), ("EssenceMagic", 2) };
             foreach (var (prefab, n) in cost) _g.Run("give " + prefab + " " + n);
             _g.Run("use 370 53");
             foreach (ItemDrop.ItemData i in Kit.Inv.GetAllItems().Where(i => cost.Any(c => c.Item1 == i.m_dropPrefab.name)).ToList())
@@ -67,12 +70,13 @@ namespace Hoard.Tests.Jobs
             {
                 // with its leave-one setting on, one of each stays in the chest and isn't counted
                 AzuCraftyBoxes.AzuCraftyBoxesPlugin.leaveOne.Value = AzuCraftyBoxes.AzuCraftyBoxesPlugin.Toggle.On;
-                try { Assert.Contains("Deer hide " + (before["DeerHide"] - 1) + "/10", _g.Run("move 372 48", "use 372 50", "ui upgradeline", "input Escape")); }
+                try { Assert.Contains("Deer hide " + (before["DeerHide"] + 4) + "/10", _g.Run("move 372 48", "use 372 50", "ui upgradeline", "input Escape")); }
                 finally { AzuCraftyBoxes.AzuCraftyBoxesPlugin.leaveOne.Value = AzuCraftyBoxes.AzuCraftyBoxesPlugin.Toggle.Off; }
                 string o = _g.Run("key defeated_eikthyr", "use 372 50", "ui upgradeline");
-                Assert.Contains("Deer hide " + before["DeerHide"] + "/10", o);
+                Assert.Contains("Deer hide " + (before["DeerHide"] + 6) + "/10", o);
                 o = _g.Run("click upgrade", "wait 1", "ui container_name", "input Escape");
-                Assert.Contains("containers 5", o);
+                Assert.Contains("DeerHide 10/10 (inventory 0 + containers 10)", o);
+                Assert.Contains(": 2 DeerHide", _g.Run("drawer 374 53"));
                 Assert.Contains("Tier 1", o);
                 foreach (var (prefab, n) in cost) Assert.Equal(before[prefab] - n, Kit.Count(chest, prefab));
             }

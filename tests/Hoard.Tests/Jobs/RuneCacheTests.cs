@@ -1,4 +1,3 @@
-using System.Linq;
 using BepInEx.Bootstrap;
 using UnityEngine;
 using Xunit;
@@ -129,16 +128,22 @@ namespace Hoard.Tests.Jobs
             }
         }
 
-        // J57: EpicLoot's sacrifice filter refuses what lies in a Rune Cache, not the same material carried.
+        // J57: at the enchanting table, a material in a Rune Cache is refused and stays; the same material carried or
+        // in a plain chest nearby is sacrificed, and AzuCraftyBoxes' removal for it passes over the Rune Cache's stack.
         [Fact]
         public void CacheContentsAreKeptOutOfSacrifices()
         {
             Container c = OpenCache(324, 3);
-            ItemDrop.ItemData kept = Kit.Give(_g, "ReagentAncient 2");
-            _g.Run("ctrl " + Kit.Cell(kept), "input Escape");
-            ItemDrop.ItemData carried = Kit.Give(_g, "ReagentAncient 1");
-            Assert.False(global::EpicLoot.API.SacrificeAllowed(c.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "ReagentAncient")));
-            Assert.True(global::EpicLoot.API.SacrificeAllowed(carried));
+            _g.Run("ctrl " + Kit.Cell(Kit.Give(_g, "ReagentAncient 2")), "input Escape");
+            Kit.Build(_g, "piece_chest_wood", 321, 6);
+            _g.Run("use 321 6", "ctrl " + Kit.Cell(Kit.Give(_g, "ReagentAncient 2")), "input Escape");
+            Kit.Give(_g, "ReagentAncient 1");
+            int dust = Kit.Count(Kit.Inv, "DustAncient");
+            Assert.Contains("[msg] This item is kept from sacrifice.", _g.Run("sacrifice ReagentAncient 1 324 3"));
+            _g.Run("sacrifice ReagentAncient 1", "sacrifice ReagentAncient 2 321 6");
+            Assert.Equal(2, Kit.Count(c.GetInventory(), "ReagentAncient"));
+            Assert.Equal(0, Kit.Count(Kit.ContainerAt(321, 6).GetInventory(), "ReagentAncient") + Kit.Count(Kit.Inv, "ReagentAncient"));
+            Assert.Equal(dust + 3, Kit.Count(Kit.Inv, "DustAncient"));
         }
 
         // J60: Recycle_N_Reclaim's Reclaim all does nothing on a Rune Cache.
