@@ -22,7 +22,7 @@ namespace Hoard.Play
 
         public const string Help =
 @"Commands (one a line; '#' starts a comment, also after a space):
-  give <item> [count] [quality] [magic=<0-4>] [effects=Type:val,...] [unidentified]
+  give <item> [count] [quality] [magic=<0-4>] [effects=Type:val,...] [set=<id>] [unidentified]
   inv                              the inventory with grid positions
   build <piece> <x> <z>            place a Hammer piece (workbench needed in range; costs resources)
   remove <x> <z> | remove <id>     deconstruct the piece there (or by ZDO id user:id)
@@ -34,6 +34,8 @@ namespace Hoard.Play
   point <name or text>             move the pointer onto it (tooltips)
   type <field> <text>              type into an input field and leave it
   drag <x> <y> / ctrl <x> <y>      click / Ctrl-click a cell of the player's inventory grid
+  equip <x> <y>                    wear the item in that cell of the player's inventory, or take it off
+  dragrow <row name or text> <x> <y>   drag a list row and drop it on a cell of the player's inventory grid
   cdrag <x> <y> / cctrl <x> <y>    the same on the open container's grid     chest  its items with grid positions
   fav <x> <y>                      favourite a slot of the player's inventory (QuickStackStore)
   sort | reclaim                   press QuickStackStore's Sort / Recycle_N_Reclaim's Reclaim all on the open container
@@ -82,6 +84,8 @@ namespace Hoard.Play
                     case "type": TypeInto(w, rest); break;
                     case "drag": Cell(w, InventoryGrid.Modifier.Select); break;
                     case "ctrl": Cell(w, InventoryGrid.Modifier.Move); break;
+                    case "equip": Equip(w); break;
+                    case "dragrow": DragRow(w); break;
                     case "cdrag": Cell(w, InventoryGrid.Modifier.Select, chest: true); break;
                     case "cctrl": Cell(w, InventoryGrid.Modifier.Move, chest: true); break;
                     case "chest": Chest(); break;
@@ -114,7 +118,7 @@ namespace Hoard.Play
         void Give(string[] w)
         {
             NeedPlayer();
-            if (w.Length < 2) throw new PlayError("give <item> [count] [quality] [magic=<0-4>] [effects=Type:val,...] [unidentified]");
+            if (w.Length < 2) throw new PlayError("give <item> [count] [quality] [magic=<0-4>] [effects=Type:val,...] [set=<id>] [unidentified]");
             GameObject prefab = ObjectDB.instance.GetItemPrefab(w[1])
                 ?? ObjectDB.instance.m_items.FirstOrDefault(i => string.Equals(i.name, w[1], StringComparison.OrdinalIgnoreCase))
                 ?? throw new PlayError("no item '" + w[1] + "'");
@@ -136,6 +140,7 @@ namespace Hoard.Play
                 item.m_crafterID = P.GetPlayerID();
                 item.m_crafterName = P.GetPlayerName();
                 if (rarity >= 0) LootRoller.MakeMagic(item, rarity, !unidentified, effects);
+                if (rarity >= 0 && Opt(w, "set") is string set) LootRoller.SetSetId(item, set);
                 int n = item.m_stack;
                 if (!inv.AddItem(item)) { Say("the inventory is full"); break; }
                 given += n;
@@ -373,6 +378,39 @@ namespace Hoard.Play
             ItemDrop.ItemData item = inv.GetItemAt(cell.x, cell.y);
             (chest ? gui.m_containerGrid : gui.m_playerGrid).Click(cell, mod);
             Say((mod == InventoryGrid.Modifier.Move ? "ctrl-clicked" : "clicked") + " cell (" + cell.x + "," + cell.y + ")" + (item != null ? ": " + L(item.m_shared.m_name) : " (empty)"));
+            Settle(6);
+        }
+
+        /// <summary>The game's equip toggle on the item in that cell of the player's inventory.</summary>
+        void Equip(string[] w)
+        {
+            NeedPlayer();
+            ItemDrop.ItemData item = P.GetInventory().GetItemAt((int)F(w, 1), (int)F(w, 2)) ?? throw new PlayError("no item in that cell");
+            if (P.IsItemEquiped(item)) P.UnequipItem(item);
+            else if (!P.EquipItem(item)) throw new PlayError(L(item.m_shared.m_name) + " can't be worn");
+            Say((P.IsItemEquiped(item) ? "equipped " : "took off ") + L(item.m_shared.m_name));
+            Settle(2);
+        }
+
+        /// <summary>A row dragged onto a cell of the player's grid, as the event system does: press, begin-drag, drag
+        /// and end-drag on the row; released over another object, the row gets no click.</summary>
+        void DragRow(string[] w)
+        {
+            if (w.Length < 4) throw new PlayError("dragrow <row name or text> <x> <y>");
+            string what = string.Join(" ", w.Skip(1).Take(w.Length - 3));
+            GameObject go = UiTree.Find(_b.Canvas, what) ?? throw new PlayError("nothing visible named or showing '" + what + "' (see ui)");
+            Component row = go.GetComponentInParent<IBeginDragHandler>() as Component ?? throw new PlayError("'" + go.name + "' can't be dragged");
+            Transform cell = InventoryGui.instance.m_playerGrid.m_gridRoot.Find("slot_" + w[^2] + "_" + w[^1]) ?? throw new PlayError("no cell (" + w[^2] + "," + w[^1] + ")");
+            ZInput.GamepadActive = false;
+            var ev = new PointerEventData { button = PointerEventData.InputButton.Left, clickCount = 1, eligibleForClick = true, position = UiTree.Centre(row.gameObject) };
+            ev.pressPosition = ev.position;
+            row.GetComponent<IPointerDownHandler>()?.OnPointerDown(ev);
+            ev.dragging = true;
+            row.GetComponent<IBeginDragHandler>().OnBeginDrag(ev);
+            ev.position = ZInput.pointerPosition = UiTree.Centre(cell.gameObject);
+            row.GetComponent<IDragHandler>()?.OnDrag(ev);
+            row.GetComponent<IEndDragHandler>()?.OnEndDrag(ev);
+            Say("dragged " + row.name + " to cell (" + w[^2] + "," + w[^1] + ")");
             Settle(6);
         }
 

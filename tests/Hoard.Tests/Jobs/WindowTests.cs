@@ -73,7 +73,8 @@ namespace Hoard.Tests.Jobs
             Spot.Close(_g);
         }
 
-        // J13: the search narrows the list to matching rows, a search matching nothing says so, Clear brings all back.
+        // J13: the search narrows the list to matching rows, a search matching nothing says so, "Set pieces only" keeps
+        // the set's pieces; Clear brings all back.
         [Fact]
         public void FiltersNarrowTheList()
         {
@@ -92,8 +93,11 @@ namespace Hoard.Tests.Jobs
                 var legendary = Spot.Rows(_g.Run("type search", "click rarity3", "ui list"));
                 Assert.NotEmpty(legendary);
                 Assert.All(legendary, r => Assert.StartsWith("Legendary ", r));
+                _g.Run("click clear", "ctrl " + Spot.Cell(Spot.Give(_g, "CapeDeerHide magic=1 set=Hunter")));
+                Assert.Contains("set  [button]", _g.Run("click more", "ui drawer"));
+                Assert.Collection(Spot.Rows(_g.Run("click set", "ui list")), r => Assert.StartsWith("Rare Deer hide cape | ", r));
             }
-            finally { _g.Run("click clear"); }
+            finally { _g.Run("click clear"); if (_g.Run("ui drawer").Contains("[ui] drawer")) _g.Run("click more"); }
             Assert.Matches("count  \"(\\d+) of \\1\"", _g.Run("ui hoard_window"));
             Spot.Close(_g);
         }
@@ -136,7 +140,7 @@ namespace Hoard.Tests.Jobs
             var shield = Spot.Give(_g, "ShieldBronzeBuckler magic=2 effects=ModifyBlockPower:6");
             _g.Run("ctrl " + Spot.Cell(shield));
             var worn = Spot.Give(_g, "ShieldWood");
-            Player.m_localPlayer.EquipItem(worn);
+            _g.Run("equip " + Spot.Cell(worn));
             try
             {
                 string ui = _g.Run("type search buckler", "point row0", "ui");
@@ -152,14 +156,15 @@ namespace Hoard.Tests.Jobs
             {
                 Config.Set(_g, "TooltipCompare", "true");
                 Config.Poll(_g);
-                Player.m_localPlayer.UnequipItem(worn);
+                _g.Run("equip " + Spot.Cell(worn));
                 Spot.Inv.RemoveItem(worn);
                 _g.Run("click clear");
                 Spot.Close(_g);
             }
         }
 
-        // J15: a click on a row takes the item back into the inventory and the row goes; with no room the grant waits.
+        // J15: a click on a row, or a drag of it onto a cell of the inventory, takes the item back into the inventory
+        // and the row goes; with no room the grant waits.
         [Fact]
         public void ClickingARowTakesTheItem()
         {
@@ -174,6 +179,14 @@ namespace Hoard.Tests.Jobs
             var back = Spot.Inv.GetAllItems().Where(i => i.m_dropPrefab.name == "BowFineWood").ToList();
             Assert.Contains(back, i => i.m_customData.ContainsKey(global::EpicLoot.MagicItemComponent.Key));
             foreach (var i in back) Spot.Inv.RemoveItem(i);
+            _g.Run("ctrl " + Spot.Cell(Spot.Give(_g, "BowFineWood magic=1")));
+            Vector2i free = Spot.Inv.FindEmptySlot();
+            string dragged = _g.Run($"dragrow Rare Finewood bow {free.x} {free.y}", "ui hoard_window");
+            Assert.Contains("[txn] TAKE Player", dragged);
+            Assert.Equal(rows - 1, Spot.Count(dragged));
+            var landed = Spot.Inv.GetItemAt(free.x, free.y);
+            Assert.Equal("BowFineWood", landed?.m_dropPrefab.name);
+            Spot.Inv.RemoveItem(landed);
             // A grant with no room to put it is held, said on the status line, and added once there is room.
             _g.Run("ctrl " + Spot.Cell(Spot.Give(_g, "BowFineWood magic=1")));
             int wood = Spot.Stock("Wood"), bows = Spot.Stock("BowFineWood");
@@ -194,14 +207,14 @@ namespace Hoard.Tests.Jobs
             Spot.Close(_g);
         }
 
-        // J16: Ctrl-click deposits (an equipped item is unequipped first); an item carried on the cursor is
-        // deposited by a press on the window.
+        // J16: Ctrl-click deposits (an equipped item is unequipped first, and stays worn when the deposit is refused);
+        // an item carried on the cursor is deposited by a press on the window.
         [Fact]
         public void DepositsOneItemByCtrlClickOrDragAndPress()
         {
             Spot.Open(_g);
             var sword = Spot.Give(_g, "SwordIron magic=0 effects=AddLightningDamage:4");
-            Player.m_localPlayer.EquipItem(sword);
+            _g.Run("equip " + Spot.Cell(sword));
             int rows = Spot.Count(_g.Run("ui hoard_window"));
             Assert.Contains("[txn] PUT Player", _g.Run("ctrl " + Spot.Cell(sword)));
             Assert.False(Spot.Inv.ContainsItem(sword));
@@ -210,6 +223,23 @@ namespace Hoard.Tests.Jobs
             Assert.Contains("[txn] PUT Player", _g.Run("drag " + Spot.Cell(axe), "press list"));
             Assert.False(Spot.Inv.ContainsItem(axe));
             Assert.Equal(rows + 2, Spot.Count(_g.Run("ui hoard_window")));
+            var worn = Spot.Give(_g, "SwordBronze magic=2");
+            string slots = Config.Set(_g, "BaseSlots", "1");
+            try
+            {
+                Config.Poll(_g);
+                Spot.Close(_g);
+                Spot.Open(_g);                                  // the window reads the new capacity on opening
+                Assert.Contains("[msg] The Hoard is full.", _g.Run("equip " + Spot.Cell(worn), "ctrl " + Spot.Cell(worn)));
+                Assert.True(Player.m_localPlayer.IsItemEquiped(worn));
+            }
+            finally
+            {
+                Config.Set(_g, "BaseSlots", slots);
+                Config.Poll(_g);
+                _g.Run("equip " + Spot.Cell(worn));
+                Spot.Inv.RemoveItem(worn);
+            }
             Spot.Close(_g);
         }
 
@@ -223,7 +253,7 @@ namespace Hoard.Tests.Jobs
             var hotbar = Spot.Give(_g, "Battleaxe magic=1");
             var worn = Spot.Give(_g, "BeltStrength magic=2");
             Spot.ToBackpack(_g, worn);
-            Player.m_localPlayer.EquipItem(worn);
+            _g.Run("equip " + Spot.Cell(worn));
             Assert.Equal(0, hotbar.m_gridPos.y);
             try
             {
@@ -234,7 +264,7 @@ namespace Hoard.Tests.Jobs
             }
             finally
             {
-                Player.m_localPlayer.UnequipItem(worn);
+                _g.Run("equip " + Spot.Cell(worn));
                 Spot.Inv.RemoveItem(worn);
                 Spot.Inv.RemoveItem(hotbar);
                 Spot.Close(_g);
