@@ -28,7 +28,8 @@ namespace Hoard.Play
   remove <x> <z> | remove <id>     deconstruct the piece there (or by ZDO id user:id)
   ward <x> <z> [owner=<name>] [permit=a,b] [radius=<m>] [on|off]   put up or change a ward
   move <x> <z>                     walk there
-  hover [<x> <z>] / use [<x> <z>]  look at / press E on the piece nearest the player (or that point)
+  hover [<x> <z>] / use [<x> <z>]  look at (hover text, visible parts) / press E on the piece nearest the player (or that point)
+  hit <x> <z> <damage>             a blunt hit on the piece there (the game's damage path); health before and after
   ui [<name>]                      the visible windows: names, texts, buttons, fields
   click <name or text>             click a button or clickable    press <name or text>  pointer down (drop)
   point <name or text>             move the pointer onto it (tooltips)
@@ -75,6 +76,7 @@ namespace Hoard.Play
                     case "move": NeedPlayer(); P.transform.position = new Vector3(F(w, 1), 0f, F(w, 2)); Say("at (" + w[1] + ", " + w[2] + ")"); Settle(2); break;
                     case "hover": Hover(w); break;
                     case "use": Use(w); break;
+                    case "hit": Hit(w); break;
                     case "ui": UiTree.Print(_b.Canvas, rest); break;
                     case "click": Click(rest, down: false); break;
                     case "press": Click(rest, down: true); break;
@@ -254,6 +256,34 @@ namespace Hoard.Play
             Hoverable h = piece.GetComponentsInChildren<Hoverable>().FirstOrDefault();
             if (h == null) throw new PlayError(piece.name + " shows no hover text");
             foreach (string l in UiTree.Plain(L(h.GetHoverText())).Split(" | ")) System.Console.WriteLine("[hover] " + l);
+            var parts = piece.GetComponentsInChildren<MeshRenderer>().Where(r => r.enabled).Select(r => Part(r, piece.transform)).ToList();
+            Say("visible: " + (parts.Count > 0 ? string.Join(", ", parts) : "no model"));
+        }
+
+        /// <summary>A shown mesh: its path under the piece and the mesh's name.</summary>
+        static string Part(MeshRenderer r, Transform root)
+        {
+            string path = r.name;
+            for (Transform t = r.transform.parent; t != null && t != root; t = t.parent) path = t.name + "/" + path;
+            Mesh mesh = r.GetComponent<MeshFilter>()?.sharedMesh;
+            return mesh != null ? path + " (" + mesh.name + ")" : path;
+        }
+
+        /// <summary>Hits the piece through WearNTear.Damage, as a club would; the health is the ZDO's "health".</summary>
+        void Hit(string[] w)
+        {
+            if (w.Length < 4) throw new PlayError("hit <x> <z> <damage>");
+            Piece piece = Target(w);
+            WearNTear wnt = piece.GetComponent<WearNTear>() ?? throw new PlayError(piece.name + " takes no damage");
+            ZDO zdo = piece.GetComponent<ZNetView>().GetZDO();
+            float before = zdo.GetFloat(ZDOVars.s_health, wnt.m_health);
+            string name = Utils.GetPrefabName(piece.gameObject);
+            var hit = new HitData { m_point = piece.transform.position };
+            hit.m_damage.m_blunt = F(w, 3);
+            wnt.Damage(hit);
+            Settle(3);
+            Say(name + " hit for " + w[3] + ": health " + before.ToString("0.#", CultureInfo.InvariantCulture) + " -> "
+                + (piece == null ? "broken" : zdo.GetFloat(ZDOVars.s_health, wnt.m_health).ToString("0.#", CultureInfo.InvariantCulture)));
         }
 
         void Use(string[] w)

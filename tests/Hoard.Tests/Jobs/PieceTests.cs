@@ -40,40 +40,54 @@ namespace Hoard.Tests.Jobs
             finally { _g.Run("ward 120 84 owner=Player", "remove 120 84"); }
         }
 
-        // J7: no hit or direct damage harms a Hoard piece; other pieces still take damage.
+        // J7: the same hit leaves a Hoard and a Rune Cache whole and takes health off a workbench.
         [Fact]
         public void HoardPiecesTakeNoDamage()
         {
-            Spot.Vault(_g, 104, 30, ward: false);
-            WearNTear vault = Spot.PieceAt("hoard_vault", 105, 32).GetComponent<WearNTear>();
-            var hit = new HitData { m_toolTier = 99 };
-            hit.m_damage.m_slash = hit.m_damage.m_fire = hit.m_damage.m_pickaxe = 500f;
-            vault.Damage(hit);
-            Assert.False(vault.ApplyDamage(500f, hit));
-            Assert.Equal(vault.m_health, vault.GetHealth());
-            Assert.True(Spot.PieceAt("piece_workbench", 102, 30).GetComponent<WearNTear>().ApplyDamage(1f));
+            Kit.Build(_g, "piece_workbench", 102, 30);
+            Kit.Build(_g, "hoard_vault", 105, 32);
+            Kit.Build(_g, "piece_enchantingtable", 100, 34);
+            Kit.Build(_g, "hoard_runecache", 104, 35);
+            string o = _g.Run("move 103 32", "hit 105 32 300", "hit 104 35 300", "hit 102 30 300");
+            Assert.Contains("hoard_vault hit for 300: health 400 -> 400", o);
+            Assert.Contains("hoard_runecache hit for 300: health 400 -> 400", o);
+            Assert.Contains("piece_workbench hit for 300: health 1000 -> 700", o);
         }
 
-        // J8: the vault shows its tier: at tier 0 the plain model, after an upgrade to tier 1 one coin stack.
+        // J8: the vault shows its tier: at tier 0 the plain model; at tier 2 the next model and two coin stacks;
+        // at tier 5 the third model, three stacks and the pile.
         [Fact]
         public void VaultShowsItsTier()
         {
-            string ui = Spot.Open(_g);
-            Assert.Contains("·  Tier 0\"", ui);
-            UnityEngine.Transform vault = Spot.PieceAt("hoard_vault", 146, 47).transform;
-            Assert.True(vault.Find("Tier0").gameObject.activeSelf);
-            Assert.False(vault.Find("Coins/Stack1").gameObject.activeSelf);
-            string gate = Config.Set(_g, "Tier1", "-; 80; DeerHide:10, HardAntler:1, DustMagic:5, EssenceMagic:2");
+            Assert.Contains("·  Tier 0\"", Spot.Open(_g));
+            Assert.Contains("visible: Tier0/model (piece_chest_wood)\n", _g.Run("hover 146 47"));
+            var gates = new string[6];
+            for (int t = 1; t <= 5; t++) gates[t] = Config.Set(_g, "Tier" + t, "-; " + (40 + 40 * t) + "; Wood:1");
             try
             {
                 Config.Poll(_g);
-                _g.Run("give DeerHide 10", "give HardAntler 1", "give DustMagic 5", "give EssenceMagic 2");
-                Assert.Contains("[msg] The Hoard was upgraded.", _g.Run("wait 0.6", "click upgrade", "wait 1.5"));
-                Assert.True(vault.Find("Tier0").gameObject.activeSelf);
-                Assert.True(vault.Find("Coins/Stack1").gameObject.activeSelf);
-                Assert.False(vault.Find("Coins/Stack2").gameObject.activeSelf || vault.Find("Coins/Pile").gameObject.activeSelf);
+                _g.Run("give Wood 5", "wait 0.6");
+                string two = "visible: Tier1/model (piece_chest_wood), Coins/Stack1/coin_stack (coin_stack), Coins/Stack2/coin_stack (coin_stack)\n";
+                string five = "visible: Tier2/model (piece_chest_warderobe), Coins/Stack1/coin_stack (coin_stack), Coins/Stack2/coin_stack (coin_stack), "
+                    + "Coins/Stack3/coin_stack (coin_stack), Coins/Pile/treasure_pile (treasure_pile)\n";
+                Up("upgraded");
+                Assert.Contains(two, Up(two));
+                Up("upgraded"); Up("upgraded");
+                Assert.Contains(five, Up(five));
             }
-            finally { Config.Set(_g, "Tier1", gate); Config.Poll(_g); Spot.Close(_g); }
+            finally
+            {
+                for (int t = 1; t <= 5; t++) Config.Set(_g, "Tier" + t, gates[t]);
+                Config.Poll(_g); Spot.Close(_g);
+            }
+        }
+
+        /// <summary>Clicks Upgrade and lets the game run until the text shows (at most 6 s).</summary>
+        string Up(string until)
+        {
+            string o = _g.Run("click upgrade");
+            for (int i = 0; i < 30 && !o.Contains(until); i++) o += _g.Run("wait 0.2", "hover 146 47");
+            return o;
         }
 
         // J9: a Rune Cache is refused without an enchanting table in range, and built (8 wide, 6 + 2 rows) near one.

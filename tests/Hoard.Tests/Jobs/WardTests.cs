@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
-using UnityEngine;
 using Xunit;
 
 namespace Hoard.Tests.Jobs
@@ -55,7 +53,7 @@ namespace Hoard.Tests.Jobs
             int hides = ServerKit.Count("DeerHide");
             try
             {
-                Assert.False(CoinsShown(248, 84));
+                Assert.DoesNotContain("Coins/", _g.Run("hover 248 84"));
                 string o = _g.Run("use 248 84", "ui upgradeline", "ui upgrade");
                 Assert.Contains("Next: tier 1 (80 slots)", o);
                 Assert.Contains("needs Eikthyr defeated", o);
@@ -66,8 +64,7 @@ namespace Hoard.Tests.Jobs
                 Assert.Contains("0 / 80 slots", o);
                 Assert.Contains("Tier 1", o);
                 Assert.Equal(hides - 10, ServerKit.Count("DeerHide"));
-                _g.Run("input Escape", "wait 0.5");
-                Assert.True(CoinsShown(248, 84));
+                Assert.Contains("Coins/Stack1", _g.Run("input Escape", "wait 0.5", "hover 248 84"));
             }
             finally
             {
@@ -110,13 +107,6 @@ namespace Hoard.Tests.Jobs
             string o = "";
             for (int i = 0; i < 24 && !o.Contains("config file re-read"); i++) o += _g.Run("wait 0.5");
             return o;
-        }
-
-        /// <summary>Whether the vault there shows coin stacks (its tier look, from the stores table).</summary>
-        static bool CoinsShown(int x, int z)
-        {
-            Piece vault = Piece.s_allPieces.First(p => p != null && p.name.StartsWith("hoard_vault") && Utils.DistanceXZ(p.transform.position, new Vector3(x, 0f, z)) < 1f);
-            return vault.transform.Find("Coins").Cast<Transform>().Any(t => t.gameObject.activeSelf);
         }
 
         // J42: the owner's store left behind by a removed ward is offered at their new storeless ward;
