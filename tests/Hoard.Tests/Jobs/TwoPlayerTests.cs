@@ -76,6 +76,15 @@ namespace Hoard.Tests.Jobs
                 Assert.Contains("[txn] reconciled", a.Text);          // each client runs its session...
                 Assert.DoesNotContain("[txn] reconciled", srv.Text);  // ...the dedicated server none
 
+                // A client logs out and in three times in one process: each time the server knows its character and serves the Open.
+                for (int i = 0; i < 3; i++)
+                {
+                    a.Do("logout", "[play] left the world");
+                    a.Do("login", "[play] back in world");
+                    a.Do("use 3 2", "[play] used");
+                    a.Until("ui hoard_window", "Hoard · Alice's ward");
+                }
+
                 // J60 MultiUserChest: Bob opens the Rune Cache Alice has open (she stays its owner); his adds come from
                 // his own inventory, an owned one, so they go in (else "Someone else is using this Rune Cache.").
                 foreach (string give in new[] { "give Wood 10", "give FineWood 30", "give SurtlingCore 1", "give GreydwarfEye 10", "give DustMagic 5" }) a.Do(give, "[play] gave");

@@ -15,7 +15,7 @@ public class ZDOMan
     private readonly HashSet<ZDOID> m_dead = new HashSet<ZDOID>();
     private readonly List<ZDOID> m_destroySendList = new List<ZDOID>();
     private readonly List<PeerSync> m_peers = new List<PeerSync>();
-    private uint m_nextUid = 1;
+    private static uint s_nextUid = 1;   // like the session id, kept for the whole run: a later session's ids never repeat one the server saw die
 
     /// <summary>What one peer has already seen of each ZDO (data and owner revision).</summary>
     private class PeerSync
@@ -34,8 +34,8 @@ public class ZDOMan
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
-        ZDOID id = new ZDOID(s_sessionID, m_nextUid++);
-        while (m_objectsByID.ContainsKey(id)) id = new ZDOID(s_sessionID, m_nextUid++);
+        ZDOID id = new ZDOID(s_sessionID, s_nextUid++);
+        while (m_objectsByID.ContainsKey(id)) id = new ZDOID(s_sessionID, s_nextUid++);
         ZDO zdo = new ZDO(id, position);
         zdo.SetPrefab(prefabHash);
         zdo.SetOwner(s_sessionID);
@@ -104,7 +104,7 @@ public class ZDOMan
             zdo.Deserialize(pkg);
             zdo.SetOwner(s_sessionID);   // the session that owned it is gone; the server takes it over
             m_objectsByID[id] = zdo;
-            if (id.UserID == s_sessionID && id.ID >= m_nextUid) m_nextUid = id.ID + 1;
+            if (id.UserID == s_sessionID && id.ID >= s_nextUid) s_nextUid = id.ID + 1;
         }
     }
 
@@ -174,7 +174,7 @@ public class ZDOMan
             if (zdo == null)
             {
                 m_objectsByID[id] = zdo = incoming;
-                if (id.UserID == s_sessionID && id.ID >= m_nextUid) m_nextUid = id.ID + 1;
+                if (id.UserID == s_sessionID && id.ID >= s_nextUid) s_nextUid = id.ID + 1;
             }
             else if (incoming.DataRevision > zdo.DataRevision || incoming.OwnerRevision > zdo.OwnerRevision)
             {
