@@ -72,8 +72,7 @@ namespace Hoard.Play
                 InventoryGui.Create(Canvas.transform);
                 new GameObject("_MessageHud").AddComponent<MessageHud>();
             }
-            // The plug-ins: Jotunn (in Host), Hoard, and the other mods. ConditionalConfigSync isn't here.
-            Chainloader.IgnoredDependencies.Add("_shudnal.ConditionalConfigSync");
+            // The plug-ins: Jotunn (in Host), Hoard, and the other mods (Mods, with ConditionalConfigSync).
             var asms = new List<Assembly> { typeof(Jotunn.Main).Assembly, Assembly.Load("Hoard"), typeof(global::EpicLoot.API).Assembly };
             Chainloader.Load(asms, data);
             Frames(1);                                    // Start: the plug-in patches

@@ -16,9 +16,6 @@ namespace BepInEx.Bootstrap
         /// <summary>Every plug-in known to the loader, by GUID.</summary>
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
-        /// <summary>Stand-in only: GUIDs whose absence does not stop a plug-in that hard-depends on them.</summary>
-        public static HashSet<string> IgnoredDependencies { get; } = new HashSet<string>();
-
         /// <summary>Stand-in only: the folder holding config/ and LogOutput.log.</summary>
         public static string RootDir { get; private set; } = Path.Combine(Path.GetTempPath(), "BepInEx");
         public static string ConfigPath => Path.Combine(RootDir, "config");
@@ -44,7 +41,7 @@ namespace BepInEx.Bootstrap
                     BepInPlugin meta = BepInPlugin.Of(t);
                     if (meta == null) continue;
                     if (found.ContainsKey(meta.GUID) || PluginInfos.ContainsKey(meta.GUID))
-                        Log.LogWarning($"Skipping [{meta.Name}] ({t.FullName}): GUID {meta.GUID} is already taken");
+                        Log.LogWarning($"{t.FullName} left out: another plug-in has the GUID {meta.GUID}");
                     else found[meta.GUID] = t;
                 }
 
@@ -55,7 +52,6 @@ namespace BepInEx.Bootstrap
 
             if (ManagerObject == null) ManagerObject = new GameObject("BepInEx_Manager");
             var loaded = new List<PluginInfo>();
-            Log.LogMessage($"{order.Count} plugins to load");
             foreach (string guid in order)
             {
                 Type t = found[guid];
@@ -64,12 +60,12 @@ namespace BepInEx.Bootstrap
                 string missing = MissingDependency(deps);
                 if (missing != null)
                 {
-                    Log.LogError($"Could not load [{meta.Name} {meta.Version}] because {missing}");
+                    Log.LogError($"{meta.Name} {meta.Version} not started: {missing}");
                     continue;
                 }
                 var info = new PluginInfo { Metadata = meta, Dependencies = deps, Location = t.Assembly.Location, TypeName = t.FullName };
                 PluginInfos[guid] = info;
-                Log.LogInfo($"Loading [{meta.Name} {meta.Version}]");
+                Log.LogInfo($"starting {meta.Name} {meta.Version} ({guid})");
                 try
                 {
                     ManagerObject.AddComponent(t);
@@ -78,10 +74,9 @@ namespace BepInEx.Bootstrap
                 catch (Exception ex)
                 {
                     PluginInfos.Remove(guid);
-                    Log.LogError($"Error loading [{meta.Name} {meta.Version}]: {(ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex)}");
+                    Log.LogError($"{meta.Name} {meta.Version} failed to start: {(ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex)}");
                 }
             }
-            Log.LogMessage("Chainloader startup complete");
             return loaded;
         }
 
@@ -89,7 +84,6 @@ namespace BepInEx.Bootstrap
         public static void Reset()
         {
             PluginInfos.Clear();
-            IgnoredDependencies.Clear();
             ManagerObject = null;
         }
 
@@ -110,7 +104,7 @@ namespace BepInEx.Bootstrap
                 bool hard = (d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0;
                 if (!PluginInfos.TryGetValue(d.DependencyGUID, out PluginInfo dep))
                 {
-                    if (hard && !IgnoredDependencies.Contains(d.DependencyGUID))
+                    if (hard)
                         return $"it needs {d.DependencyGUID}, which is missing";
                     continue;
                 }

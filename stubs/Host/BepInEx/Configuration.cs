@@ -83,7 +83,7 @@ namespace BepInEx.Configuration
         public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
 
         public override string ToDescriptionString() =>
-            "# Acceptable value range: From " + TomlText.Write(MinValue) + " to " + TomlText.Write(MaxValue);
+            "# Range: " + TomlText.Write(MinValue) + " to " + TomlText.Write(MaxValue);
     }
 
     /// <summary>One of a fixed list of values; another value becomes the first of the list.</summary>
@@ -101,7 +101,7 @@ namespace BepInEx.Configuration
         public override bool IsValid(object value) => value is T v && AcceptableValues.Any(a => a.Equals(v));
 
         public override string ToDescriptionString() =>
-            "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(a => TomlText.Write(a)));
+            "# One of: " + string.Join(", ", AcceptableValues.Select(a => TomlText.Write(a)));
     }
 
     /// <summary>A bound setting, without its value type.</summary>
@@ -136,7 +136,7 @@ namespace BepInEx.Configuration
             try { BoxedValue = TomlText.Read(value, SettingType); }
             catch (Exception ex)
             {
-                ConfigFile.Log.LogWarning($"Config value of setting \"{Definition}\" could not be parsed and will be ignored. Reason: {ex.Message}; Value: {value}");
+                ConfigFile.Log.LogWarning($"{ConfigFile.ConfigFilePath}: [{Definition.Section}] {Definition.Key} = {value} is unreadable ({ex.Message}); it stays {GetSerializedValue()}");
             }
         }
 
@@ -153,16 +153,12 @@ namespace BepInEx.Configuration
         {
             foreach (string line in Description.Description.Split('\n'))
                 if (line.Trim().Length > 0) sb.Append("## ").Append(line.TrimEnd('\r')).Append('\n');
-            sb.Append("# Setting type: ").Append(SettingType.Name).Append('\n');
-            sb.Append("# Default value: ").Append(TomlText.Write(DefaultValue)).Append('\n');
+            sb.Append("# Default: ").Append(TomlText.Write(DefaultValue)).Append('\n');
             if (Description.AcceptableValues != null)
                 sb.Append(Description.AcceptableValues.ToDescriptionString()).Append('\n');
             else if (SettingType.IsEnum)
-            {
-                sb.Append("# Acceptable values: ").Append(string.Join(", ", Enum.GetNames(SettingType))).Append('\n');
-                if (SettingType.IsDefined(typeof(FlagsAttribute), false))
-                    sb.Append("# Multiple values can be set at the same time by separating them with , (e.g. Debug, Warning)\n");
-            }
+                sb.Append(SettingType.IsDefined(typeof(FlagsAttribute), false) ? "# Any of, comma-separated: " : "# One of: ")
+                    .Append(string.Join(", ", Enum.GetNames(SettingType))).Append('\n');
         }
     }
 
@@ -263,8 +259,7 @@ namespace BepInEx.Configuration
             var sb = new StringBuilder();
             if (_owner != null)
             {
-                sb.Append("## Settings file was created by plugin ").Append(_owner.Name).Append(" v").Append(_owner.Version).Append('\n');
-                sb.Append("## Plugin GUID: ").Append(_owner.GUID).Append('\n').Append('\n');
+                sb.Append("# Settings of ").Append(_owner.Name).Append(' ').Append(_owner.Version).Append(" (").Append(_owner.GUID).Append(")\n\n");
             }
             var all = _entries.Keys.Select(d => (d, e: _entries[d], v: (string)null))
                 .Concat(OrphanedEntries.Select(o => (d: o.Key, e: (ConfigEntryBase)null, v: o.Value)));

@@ -42,7 +42,7 @@ namespace UnityEngine
                 if (!t.target) { invokes.Remove(t); continue; }
                 if (!t.target.gameObject.activeInHierarchy) continue;
                 if (Behaviour.Find(t.target.GetType(), t.method) == null)
-                    Debug.LogError("Trying to Invoke method: " + t.target.GetType().Name + "." + t.method + " couldn't be called.");
+                    Debug.LogError("Invoke: " + t.target.GetType().Name + " has no method " + t.method);
                 else t.target.Send(t.method);
             }
 

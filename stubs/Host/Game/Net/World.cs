@@ -210,6 +210,6 @@ public static class Achievements
 
     public static bool IsCheatedAtAll() => s_cheated;
 
-    /// <summary>Stand-in only: records that a cheat was used (the terminal's cheat commands call it).</summary>
+    /// <summary>Stand-in only: records that a cheat was used (Inventory calls it when a cheated item is added).</summary>
     public static void SetCheated() => s_cheated = true;
 }

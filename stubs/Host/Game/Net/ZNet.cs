@@ -72,7 +72,7 @@ public class ZNet : MonoBehaviour
             m_world = s_world;
             m_worldName = m_world.m_name;
             m_worldUID = m_world.m_uid;
-            m_adminList = new SyncedList(Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "adminlist.txt"), "List admin players ID  ONE per line");
+            m_adminList = new SyncedList(Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "adminlist.txt"), "the ids of this server's admins, one a line");
             ServerLoadWorld();
             if (s_port > 0) OpenServer(s_port);
         }
