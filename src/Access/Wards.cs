@@ -14,6 +14,8 @@ namespace Hoard.Access
     internal static class Wards
     {
         const double ScanPeriod = 1.0;
+        /// <summary>ZDO key of a ward's radius override (float; absent = the prefab's).</summary>
+        const string RadiusKey = "radius";
 
         static readonly WardLook Look = new WardLook(ScanZone, Clock, ScanPeriod);
         /// <summary>Uncached, for the one-off admin search.</summary>
@@ -37,11 +39,16 @@ namespace Hoard.Access
         }
 
         /// <summary>Live, Off or Orphan for a ward key; throws when the world can't be read.</summary>
-        public static WardState StateOf(WardKey key)
+        public static WardState StateOf(WardKey key) => StateOf(key, Look);
+
+        /// <summary>The same, uncached, for the admin: a ward just removed or switched off shows so at once.</summary>
+        public static WardState FreshStateOf(WardKey key) => StateOf(key, Fresh);
+
+        static WardState StateOf(WardKey key, WardLook look)
         {
             float x = key.Qx * WardKey.Quantum, z = key.Qz * WardKey.Quantum;
             // The ward stands at its key's position, so its own zone and the ring around it suffice.
-            return StoreChoice.StateOf(key, Look.Around(x, z, 1));
+            return StoreChoice.StateOf(key, look.Around(x, z, 1));
         }
 
         /// <summary>The nearest ward covering <paramref name="pos"/> that has no store yet (admin reattach).</summary>
@@ -130,7 +137,7 @@ namespace Hoard.Access
             if (_sceneCount < 0) LearnPrefabs();
             var found = new List<WardInfo>();
             Zdos.Clear();
-            man.GetZDOsInZone(new Vector2i(col, row), Zdos);
+            man.FindObjects(new Vector2i(col, row), Zdos);
             foreach (ZDO zdo in Zdos)
             {
                 if (!Prefabs.TryGetValue(zdo.GetPrefab(), out PrivateArea area)) continue;
@@ -143,11 +150,11 @@ namespace Hoard.Access
         static WardInfo Read(ZDO zdo, PrivateArea area)
         {
             Vector3 p = zdo.GetPosition();
-            float zdoRadius = zdo.GetFloat(PrivateArea.RadiusKey, 0f);
+            float zdoRadius = zdo.GetFloat(RadiusKey, 0f);
             if (zdoRadius > 0f) _overrideSeen = true;
             int n = zdo.GetInt(ZDOVars.s_permitted, 0);
             var permitted = new long[Math.Max(0, n)];
-            for (int i = 0; i < permitted.Length; i++) permitted[i] = zdo.GetLong(ZDOVars.PermittedId(i), 0L);
+            for (int i = 0; i < permitted.Length; i++) permitted[i] = zdo.GetLong("pu_id" + i, 0L);
             return new WardInfo
             {
                 X = p.x, Y = p.y, Z = p.z,

@@ -250,7 +250,7 @@ namespace Hoard.Admin
                 {
                     Store = s,
                     State = s.Binding.Kind == BindingKind.Ward
-                        ? (WardState?)Wards.StateOf(s.Binding.Ward)
+                        ? (WardState?)Wards.FreshStateOf(s.Binding.Ward)
                         : null
                 });
             }
@@ -287,7 +287,7 @@ namespace Hoard.Admin
                 Transfer = req.Transfer,
                 Force = req.Force,
                 SourceState = source == AdminCmd.ReattachSource.Ward
-                    ? Wards.StateOf(store.Binding.Ward)
+                    ? Wards.FreshStateOf(store.Binding.Ward)
                     : source == AdminCmd.ReattachSource.Placeholder ? WardState.Orphan : WardState.Live
             };
             string echo;

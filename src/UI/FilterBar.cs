@@ -353,7 +353,7 @@ namespace Hoard.UI
                 Selected = _spec.Type == null && _spec.Group == null,
                 OnClick = () => SetType(null, null)
             });
-            foreach (var g in new[] { TypeGroup.Weapons, TypeGroup.Shields, TypeGroup.Armor, TypeGroup.Other })
+            foreach (var g in new[] { TypeGroup.Weapons, TypeGroup.Shields, TypeGroup.Armor, TypeGroup.Tools, TypeGroup.Other })
             {
                 var types = a.Types.FindAll(t => Query.GroupOf(t) == g);
                 // The selected type is kept in the list even when it is no longer available, so it

@@ -91,7 +91,7 @@ namespace Hoard.Tests.Jobs
             Assert.DoesNotContain("PROBLEM", o);
         }
 
-        // J49: stores lists a player's store with its owner and binding.
+        // J49: stores lists a player's store with its owner and binding; a ward store is an orphan as soon as its ward is removed.
         [Fact]
         public void StoresListsThePlayersStore()
         {
@@ -99,6 +99,11 @@ namespace Hoard.Tests.Jobs
             string o = _g.Run("hoard stores Player");
             Assert.Matches(@"\[console\] hoard stores: \d+ of \d+ store\(s\) \(owner 'Player'\)", o);
             Assert.Matches(@"store \d+: personal, owner Player \(\d+\)", o);
+            _g.Run("move 313 64", "ward 313 64 radius=6", "wait 1.2");
+            Deposit("AddFireDamage:9", 313, 66);
+            string store = Regex.Match(_g.Output, @"BIND store (\d+) -> ward \S+ of \d+ at \(313\.00").Groups[1].Value;
+            Assert.DoesNotContain("store " + store + ":", _g.Run("hoard stores orphans"));
+            Assert.Matches("store " + store + ": ward at .*, orphan, ", _g.Run("remove 313 64", "hoard stores orphans"));
         }
 
         // J50: reattach moves a switched-off ward's store to the ward where the admin stands; a live ward needs force.

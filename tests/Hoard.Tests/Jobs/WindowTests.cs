@@ -73,7 +73,8 @@ namespace Hoard.Tests.Jobs
             Spot.Close(_g);
         }
 
-        // J13: the search narrows the list to matching rows, a search matching nothing says so, Clear brings all back.
+        // J13: the search narrows the list to matching rows, a search matching nothing says so, Clear brings all back;
+        // the Type popup offers the Tools group with a stored torch's type, and picking it lists the torch alone.
         [Fact]
         public void FiltersNarrowTheList()
         {
@@ -81,6 +82,7 @@ namespace Hoard.Tests.Jobs
             var frost = Spot.Give(_g, "SwordBronze magic=3 effects=AddFrostDamage:9");
             _g.Run("ctrl " + Spot.Cell(frost));
             _g.Run("ctrl " + Spot.Cell(Spot.Give(_g, "AxeBronze magic=1")));
+            _g.Run("ctrl " + Spot.Cell(Spot.Give(_g, "Torch magic=1")));
             try
             {
                 string ui = _g.Run("type search frost", "ui hoard_window");
@@ -92,6 +94,10 @@ namespace Hoard.Tests.Jobs
                 var legendary = Spot.Rows(_g.Run("type search", "click rarity3", "ui list"));
                 Assert.NotEmpty(legendary);
                 Assert.All(legendary, r => Assert.StartsWith("Legendary ", r));
+                Assert.Matches("label  \"Tools\"\n.*\n.*label  \"Torch\"", _g.Run("click clear", "click type", "ui hoard_popup"));
+                var tools = Spot.Rows(_g.Run("click Tools", "ui list"));
+                Assert.NotEmpty(tools);
+                Assert.All(tools, r => Assert.Contains("Torch", r));
             }
             finally { _g.Run("click clear"); }
             Assert.Matches("count  \"(\\d+) of \\1\"", _g.Run("ui hoard_window"));

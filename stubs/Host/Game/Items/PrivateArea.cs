@@ -2,7 +2,7 @@
 // only its creator and the permitted players may build, remove or open chests while it is enabled. Its
 // state lives in the ZDO so every session (and the world save) sees it: enabled (ZDOVars.s_enabled), creator
 // id (ZDOVars.s_creator, as Piece writes it) and name (s_creatorName), permitted players (count s_permitted,
-// then ZDOVars.PermittedId(i) / PermittedName(i)), and an optional radius override (float key "radius").
+// then "pu_id" + i / "pu_name" + i), and an optional radius override (float key "radius").
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -10,9 +10,6 @@ using UnityEngine;
 /// <summary>A ward.</summary>
 public class PrivateArea : MonoBehaviour, Hoverable, Interactable
 {
-    /// <summary>ZDO key of a radius that overrides <see cref="m_radius"/> (float; absent = the prefab's).</summary>
-    public const string RadiusKey = "radius";
-
     /// <summary>Every live ward.</summary>
     public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
 
@@ -55,11 +52,11 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
     public string GetCreatorName() => IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_creatorName) : "";
 
     /// <summary>The ward's radius: the ZDO override when set, else the prefab's.</summary>
-    public float GetRadius() => IsValid() ? m_nview.GetZDO().GetFloat(RadiusKey, m_radius) : m_radius;
+    public float GetRadius() => IsValid() ? m_nview.GetZDO().GetFloat("radius", m_radius) : m_radius;
 
     public void SetRadius(float radius)
     {
-        if (IsValid()) m_nview.GetZDO().Set(RadiusKey, radius);
+        if (IsValid()) m_nview.GetZDO().Set("radius", radius);
     }
 
     /// <summary>The permitted players (id, name).</summary>
@@ -70,7 +67,7 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
         ZDO zdo = m_nview.GetZDO();
         int n = zdo.GetInt(ZDOVars.s_permitted);
         for (int i = 0; i < n; i++)
-            list.Add(new KeyValuePair<long, string>(zdo.GetLong(ZDOVars.PermittedId(i)), zdo.GetString(ZDOVars.PermittedName(i))));
+            list.Add(new KeyValuePair<long, string>(zdo.GetLong("pu_id" + i), zdo.GetString("pu_name" + i)));
         return list;
     }
 
@@ -80,8 +77,8 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
         ZDO zdo = m_nview.GetZDO();
         for (int i = 0; i < players.Count; i++)
         {
-            zdo.Set(ZDOVars.PermittedId(i), players[i].Key);
-            zdo.Set(ZDOVars.PermittedName(i), players[i].Value ?? "");
+            zdo.Set("pu_id" + i, players[i].Key);
+            zdo.Set("pu_name" + i, players[i].Value ?? "");
         }
         zdo.Set(ZDOVars.s_permitted, players.Count);
     }

@@ -170,8 +170,4 @@ public static class ZDOVars
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
     public static readonly int s_text = "text".GetStableHashCode();
-
-    /// <summary>Hashes of the i-th permitted player's id and name on a ward ("pu_id0", "pu_name0", ...).</summary>
-    public static int PermittedId(int i) => ("pu_id" + i).GetStableHashCode();
-    public static int PermittedName(int i) => ("pu_name" + i).GetStableHashCode();
 }

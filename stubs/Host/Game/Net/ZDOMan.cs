@@ -60,13 +60,13 @@ public class ZDOMan
         return found;
     }
 
-    /// <summary>Adds every ZDO inside the given zone (see <see cref="ZoneSystem.GetZone"/>) to <paramref name="result"/>.</summary>
-    public void GetZDOsInZone(Vector2i zone, List<ZDO> result)
+    /// <summary>Adds every ZDO inside the given zone (see <see cref="ZoneSystem.GetZone"/>) to <paramref name="objects"/>.</summary>
+    public void FindObjects(Vector2i sector, List<ZDO> objects)
     {
         foreach (ZDO zdo in m_objectsByID.Values)
         {
             Vector2i z = ZoneSystem.GetZone(zdo.GetPosition());
-            if (z.x == zone.x && z.y == zone.y) result.Add(zdo);
+            if (z.x == sector.x && z.y == sector.y) objects.Add(zdo);
         }
     }
 
