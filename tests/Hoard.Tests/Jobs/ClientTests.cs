@@ -54,12 +54,14 @@ namespace Hoard.Tests.Jobs
         }
 
         // J35: a save whose cloud write fails is dumped to a local file and doesn't count as saved, so the
-        // deposit it was made for is refused; once the cloud takes writes again the deposit goes through.
+        // deposit it was made for is refused (a worn item is worn again, J16); once the cloud takes writes again the
+        // deposit goes through.
         [Fact]
         public void NoDepositWhenTheCloudSaveFails()
         {
             ServerKit.Vault(_g, 215, 45);
-            string cell = ServerKit.GiveCell(_g, "SwordBronze magic=1");
+            ItemDrop.ItemData sword = Spot.Give(_g, "SwordBronze magic=1");
+            string cell = Spot.Cell(sword);
             int swords = ServerKit.Count("SwordBronze");
             PlayerProfile profile = global::Game.instance.GetPlayerProfile();
             byte[] local = File.ReadAllBytes(profile.GetPath());
@@ -67,8 +69,9 @@ namespace Hoard.Tests.Jobs
             FileHelpers.CloudWritesFail = true;
             try
             {
-                string o = _g.Run("use 215 45", "ctrl " + cell);
+                string o = _g.Run("use 215 45", "equip " + cell, "ctrl " + cell);
                 Assert.Contains("[msg] Your character couldn't be saved, so that deposit didn't happen.", o);
+                Assert.True(Player.m_localPlayer.IsItemEquiped(sword));   // unequipped for the deposit, worn again
                 Assert.Contains("its cloud write failed", o);
                 Assert.DoesNotContain("PUT Player", o);
                 Assert.Equal(swords, ServerKit.Count("SwordBronze"));
