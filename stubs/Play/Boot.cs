@@ -1,6 +1,7 @@
 // The start: plays the game's part. Boot brings the game up the way the game does (save folder,
-// localization, console, inventory screen, the plug-in loader, the game's prefabs and the item-drawer mod's piece, the world, the
-// character) and then drives frames at a fixed 1/30 s. Tests use it as well as the console program.
+// localization, console, inventory screen, the plug-in loader, the game's prefabs and the item-drawer
+// mod's piece, the world, the character) and then drives frames at a fixed 1/30 s. Tests use it as well
+// as the console program.
 using System;
 using System.Collections.Generic;
 using System.IO;
