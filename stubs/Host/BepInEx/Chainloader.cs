@@ -80,13 +80,6 @@ namespace BepInEx.Bootstrap
             return loaded;
         }
 
-        /// <summary>Stand-in only: forgets every plug-in (for tests).</summary>
-        public static void Reset()
-        {
-            PluginInfos.Clear();
-            ManagerObject = null;
-        }
-
         // Depth-first: a plug-in's dependencies (hard or soft) that are being loaded go before it.
         private static void Visit(string guid, Dictionary<string, Type> found, HashSet<string> seen, List<string> order)
         {

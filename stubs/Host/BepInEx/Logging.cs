@@ -26,9 +26,6 @@ namespace BepInEx.Logging
         /// <summary>The log file; null writes to the console only. Set by the loader.</summary>
         public static string LogPath { get; set; }
 
-        /// <summary>Stand-in only: raised with every formatted line (for tests).</summary>
-        public static event Action<string> LineWritten;
-
         internal static void Write(LogLevel level, string source, object data)
         {
             string line = $"[{level,-7}:{source}] {data}";
@@ -37,7 +34,6 @@ namespace BepInEx.Logging
                 System.Console.WriteLine(line);
                 if (LogPath != null) File.AppendAllText(LogPath, line + Environment.NewLine);
             }
-            LineWritten?.Invoke(line);
         }
     }
 
@@ -49,11 +45,9 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public void Log(LogLevel level, object data) => Logger.Write(level, SourceName, data);
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

@@ -59,22 +59,6 @@ namespace UnityEngine
                     if (c is MonoBehaviour b && b.onEnabled) r.Add(b);
             return r;
         }
-
-        /// <summary>Forgets every object, timer and pending destroy, and rewinds the clock.</summary>
-        public static void Reset()
-        {
-            foreach (GameObject go in GameObject.all.ToArray())
-            {
-                go.destroyed = true;
-                foreach (Component c in go.components) c.destroyed = true;
-            }
-            GameObject.all.Clear();
-            invokes.Clear();
-            pendingDestroy.Clear();
-            Time.frameCount = 0;
-            Time.time = Time.unscaledTime = Time.realtimeSinceStartup = 0;
-            Time.deltaTime = Time.unscaledDeltaTime = 0;
-        }
     }
 
     /// <summary>Stand-in for Time: the clock EngineLoop.Step advances.</summary>

@@ -64,8 +64,6 @@ public class Character : MonoBehaviour
 
     public float GetHealth() => m_health;
 
-    public void SetHealth(float health) { m_health = health; }
-
     /// <summary>Shows a message to this character (only players show anything).</summary>
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool priority = false) { }
 }
@@ -84,7 +82,7 @@ public class Humanoid : Character
     [NonSerialized] protected ItemDrop.ItemData m_utilityItem;
     [NonSerialized] protected ItemDrop.ItemData m_trinketItem;
     [NonSerialized] protected ItemDrop.ItemData m_ammoItem;
-    /// <summary>Hand items put away (e.g. while swimming); shown again by <see cref="ShowHandItems"/>.</summary>
+    /// <summary>Hand items put away (e.g. while swimming).</summary>
     [NonSerialized] private ItemDrop.ItemData m_hiddenRightItem;
     [NonSerialized] private ItemDrop.ItemData m_hiddenLeftItem;
 
@@ -168,33 +166,7 @@ public class Humanoid : Character
         item.m_equipped = false;
     }
 
-    public void UnequipAllItems()
-    {
-        foreach (ItemDrop.ItemData item in new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem,
-                     m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem, m_hiddenRightItem, m_hiddenLeftItem })
-            UnequipItem(item, false);
-    }
-
-    /// <summary>Puts the hand items away (they stay equipped, as hidden items).</summary>
-    public void HideHandItems()
-    {
-        if (m_rightItem == null && m_leftItem == null) return;
-        m_hiddenRightItem = m_rightItem;
-        m_hiddenLeftItem = m_leftItem;
-        m_rightItem = m_leftItem = null;
-    }
-
-    /// <summary>Takes the hidden hand items out again.</summary>
-    public void ShowHandItems()
-    {
-        ItemDrop.ItemData right = m_hiddenRightItem, left = m_hiddenLeftItem;
-        m_hiddenRightItem = m_hiddenLeftItem = null;
-        if (right != null) m_rightItem = right;
-        if (left != null) m_leftItem = left;
-    }
-
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
 
     private static bool IsTwoHanded(ItemDrop.ItemData item) =>
         item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon
@@ -209,9 +181,6 @@ public class Player : Humanoid
 
     public static Player m_localPlayer;
     public static readonly List<Player> s_players = new List<Player>();
-
-    /// <summary>Seconds between queueing an equip action and it taking effect.</summary>
-    public const float EquipDelay = 0.5f;
 
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
@@ -231,18 +200,6 @@ public class Player : Humanoid
     {
         s_players.Remove(this);
         if (m_localPlayer == this) m_localPlayer = null;
-    }
-
-    private void Update()
-    {
-        // Queued equip actions take effect once their delay has passed.
-        for (int i = 0; i < m_equipQueue.Count; i++)
-        {
-            if (Time.time < m_equipQueue[i].Value) continue;
-            ItemDrop.ItemData item = m_equipQueue[i].Key;
-            m_equipQueue.RemoveAt(i--);
-            if (IsItemEquiped(item)) UnequipItem(item); else EquipItem(item);
-        }
     }
 
     /// <summary>Sets the player's identity, stored in its ZDO where others read it.</summary>
@@ -311,17 +268,7 @@ public class Player : Humanoid
     /// <summary>The piece selected for building.</summary>
     public Piece GetSelectedPiece() => m_buildPiece;
 
-    public void SetSelectedPiece(Piece piece) { m_buildPiece = piece; }
-
-    /// <summary>Queues equipping (or, when worn, unequipping) the item after <see cref="EquipDelay"/>.</summary>
-    public void QueueEquipAction(ItemDrop.ItemData item)
-    {
-        if (item != null) m_equipQueue.Add(new KeyValuePair<ItemDrop.ItemData, float>(item, Time.time + EquipDelay));
-    }
-
     public void RemoveEquipAction(ItemDrop.ItemData item) => m_equipQueue.RemoveAll(e => e.Key == item);
-
-    public bool IsEquipActionQueued(ItemDrop.ItemData item) => m_equipQueue.Exists(e => e.Key == item);
 
     /// <summary>Builds the selected piece the way placing does: ward access (a refusal says "$msg_privatezone"), requirements (a refusal says
     /// "$msg_missingrequirement"), payment, then the networked object with this player as its creator.</summary>

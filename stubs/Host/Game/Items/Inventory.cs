@@ -16,7 +16,6 @@ public class Inventory
     public Action m_onChanged;
 
     private readonly string m_name;
-    private readonly Sprite m_bkg;
     private int m_width;
     private int m_height;
     private List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
@@ -24,13 +23,11 @@ public class Inventory
     public Inventory(string name, Sprite bkg, int w, int h)
     {
         m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }
 
     public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
 

@@ -119,11 +119,6 @@ public class ItemDrop : MonoBehaviour
             }
         }
 
-        public bool IsWeapon() =>
-            m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon
-            || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Bow
-            || m_shared.m_itemType == ItemType.Torch;
-
         /// <summary>Armor at a quality; each world level above 0 adds <see cref="WorldLevelArmor"/>.</summary>
         public float GetArmor(int quality, float worldLevel) =>
             m_shared.m_armor + Math.Max(0, quality - 1) * m_shared.m_armorPerLevel + (m_shared.m_armor > 0f ? worldLevel * WorldLevelArmor : 0f);
@@ -205,8 +200,6 @@ public class ItemDrop : MonoBehaviour
             public int m_maxQuality = 1;
             public float m_weight = 1f;
             public float m_scaleWeightByQuality;
-            public bool m_teleportable = true;
-            public int m_value;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
@@ -223,7 +216,6 @@ public class ItemDrop : MonoBehaviour
             public float m_movementModifier;
             public int m_toolTier;
             public PieceTable m_buildPieces;
-            public string m_setName = "";
         }
     }
 }
@@ -274,6 +266,5 @@ public class Recipe : ScriptableObject
     public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
-    public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }

@@ -75,10 +75,6 @@ public class Game : MonoBehaviour
         return player;
     }
 
-    /// <summary>Stand-in only: spawns the local player where the character logged out (else at the origin).</summary>
-    public Player SpawnLocalPlayer() =>
-        SpawnPlayer(m_playerProfile.HaveLogoutPoint() ? m_playerProfile.GetLogoutPoint() : Vector3.zero, false);
-
     /// <summary>Stand-in only: leaves the world - saves the character (when <paramref name="save"/>), removes
     /// the player and ends the network session (saving the world on a server).</summary>
     public void Logout(bool save = true)

@@ -82,7 +82,6 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
-    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 
     /// <summary>Sets a world key: on the server at once (then every client gets the new set), from a client through the server.</summary>
     public void SetGlobalKey(string name)
@@ -128,8 +127,6 @@ public class ZoneSystem : MonoBehaviour
     /// <summary>The 64 m zone a point lies in (zone (0,0) is centred on the origin).</summary>
     public static Vector2i GetZone(Vector3 point) =>
         new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
-
-    public static Vector3 GetZonePos(Vector2i zone) => new Vector3(zone.x * c_ZoneSize, 0f, zone.y * c_ZoneSize);
 }
 
 [Flags]

@@ -105,7 +105,6 @@ public class ZDO
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_bytes.TryGetValue(hash, out byte[] v) ? v : defaultValue;
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vecs.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
 
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
@@ -113,7 +112,6 @@ public class ZDO
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
 
     /// <summary>Writes everything but the id (the caller writes that first).</summary>
@@ -168,6 +166,4 @@ public static class ZDOVars
     public static readonly int s_enabled = "enabled".GetStableHashCode();
     public static readonly int s_permitted = "permitted".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
-    public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
-    public static readonly int s_text = "text".GetStableHashCode();
 }

@@ -51,15 +51,6 @@ public class ZDOMan
 
     public List<ZDO> GetAllZDOs() => new List<ZDO>(m_objectsByID.Values);
 
-    /// <summary>Every ZDO whose position lies within <paramref name="radius"/> of <paramref name="center"/> (3-D distance).</summary>
-    public List<ZDO> GetZDOsInRange(Vector3 center, float radius)
-    {
-        List<ZDO> found = new List<ZDO>();
-        foreach (ZDO zdo in m_objectsByID.Values)
-            if (Vector3.Distance(zdo.GetPosition(), center) <= radius) found.Add(zdo);
-        return found;
-    }
-
     /// <summary>Adds every ZDO inside the given zone (see <see cref="ZoneSystem.GetZone"/>) to <paramref name="objects"/>.</summary>
     public void FindObjects(Vector2i sector, List<ZDO> objects)
     {

@@ -171,8 +171,6 @@ public class ZNet : MonoBehaviour
         if (server != null) server.m_rpc.Invoke("CharacterID", id);
     }
 
-    public ZDOID GetCharacterID() => m_characterID;
-
     /// <summary>Reads the world's ZDOs and global keys from its save (a new world has none). Objects appear on the next ZNetScene update.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ServerLoadWorld()
@@ -246,7 +244,6 @@ public class ZNet : MonoBehaviour
 
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => m_isDedicated;
-    public long GetUID() => ZDOMan.GetSessionID();
     public string GetWorldName() => m_worldName;
     public long GetWorldUID() => m_worldUID;
     public int GetHostPort() => m_hostPort;

@@ -84,15 +84,11 @@ public class ZNetScene : MonoBehaviour
         Object.Destroy(go);
     }
 
-    public GameObject FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) && v != null ? v.gameObject : null;
-
     public ZNetView FindInstance(ZDOID id)
     {
         ZDO zdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null;
         return zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) && v != null ? v : null;
     }
-
-    public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
 
     internal void AddInstance(ZDO zdo, ZNetView view)
     {

@@ -45,7 +45,6 @@ public class ZPackage
     }
 
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
-    public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) { m_writer.Flush(); m_stream.Position = pos; }
 
     public void Write(byte data) => m_writer.Write(data);
