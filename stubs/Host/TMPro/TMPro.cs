@@ -60,8 +60,6 @@ namespace TMPro
             return new Vector2(longest * fontSize * 0.55f + margin.x + margin.z, lines.Length * fontSize * 1.2f + margin.y + margin.w);
         }
         public Vector2 GetPreferredValues() => GetPreferredValues(text);
-        public float preferredWidth => GetPreferredValues(text).x;
-        public float preferredHeight => GetPreferredValues(text).y;
     }
 
     /// <summary>The UI (canvas) text component.</summary>
@@ -115,7 +113,6 @@ namespace TMPro
         {
             if (IsInteractable()) isFocused = true;
         }
-        public void ActivateInputField() => Focus();
 
         /// <summary>Ends editing: a focused field loses focus and raises onEndEdit with its text.</summary>
         public void DeactivateInputField(bool clearSelection = false)

@@ -34,7 +34,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
     }
 
     /// <summary>A box-shaped collider.</summary>
@@ -49,11 +48,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public Material[] sharedMaterials { get; set; } = new Material[0];
-        public Material sharedMaterial
-        {
-            get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null;
-            set => sharedMaterials = new[] { value };
-        }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
     }
@@ -77,7 +71,7 @@ namespace UnityEngine
         public float normalizedTime { get; internal set; }
     }
 
-    /// <summary>An animation state machine reduced to one clip that restarts when a parameter changes.</summary>
+    /// <summary>An animation state machine reduced to one clip that restarts when played.</summary>
     public class Animator : Behaviour
     {
         readonly Dictionary<string, float> _params = new Dictionary<string, float>();
@@ -90,17 +84,8 @@ namespace UnityEngine
             new AnimatorStateInfo { normalizedTime = clipLength > 0 ? (Time.time - _stateStart) / clipLength : 1f };
         public bool IsInTransition(int layerIndex) => false;
 
-        public void SetBool(string name, bool value) => Set(name, value ? 1 : 0);
         public bool GetBool(string name) => _params.TryGetValue(name, out float v) && v != 0;
-        public void SetTrigger(string name) => _stateStart = Time.time;
         public void Play(string stateName) => _stateStart = Time.time;
-
-        void Set(string name, float v)
-        {
-            if (_params.TryGetValue(name, out float old) && old == v) return;
-            _params[name] = v;
-            _stateStart = Time.time;
-        }
     }
 
     /// <summary>The root of a UI tree.</summary>
@@ -120,7 +105,6 @@ namespace UnityEngine
                 return top;
             }
         }
-        public int sortingOrder { get; set; }
 
         /// <summary>A root canvas covers the screen: its rect is the screen, so world = screen coordinates.</summary>
         void Awake()

@@ -14,8 +14,6 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         [NonSerialized] internal List<Delegate> listeners = new List<Delegate>();
-        public void RemoveAllListeners() => listeners.Clear();
-        public int GetPersistentEventCount() => 0;
     }
 
     /// <summary>A parameterless event.</summary>
@@ -23,7 +21,6 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public void Invoke()
         {
             foreach (Delegate d in listeners.ToArray()) ((UnityAction)d)();

@@ -263,6 +263,5 @@ namespace UnityEngine
 
         public void CancelInvoke(string methodName) => EngineLoop.invokes.RemoveAll(i => i.target == this && i.method == methodName);
         public void CancelInvoke() => EngineLoop.invokes.RemoveAll(i => i.target == this);
-        public bool IsInvoking(string methodName) => EngineLoop.invokes.Any(i => i.target == this && i.method == methodName);
     }
 }

@@ -22,15 +22,12 @@ namespace UnityEngine
     /// <summary>Base of every engine object.</summary>
     public class Object
     {
-        static int _nextId;
-        readonly int _id = ++_nextId;
         string _name = "";
 
         /// <summary>Set once destroyed: ==, != and bool then treat the object as null.</summary>
         internal bool destroyed;
 
         public virtual string name { get => _name; set => _name = value; }
-        public int GetInstanceID() => _id;
 
         public static bool operator ==(Object a, Object b)
         {

@@ -62,7 +62,6 @@ namespace UnityEngine
         }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t._parent) if (t == p) return true; return false; }
 
         /// <summary>Finds a descendant by a "a/b/c" path of child names.</summary>
         public Transform Find(string n)
@@ -84,7 +83,6 @@ namespace UnityEngine
         public virtual Vector3 localPosition { get => localPositionRaw; set => localPositionRaw = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -120,11 +118,7 @@ namespace UnityEngine
         public Vector3 up => rotation * Vector3.up;
         public Vector3 right => rotation * Vector3.right;
 
-        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
         /// <summary>Copies the local pose (used by Instantiate).</summary>
         internal virtual void CopyPoseFrom(Transform o)
@@ -139,7 +133,6 @@ namespace UnityEngine
     public class RectTransform : Transform
     {
         public enum Axis { Horizontal = 0, Vertical = 1 }
-        public enum Edge { Left, Right, Top, Bottom }
 
         Vector2 _anchorMin = new Vector2(0.5f, 0.5f), _anchorMax = new Vector2(0.5f, 0.5f), _pivot = new Vector2(0.5f, 0.5f);
         Vector2 _sizeDelta = new Vector2(100, 100), _anchoredPosition;
@@ -151,11 +144,6 @@ namespace UnityEngine
         public Vector2 pivot { get => _pivot; set => _pivot = value; }
         public Vector2 sizeDelta { get => _sizeDelta; set => _sizeDelta = value; }
         public Vector2 anchoredPosition { get => _anchoredPosition; set => _anchoredPosition = value; }
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(_anchoredPosition.x, _anchoredPosition.y, localPositionRaw.z);
-            set { _anchoredPosition = value; localPositionRaw.z = value.z; }
-        }
 
         /// <summary>The parent's rect, or an empty one when the parent isn't a RectTransform.</summary>
         Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(0, 0, 0, 0);

@@ -18,7 +18,6 @@ namespace UnityEngine.UI
 
     public class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     /// <summary>Shows a sprite.</summary>
@@ -28,7 +27,6 @@ namespace UnityEngine.UI
         public Sprite sprite { get; set; }
         public bool preserveAspect { get; set; }
         public Type type { get; set; }
-        public float fillAmount { get; set; } = 1f;
     }
 
     /// <summary>Tint colours per interaction state.</summary>
@@ -117,13 +115,11 @@ namespace UnityEngine.UI
     /// <summary>Clips children to the graphic's shape.</summary>
     public class Mask : UIBehaviour
     {
-        public bool showMaskGraphic { get; set; } = true;
     }
 
     /// <summary>Clips children to the RectTransform.</summary>
     public class RectMask2D : UIBehaviour
     {
-        public Vector4 padding { get; set; }
     }
 
     /// <summary>Stand-in for LayoutRebuilder: there are no layout groups, so rects are already current.</summary>
