@@ -90,14 +90,6 @@ namespace AzuCraftyBoxes
         /// <summary>False when prefab is on the container's exclusion list.</summary>
         public static bool CanItemBePulled(string container, string prefab) =>
             !(AzuCraftyBoxesPlugin.Excluded.TryGetValue(container ?? "", out HashSet<string> no) && no.Contains(prefab));
-
-        /// <summary>Adds an item prefab to a container prefab's exclusion list.</summary>
-        public static void ExcludeItem(string container, string prefab)
-        {
-            if (!AzuCraftyBoxesPlugin.Excluded.TryGetValue(container, out HashSet<string> no))
-                AzuCraftyBoxesPlugin.Excluded[container] = no = new HashSet<string>();
-            no.Add(prefab);
-        }
     }
 }
 

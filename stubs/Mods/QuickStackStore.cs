@@ -25,12 +25,6 @@ namespace QuickStackStore
             return c;
         }
 
-        /// <summary>Marks or unmarks an item name (its shared m_name) as a favourite.</summary>
-        public void SetItemNameFavorited(string sharedName, bool favorite)
-        {
-            if (favorite) FavoritedItemNames.Add(sharedName); else FavoritedItemNames.Remove(sharedName);
-        }
-
         /// <summary>Marks or unmarks an inventory cell as a favourite slot.</summary>
         public void SetSlotFavorited(Vector2i slot, bool favorite)
         {

@@ -1,6 +1,6 @@
 // Stand-in for BepInEx 5's configuration: ConfigFile (a real .cfg text file with sections, comment
 // lines and "Key = value"), its entries with SettingChanged, descriptions and the acceptable-value
-// ranges and lists. Values are written with the invariant culture; enums by name.
+// ranges. Values are written with the invariant culture; enums by name.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -19,9 +19,6 @@ namespace BepInEx.Configuration
 
         public ConfigDefinition(string section, string key)
         {
-            if (string.IsNullOrWhiteSpace(section) || string.IsNullOrWhiteSpace(key)
-                || (section + key).IndexOfAny(new[] { '=', '\n', '\r', '[', ']' }) >= 0)
-                throw new ArgumentException($"Invalid config section or key: [{section}] {key}");
             Section = section.Trim();
             Key = key.Trim();
         }
@@ -33,21 +30,17 @@ namespace BepInEx.Configuration
         public override string ToString() => Section + "." + Key;
     }
 
-    /// <summary>A setting's description, acceptable values and free tags.</summary>
+    /// <summary>A setting's description and acceptable values.</summary>
     public class ConfigDescription
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? Array.Empty<object>();
         }
-
-        public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
 
     /// <summary>Limits the values a setting accepts.</summary>
@@ -56,7 +49,6 @@ namespace BepInEx.Configuration
         public Type ValueType { get; }
         protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -80,28 +72,8 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-
         public override string ToDescriptionString() =>
             "# Range: " + TomlText.Write(MinValue) + " to " + TomlText.Write(MaxValue);
-    }
-
-    /// <summary>One of a fixed list of values; another value becomes the first of the list.</summary>
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public T[] AcceptableValues { get; }
-
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed");
-            AcceptableValues = acceptableValues;
-        }
-
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(a => a.Equals(v));
-
-        public override string ToDescriptionString() =>
-            "# One of: " + string.Join(", ", AcceptableValues.Select(a => TomlText.Write(a)));
     }
 
     /// <summary>A bound setting, without its value type.</summary>
@@ -122,7 +94,7 @@ namespace BepInEx.Configuration
             ConfigFile = configFile;
             Definition = definition;
             SettingType = settingType;
-            Description = configDescription ?? ConfigDescription.Empty;
+            Description = configDescription ?? new ConfigDescription("");
             if (Description.AcceptableValues != null && !settingType.IsAssignableFrom(Description.AcceptableValues.ValueType))
                 throw new ArgumentException("AcceptableValues are for " + Description.AcceptableValues.ValueType + ", not " + settingType);
             DefaultValue = defaultValue;
@@ -193,13 +165,6 @@ namespace BepInEx.Configuration
         }
     }
 
-    /// <summary>Raised by ConfigFile.SettingChanged.</summary>
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-    }
-
     /// <summary>A plug-in's settings and their .cfg file.</summary>
     public class ConfigFile
     {
@@ -215,9 +180,6 @@ namespace BepInEx.Configuration
 
         /// <summary>Whether setting a value writes the file at once.</summary>
         public bool SaveOnConfigSet { get; set; } = true;
-
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
@@ -300,13 +262,11 @@ namespace BepInEx.Configuration
                 }
             }
             finally { SaveOnConfigSet = save; }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         internal void OnSettingChanged(object sender, ConfigEntryBase changed)
         {
             if (SaveOnConfigSet) Save();
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changed));
         }
     }
 

@@ -137,9 +137,7 @@ namespace Jotunn.Managers
 
     public class GUIManager
     {
-        /// <summary>Stand-in only: whether a plug-in currently blocks the game's input.</summary>
-        public static bool InputBlocked { get; private set; }
-
-        public static void BlockInput(bool state) => InputBlocked = state;
+        /// <summary>Blocks the game's controls while a plug-in's window is open (the stand-in's game has no controls to block).</summary>
+        public static void BlockInput(bool state) { }
     }
 }

@@ -1,10 +1,10 @@
 // Stand-in for the game's Terminal (the chat/console base: command registry, command line, output
 // lines) and its Console subclass (the F5 console, one instance). Nothing is drawn: output lines
-// are kept in m_chatBuffer and raised through the Output event.
+// are raised through the Output event.
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>A text terminal: runs registered commands and keeps the lines it printed.</summary>
+/// <summary>A text terminal: runs registered commands and prints lines.</summary>
 public class Terminal : MonoBehaviour
 {
     /// <summary>One registered console command.</summary>
@@ -21,10 +21,6 @@ public class Terminal : MonoBehaviour
 
     /// <summary>Stand-in only: raised with every line any terminal prints.</summary>
     public static event System.Action<string> Output;
-
-    /// <summary>The lines this terminal printed, oldest first.</summary>
-    public readonly List<string> m_chatBuffer = new List<string>();
-    public int m_maxLines = 200;
 
     /// <summary>Registers (or replaces) a command; <paramref name="options"/> feeds tab completion.</summary>
     public static void AddCommand(string name, string help, System.Action<string[], Terminal> run, System.Func<List<string>> options)
@@ -62,8 +58,6 @@ public class Terminal : MonoBehaviour
     /// <summary>Prints a line.</summary>
     public void AddString(string text)
     {
-        m_chatBuffer.Add(text);
-        while (m_chatBuffer.Count > m_maxLines) m_chatBuffer.RemoveAt(0);
         Output?.Invoke(text);
     }
 }
