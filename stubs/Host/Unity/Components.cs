@@ -74,7 +74,6 @@ namespace UnityEngine
     /// <summary>An animation state machine reduced to one clip that restarts when played.</summary>
     public class Animator : Behaviour
     {
-        readonly Dictionary<string, float> _params = new Dictionary<string, float>();
         float _stateStart;
 
         /// <summary>Length of every state's clip, in seconds of Time.time.</summary>
@@ -84,7 +83,6 @@ namespace UnityEngine
             new AnimatorStateInfo { normalizedTime = clipLength > 0 ? (Time.time - _stateStart) / clipLength : 1f };
         public bool IsInTransition(int layerIndex) => false;
 
-        public bool GetBool(string name) => _params.TryGetValue(name, out float v) && v != 0;
         public void Play(string stateName) => _stateStart = Time.time;
     }
 
