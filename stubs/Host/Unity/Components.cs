@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine's assets and built-in components the plug-in touches: Sprite, Mesh,
 // Material, ScriptableObject, Collider/BoxCollider, Renderer/MeshRenderer, MeshFilter, LODGroup,
 // Animator (a clock-driven state), Canvas and CanvasGroup. They hold data; nothing is drawn.
-using System.Collections.Generic;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
