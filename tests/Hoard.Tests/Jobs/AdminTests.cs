@@ -63,13 +63,11 @@ namespace Hoard.Tests.Jobs
         public void RestoreGrantsTheJournalsCopy()
         {
             string id = Deposit("AddFireDamage:4");
-            int before = Kit.Count(Kit.Inv, "SwordBronze");
-            string o = _g.Run("hoard restore " + id, "wait 1");
-            Assert.Contains("granted to Player", o);
-            Assert.Contains("still in the Hoard", o);
-            Assert.Equal(before + 1, Kit.Count(Kit.Inv, "SwordBronze"));
+            int before = Kit.Count("SwordBronze");
+            Assert.Contains("still in the Hoard", Kit.Until(_g, "hoard restore " + id, seen => seen.Contains("granted to Player")));
+            Kit.Until(_g, "frames 1", _ => Kit.Count("SwordBronze") == before + 1);
             // to a player who isn't here: kept for their next join
-            Assert.Contains("delivered when they next join", _g.Run("hoard restore " + id + " 4242", "wait 1"));
+            Kit.Until(_g, "hoard restore " + id + " 4242", seen => seen.Contains("delivered when they next join"));
         }
 
         // J47: export writes one line per stored item.
@@ -87,7 +85,7 @@ namespace Hoard.Tests.Jobs
         public void VerifyReadsEveryItemBack()
         {
             Deposit("AddFireDamage:6");
-            string o = _g.Run("hoard verify", "wait 1");
+            string o = Kit.Until(_g, "hoard verify", seen => seen.Contains("stored item(s)"));
             Assert.Matches(@"\[console\] hoard verify: \d+ stored item\(s\)", o);
             Assert.DoesNotContain("PROBLEM", o);
         }
@@ -100,7 +98,7 @@ namespace Hoard.Tests.Jobs
             string o = _g.Run("hoard stores Player");
             Assert.Matches(@"\[console\] hoard stores: \d+ of \d+ store\(s\) \(owner 'Player'\)", o);
             Assert.Matches(@"store \d+: personal, owner Player \(\d+\)", o);
-            _g.Run("move 313 64", "ward 313 64 radius=6", "wait 1.2");
+            Kit.Ward(_g, 313, 64, "radius=6");
             Deposit("AddFireDamage:9", 313, 66);
             string store = Regex.Match(_g.Output, @"BIND store (\d+) -> ward \S+ of \d+ at \(313\.00").Groups[1].Value;
             Assert.DoesNotContain("store " + store + ":", _g.Run("hoard stores orphans"));
@@ -111,7 +109,7 @@ namespace Hoard.Tests.Jobs
         [Fact]
         public void ReattachMovesAWardStoreToTheAdminsWard()
         {
-            _g.Run("move 305 80", "ward 305 80 radius=6", "wait 1.2");   // the ward scan sees it
+            Kit.Ward(_g, 305, 80, "radius=6");
             Deposit("AddFireDamage:8", 305, 82);
             string store = Regex.Match(_g.Output, @"BIND store (\d+) -> ward \S+ of \d+ at \(305\.00").Groups[1].Value;
             _g.Run("move 330 80", "ward 330 80 radius=6", "wait 1.2");

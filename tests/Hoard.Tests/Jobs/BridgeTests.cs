@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using System.Linq;
-using UnityEngine;
 using Xunit;
 
 namespace Hoard.Tests.Jobs
@@ -12,23 +10,22 @@ namespace Hoard.Tests.Jobs
         readonly Game _g;
         public BridgeTests(Game g) { _g = g; }
 
-        // J55: EpicLoot bound at start; a magic item goes in, a plain or unidentified one is refused with its reason.
+        // J55: EpicLoot bound at start; a magic item goes in (plain and unidentified ones: J20); an EpicLoot call that
+        // throws (unreadable magic data) counts as not magic.
         [Fact]
         public void MagicGearIsAdmittedAndPlainGearRefused()
         {
             Assert.Contains("[bind] ok EpicLoot 0.10.7 API (EpicLoot.API): IsMagicItem, IsUnidentified", _g.Output);
             Kit.Hoard(_g, 352, 2);
-            ItemDrop.ItemData plain = Kit.Give(_g, "SwordBronze"), hidden = Kit.Give(_g, "SwordBronze magic=2 unidentified"),
-                magic = Kit.Give(_g, "SwordBronze magic=2 effects=AddFrostDamage:3");
-            string o = _g.Run("use 352 2", "ctrl " + Kit.Cell(plain));
-            Assert.Contains("[msg] Plain gear isn't kept in the Hoard.", o);
-            Assert.Contains("[msg] Unidentified items can't be stored.", _g.Run("ctrl " + Kit.Cell(hidden)));
-            Assert.Contains(" PUT ", _g.Run("ctrl " + Kit.Cell(magic), "input Escape"));
-            Assert.True(Kit.Inv.ContainsItem(plain) && Kit.Inv.ContainsItem(hidden) && !Kit.Inv.ContainsItem(magic));
-            // an EpicLoot call that throws (unreadable magic data) counts as not magic
-            ItemDrop.ItemData broken = Kit.Give(_g, "SwordBronze");
+            ItemDrop.ItemData magic = Kit.Give(_g, "SwordBronze magic=2 effects=AddFrostDamage:3"), broken = Kit.Give(_g, "SwordBronze");
             broken.m_customData[global::EpicLoot.MagicItemComponent.Key] = "{broken";
-            try { Assert.Contains("[msg] Plain gear isn't kept in the Hoard.", _g.Run("use 352 2", "wait 0.6", "ctrl " + Kit.Cell(broken), "input Escape")); }
+            try
+            {
+                string o = _g.Run("use 352 2", "ctrl " + Kit.Cell(magic), "ctrl " + Kit.Cell(broken), "input Escape");
+                Assert.Contains(" PUT ", o);
+                Assert.Contains("[msg] Plain gear isn't kept in the Hoard.", o);
+                Assert.True(!Kit.Inv.ContainsItem(magic) && Kit.Inv.ContainsItem(broken));
+            }
             finally { Kit.Inv.RemoveItem(broken); }
             Assert.Contains("an EpicLoot call threw", _g.Output);
         }
@@ -52,7 +49,7 @@ namespace Hoard.Tests.Jobs
         public void UpgradeCountsAndPaysFromNearbyChests()
         {
             // A ward of its own, so the upgrade raises that ward's store only.
-            _g.Run("move 372 50", "ward 370 50 radius=6", "wait 1.2");
+            Kit.Ward(_g, 370, 50, "radius=6");
             Kit.Hoard(_g, 372, 50);
             Kit.Build(_g, "piece_chest_wood", 370, 53);
             _g.Run("drawer 374 53 DeerHide 6");
@@ -64,7 +61,7 @@ namespace Hoard.Tests.Jobs
                 _g.Run("ctrl " + Kit.Cell(i));
             _g.Run("input Escape");
             Inventory chest = Kit.ContainerAt(370, 53).GetInventory();
-            var before = cost.ToDictionary(c => c.Item1, c => Kit.Count(chest, c.Item1));
+            var before = cost.ToDictionary(c => c.Item1, c => Kit.Count(c.Item1, chest));
             bool had = ZoneSystem.instance.GetGlobalKey("defeated_eikthyr");
             try
             {
@@ -78,12 +75,9 @@ namespace Hoard.Tests.Jobs
                 Assert.Contains("DeerHide 10/10 (inventory 0 + containers 10)", o);
                 Assert.Contains(": 2 DeerHide", _g.Run("drawer 374 53"));
                 Assert.Contains("Tier 1", o);
-                foreach (var (prefab, n) in cost) Assert.Equal(before[prefab] - n, Kit.Count(chest, prefab));
+                foreach (var (prefab, n) in cost) Assert.Equal(before[prefab] - n, Kit.Count(prefab, chest));
             }
-            finally
-            {
-                if (!had) Kit.RemoveGlobalKey("defeated_eikthyr");
-            }
+            finally { if (!had) Kit.RemoveGlobalKey("defeated_eikthyr"); }
         }
 
         // J59 + J60: Deposit all skips AzuExtendedPlayerInventory's quick slots and QuickStackStore favourites;
@@ -96,7 +90,7 @@ namespace Hoard.Tests.Jobs
                 fav = Kit.Give(_g, "AxeBronze magic=1 effects=AddPoisonDamage:2"),
                 loose = Kit.Give(_g, "AxeBronze magic=1 effects=AddPoisonDamage:3");
             _g.Run("use 362 20");
-            Kit.Place(_g, quick, 7, 4);
+            Kit.Place(_g, quick, "7 4");
             Kit.Place(_g, fav, Kit.FreeCell());
             Kit.Place(_g, loose, Kit.FreeCell());
             string o = _g.Run("fav " + Kit.Cell(fav), "click depositall", "input Escape");
@@ -105,66 +99,5 @@ namespace Hoard.Tests.Jobs
             Assert.Contains("ok MultiUserChest 0.6.0: its AddItem prefixes are installed", _g.Output);
             Assert.Contains("Equipment and Quick Slots is installed", _g.Output);
         }
-    }
-
-    /// <summary>Helpers for the compatibility, Rune Cache and admin job tests.</summary>
-    static class Kit
-    {
-        public static Inventory Inv => Player.m_localPlayer.GetInventory();
-
-        public static string Cell(ItemDrop.ItemData i) => i.m_gridPos.x + " " + i.m_gridPos.y;
-
-        public static int Count(Inventory inv, string prefab) =>
-            inv.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
-
-        /// <summary>Runs a give line and returns the stack it made.</summary>
-        public static ItemDrop.ItemData Give(Game g, string line)
-        {
-            var had = new HashSet<ItemDrop.ItemData>(Inv.GetAllItems());
-            g.Run("give " + line);
-            // a material may join a stack already carried
-            string prefab = line.Split(' ')[0];
-            return Inv.GetAllItems().FirstOrDefault(i => !had.Contains(i)) ?? Inv.GetAllItems().Last(i => i.m_dropPrefab.name == prefab);
-        }
-
-        /// <summary>Builds the piece at (x, z) unless it stands there, with the Hammer and the piece's cost given first.</summary>
-        public static void Build(Game g, string piece, float x, float z)
-        {
-            var at = new Vector3(x, 0f, z);
-            if (Piece.s_allPieces.Any(p => p != null && Utils.GetPrefabName(p.gameObject) == piece && Utils.DistanceXZ(p.transform.position, at) < 0.5f)) return;
-            if (!Inv.GetAllItems().Any(i => i.m_shared.m_buildPieces != null)) g.Run("give Hammer");
-            foreach (Piece.Requirement r in ZNetScene.instance.GetPrefab(piece).GetComponent<Piece>().m_resources)
-                if (r.m_amount > 0) g.Run("give " + r.m_resItem.name + " " + r.m_amount);
-            g.Run("move " + x + " " + (z - 2), "build " + piece + " " + x + " " + z);
-        }
-
-        /// <summary>A Hoard at (x, z) with a workbench beside it; the player stands next to it.</summary>
-        public static void Hoard(Game g, float x, float z)
-        {
-            Build(g, "piece_workbench", x - 2, z);
-            Build(g, "hoard_vault", x, z);
-            g.Run("move " + x + " " + (z - 2));
-        }
-
-        /// <summary>A free cell of the player's main grid below the hotbar row.</summary>
-        public static string FreeCell()
-        {
-            for (int y = 1; y < 4; y++)
-                for (int x = 0; x < 8; x++)
-                    if (Inv.GetItemAt(x, y) == null) return x + " " + y;
-            throw new System.InvalidOperationException("the inventory is full");
-        }
-
-        /// <summary>Drags the item to a cell of the player's grid (the inventory screen is open).</summary>
-        public static void Place(Game g, ItemDrop.ItemData item, string cell) => g.Run("drag " + Cell(item), "drag " + cell);
-
-        public static void Place(Game g, ItemDrop.ItemData item, int x, int y) => Place(g, item, x + " " + y);
-
-        public static Container ContainerAt(float x, float z) =>
-            Object.FindObjectsByType<Container>(FindObjectsSortMode.None).First(c => Utils.DistanceXZ(c.transform.position, new Vector3(x, 0f, z)) < 0.5f);
-
-        public static void RemoveGlobalKey(string key) =>
-            ((HashSet<string>)typeof(ZoneSystem).GetField("m_globalKeys", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .GetValue(ZoneSystem.instance)).Remove(key);
     }
 }

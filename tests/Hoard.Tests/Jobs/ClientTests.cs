@@ -19,18 +19,18 @@ namespace Hoard.Tests.Jobs
         [Fact]
         public void DepositSurvivesCrash()
         {
-            ServerKit.Vault(_g, 230, 60);
+            Kit.Hoard(_g, 230, 60);
             _g.Run("save");
-            string cell = ServerKit.GiveCell(_g, "SwordBronze magic=1");
-            int swords = ServerKit.Count("SwordBronze");
+            string cell = Kit.Cell(Kit.Give(_g, "SwordBronze magic=1"));
+            int swords = Kit.Count("SwordBronze");
             try
             {
                 Assert.Contains("PUT Player", _g.Run("use 230 60", "ctrl " + cell, "input Escape"));
                 Crash();
                 Assert.Contains("removed 1", _g.Run("login"));
-                Assert.Equal(swords - 1, ServerKit.Count("SwordBronze"));
+                Assert.Equal(swords - 1, Kit.Count("SwordBronze"));
                 _g.Run("move 230 60", "use 230 60", "click Rare Bronze sword");
-                Assert.Equal(swords, ServerKit.Count("SwordBronze"));
+                Assert.Equal(swords, Kit.Count("SwordBronze"));
             }
             finally { _g.Run("input Escape"); if (!_g.Boot.InWorld) _g.Run("login"); }
         }
@@ -39,16 +39,16 @@ namespace Hoard.Tests.Jobs
         [Fact]
         public void NoDepositWhenNothingIsSaved()
         {
-            ServerKit.Vault(_g, 235, 40);
-            string cell = ServerKit.GiveCell(_g, "AxeBronze magic=2");
-            int axes = ServerKit.Count("AxeBronze");
+            Kit.Hoard(_g, 235, 40);
+            string cell = Kit.Cell(Kit.Give(_g, "AxeBronze magic=2"));
+            int axes = Kit.Count("AxeBronze");
             SaveSystem.SetSessionFlag(SaveSystemSessionFlags.DisableChanges, true);
             try
             {
                 string o = _g.Run("use 235 40", "ctrl " + cell);
                 Assert.Contains("[msg] This game doesn't save your character, so depositing is off.", o);
                 Assert.DoesNotContain("PUT Player", o);
-                Assert.Equal(axes, ServerKit.Count("AxeBronze"));
+                Assert.Equal(axes, Kit.Count("AxeBronze"));
             }
             finally { SaveSystem.SetSessionFlag(SaveSystemSessionFlags.DisableChanges, false); _g.Run("input Escape"); }
         }
@@ -59,10 +59,10 @@ namespace Hoard.Tests.Jobs
         [Fact]
         public void NoDepositWhenTheCloudSaveFails()
         {
-            ServerKit.Vault(_g, 215, 45);
-            ItemDrop.ItemData sword = Spot.Give(_g, "SwordBronze magic=1");
-            string cell = Spot.Cell(sword);
-            int swords = ServerKit.Count("SwordBronze");
+            Kit.Hoard(_g, 215, 45);
+            ItemDrop.ItemData sword = Kit.Give(_g, "SwordBronze magic=1");
+            string cell = Kit.Cell(sword);
+            int swords = Kit.Count("SwordBronze");
             PlayerProfile profile = global::Game.instance.GetPlayerProfile();
             byte[] local = File.ReadAllBytes(profile.GetPath());
             profile.m_fileSource = FileHelpers.FileSource.Cloud;
@@ -74,7 +74,7 @@ namespace Hoard.Tests.Jobs
                 Assert.True(Player.m_localPlayer.IsItemEquiped(sword));   // unequipped for the deposit, worn again
                 Assert.Contains("its cloud write failed", o);
                 Assert.DoesNotContain("PUT Player", o);
-                Assert.Equal(swords, ServerKit.Count("SwordBronze"));
+                Assert.Equal(swords, Kit.Count("SwordBronze"));
                 Assert.False(File.Exists(profile.GetPath()));
                 profile.m_fileSource = FileHelpers.FileSource.Local;
                 Assert.NotEqual(local, File.ReadAllBytes(profile.GetPath()));   // the dump holds the sword
@@ -89,18 +89,18 @@ namespace Hoard.Tests.Jobs
         [Fact]
         public void UpgradedItemIsFollowed()
         {
-            ServerKit.Vault(_g, 230, 80);
-            string cell = ServerKit.GiveCell(_g, "SwordIron magic=3");
+            Kit.Hoard(_g, 230, 80);
+            string cell = Kit.Cell(Kit.Give(_g, "SwordIron magic=3"));
             _g.Run("give Iron 10", "give Wood 1", "give LeatherScraps 1");
-            int swords = ServerKit.Count("SwordIron");
+            int swords = Kit.Count("SwordIron");
             try
             {
                 _g.Run("save", "use 230 80", "ctrl " + cell, "click Legendary Iron sword", "input Escape");
-                Assert.Contains("q2", _g.Run("craft SwordIron " + ServerKit.CellOf("SwordIron"), "inv"));
+                Assert.Contains("q2", _g.Run("craft SwordIron " + Kit.Cell(Kit.Newest("SwordIron")), "inv"));
                 _g.Run("wait 6");   // past the ledger's retry: an item it lost track of is released by now
                 Crash();
                 Assert.Contains("re-added 1", _g.Run("login"));
-                Assert.Equal(swords, ServerKit.Count("SwordIron"));
+                Assert.Equal(swords, Kit.Count("SwordIron"));
             }
             finally { _g.Run("input Escape"); if (!_g.Boot.InWorld) _g.Run("login"); }
         }
@@ -109,19 +109,19 @@ namespace Hoard.Tests.Jobs
         [Fact]
         public void OtherWorldDepositIsSettled()
         {
-            int before = ServerKit.Count("CapeDeerHide");
+            int before = Kit.Count("CapeDeerHide");
             try
             {
                 _g.Boot.Opt.World = "OtherWorld";
                 _g.Run("logout", "login");
-                ServerKit.Vault(_g, 240, 60);
-                string cell = ServerKit.GiveCell(_g, "CapeDeerHide magic=2");
+                Kit.Hoard(_g, 240, 60);
+                string cell = Kit.Cell(Kit.Give(_g, "CapeDeerHide magic=2"));
                 Assert.Contains("PUT Player", _g.Run("use 240 60", "ctrl " + cell, "input Escape"));
                 Crash();
                 _g.Boot.Opt.World = "PlayWorld";
                 string o = _g.Run("login");
                 Assert.Contains("stored in another world's Hoard", o);
-                Assert.Equal(before, ServerKit.Count("CapeDeerHide"));
+                Assert.Equal(before, Kit.Count("CapeDeerHide"));
             }
             finally
             {
@@ -137,8 +137,8 @@ namespace Hoard.Tests.Jobs
         public void LedgerCompacts()
         {
             string file = Path.Combine(_g.Data, "Hoard", Player.m_localPlayer.GetPlayerID() + "_" + ZNet.instance.GetWorldUID() + ".hjl");
-            ServerKit.Vault(_g, 205, 80);
-            ServerKit.GiveCell(_g, "Bow magic=0");
+            Kit.Hoard(_g, 205, 80);
+            Kit.Cell(Kit.Give(_g, "Bow magic=0"));
             _g.Run("save");
             long largest = 0, len = 0;
             var sizes = new System.Collections.Generic.List<long>();
@@ -148,7 +148,7 @@ namespace Hoard.Tests.Jobs
                 {
                     largest = len;
                     if (i % 12 == 11) _g.Run("input Escape", "logout", "login", "move 205 80");
-                    else _g.Run("use 205 80", "ctrl " + ServerKit.CellOf("Bow"), "click Magic Crude bow", "input Escape");
+                    else _g.Run("use 205 80", "ctrl " + Kit.Cell(Kit.Newest("Bow")), "click Magic Crude bow", "input Escape");
                     sizes.Add(len = File.Exists(file) ? new FileInfo(file).Length : 0);
                 }
                 Assert.True(len < largest, "the ledger never shrank: " + string.Join(" ", sizes));

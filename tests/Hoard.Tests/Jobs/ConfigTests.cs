@@ -18,7 +18,7 @@ namespace Hoard.Tests.Jobs
         [Fact]
         public void EditedFileIsReadAgainOnTheTimer()
         {
-            Assert.Contains("tab_history", Spot.Open(_g));
+            Assert.Contains("tab_history", Kit.Open(_g));
             string old = Config.Set(_g, "HistoryLength", "0");
             try
             {
@@ -28,7 +28,7 @@ namespace Hoard.Tests.Jobs
             }
             finally { Config.Set(_g, "HistoryLength", old); Config.Poll(_g); }
             Assert.Contains("tab_history", _g.Run("ui hoard_window"));
-            Spot.Close(_g);
+            Kit.Close(_g);
         }
 
         // J3: a new cost applies to standing Hoards and the next build; an unknown item falls back to the default;
@@ -36,19 +36,19 @@ namespace Hoard.Tests.Jobs
         [Fact]
         public void PieceCostsAndRuneCacheHeightFollowTheSettings()
         {
-            Spot.Vault(_g, 108, 20, ward: false);
+            Kit.Hoard(_g, 109, 22);
             string cost = Config.Set(_g, "HoardBuildCost", "Wood:3"), rows = Config.Set(_g, "RuneCacheFreeRows", "4");
             try
             {
                 string log = Config.Poll(_g);
                 Assert.Matches("\\[piece\\] hoard_vault cost \\[Wood:3\\] \\(HoardBuildCost changed\\); [1-9]\\d* live piece\\(s\\) updated", log);
-                Piece.Requirement standing = Assert.Single(Spot.PieceAt("hoard_vault", 109, 22).m_resources);
+                Piece.Requirement standing = Assert.Single(Kit.PieceAt("hoard_vault", 109, 22).m_resources);
                 Assert.Equal(("Wood", 3), (standing.m_resItem.name, standing.m_amount));
                 Assert.Contains("hoard_runecache: new Rune Caches are 8x10 (4 free rows", log);
                 _g.Run("give Wood 3");
-                int wood = Spot.Stock("Wood"), fine = Spot.Stock("FineWood");
+                int wood = Kit.Count("Wood"), fine = Kit.Count("FineWood");
                 Assert.Contains("built hoard_vault", _g.Run("build hoard_vault 111 24"));
-                Assert.Equal((wood - 3, fine), (Spot.Stock("Wood"), Spot.Stock("FineWood")));
+                Assert.Equal((wood - 3, fine), (Kit.Count("Wood"), Kit.Count("FineWood")));
 
                 Config.Set(_g, "HoardBuildCost", "NoSuchThing:2");
                 log = Config.Poll(_g);
@@ -72,8 +72,8 @@ namespace Hoard.Tests.Jobs
             Assert.StartsWith("Opens a hoard of enchanted gear. Inside your ward", loc.Localize("$hoard_vault_desc"));
             foreach (Stat s in Enum.GetValues<Stat>()) Assert.DoesNotContain("[", loc.Localize(Query.StatToken(s)));
             foreach (TypeGroup t in Enum.GetValues<TypeGroup>()) Assert.DoesNotContain("[", loc.Localize(Query.GroupToken(t)));
-            string shown = Spot.Open(_g) + _g.Run("click tab_history", "ui hoard_window", "click tab_items", "hover 146 47");
-            Spot.Close(_g);
+            string shown = Kit.Open(_g) + _g.Run("click tab_history", "ui hoard_window", "click tab_items", "hover 146 47");
+            Kit.Close(_g);
             Assert.DoesNotMatch("\\[hoard_|\\$hoard_|\\$KEY", shown);
         }
     }

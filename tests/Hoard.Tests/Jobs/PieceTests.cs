@@ -13,12 +13,12 @@ namespace Hoard.Tests.Jobs
         [Fact]
         public void BuildsAHoardAtAWorkbench()
         {
-            Spot.Hammer(_g);
+            Kit.Hammer(_g);
             _g.Run("move 104 10", "give Wood 10", "give FineWood 10", "give Bronze 2", "build piece_workbench 102 10");
-            int fine = Spot.Stock("FineWood"), bronze = Spot.Stock("Bronze");
+            int fine = Kit.Count("FineWood"), bronze = Kit.Count("Bronze");
             Assert.Contains("built hoard_vault", _g.Run("build hoard_vault 105 12"));
-            Assert.Equal((fine - 10, bronze - 2), (Spot.Stock("FineWood"), Spot.Stock("Bronze")));
-            Piece vault = Spot.PieceAt("hoard_vault", 105, 12);
+            Assert.Equal((fine - 10, bronze - 2), (Kit.Count("FineWood"), Kit.Count("Bronze")));
+            Piece vault = Kit.PieceAt("hoard_vault", 105, 12);
             Assert.Null(vault.GetComponent<Container>());
             Assert.True(vault.GetComponent<ZNetView>().m_persistent);
         }
@@ -28,7 +28,7 @@ namespace Hoard.Tests.Jobs
         [Fact]
         public void HoverNamesTheStoreOrWhyNot()
         {
-            Spot.Vault(_g, 120, 86, ward: false);
+            Kit.Hoard(_g, 121, 88);
             Assert.Contains("[hover] [E] Open Hoard (yours)", _g.Run("hover 121 88"));
             try
             {
@@ -59,14 +59,14 @@ namespace Hoard.Tests.Jobs
         [Fact]
         public void VaultShowsItsTier()
         {
-            Assert.Contains("·  Tier 0\"", Spot.Open(_g));
+            Assert.Contains("·  Tier 0\"", Kit.Open(_g));
             Assert.Contains("visible: Tier0/model (piece_chest_wood)\n", _g.Run("hover 146 47"));
             var gates = new string[6];
             for (int t = 1; t <= 5; t++) gates[t] = Config.Set(_g, "Tier" + t, "-; " + (40 + 40 * t) + "; Wood:1");
             try
             {
                 Config.Poll(_g);
-                _g.Run("give Wood 5", "wait 0.6");
+                Kit.Until(_g, "give Wood 5", seen => seen.Contains("upgrade  [button]"), "ui upgrade");
                 string two = "visible: Tier1/model (piece_chest_wood), Coins/Stack1/coin_stack (coin_stack), Coins/Stack2/coin_stack (coin_stack)\n";
                 string five = "visible: Tier2/model (piece_chest_warderobe), Coins/Stack1/coin_stack (coin_stack), Coins/Stack2/coin_stack (coin_stack), "
                     + "Coins/Stack3/coin_stack (coin_stack), Coins/Pile/treasure_pile (treasure_pile)\n";
@@ -78,33 +78,28 @@ namespace Hoard.Tests.Jobs
             finally
             {
                 for (int t = 1; t <= 5; t++) Config.Set(_g, "Tier" + t, gates[t]);
-                Config.Poll(_g); Spot.Close(_g);
+                Config.Poll(_g); Kit.Close(_g);
             }
         }
 
-        /// <summary>Clicks Upgrade and lets the game run until the text shows (at most 6 s).</summary>
-        string Up(string until)
-        {
-            string o = _g.Run("click upgrade");
-            for (int i = 0; i < 30 && !o.Contains(until); i++) o += _g.Run("wait 0.2", "hover 146 47");
-            return o;
-        }
+        /// <summary>Clicks Upgrade and lets the game run until the text shows.</summary>
+        string Up(string until) => Kit.Until(_g, "click upgrade", seen => seen.Contains(until), "hover 146 47");
 
         // J9: a Rune Cache is refused without an enchanting table in range, and built (8 wide, 6 + 2 rows) near one.
         [Fact]
         public void RuneCacheNeedsAnEnchantingTable()
         {
-            Spot.Hammer(_g);
+            Kit.Hammer(_g);
             _g.Run("move 180 16", "give Wood 10", "give FineWood 30", "give SurtlingCore 1", "give GreydwarfEye 10", "give DustMagic 5",
                 "build piece_workbench 178 8", "build piece_enchantingtable 186 10");
-            int dust = Spot.Stock("DustMagic");
+            int dust = Kit.Count("DustMagic");
             string refused = _g.Run("move 181 30", "build hoard_runecache 181 32");     // the player 20 m from the table
             Assert.Contains("[msg] Missing requirements\nBuild near an enchanting table.", refused);
-            Assert.Null(Spot.PieceAt("hoard_runecache", 181, 32));
+            Assert.Null(Kit.PieceAt("hoard_runecache", 181, 32));
             _g.Run("move 180 16");
             Assert.Contains("built hoard_runecache", _g.Run("build hoard_runecache 181 12"));
-            Assert.Equal(dust - 5, Spot.Stock("DustMagic"));
-            Container box = Spot.PieceAt("hoard_runecache", 181, 12).GetComponent<Container>();
+            Assert.Equal(dust - 5, Kit.Count("DustMagic"));
+            Container box = Kit.PieceAt("hoard_runecache", 181, 12).GetComponent<Container>();
             Assert.Equal((8, 8), (box.m_width, box.m_height));
         }
     }

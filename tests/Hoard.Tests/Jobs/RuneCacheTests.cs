@@ -11,12 +11,19 @@ namespace Hoard.Tests.Jobs
         readonly Game _g;
         public RuneCacheTests(Game g) { _g = g; }
 
-        /// <summary>A Rune Cache at (x, z) near the spot's enchanting table, open in the inventory screen.</summary>
-        Container OpenCache(float x, float z)
+        /// <summary>A Rune Cache at (x, z) near the spot's enchanting table.</summary>
+        Container Cache(float x, float z)
         {
             Kit.Build(_g, "piece_workbench", 328, 0);
             Kit.Build(_g, "piece_enchantingtable", 332, 0);
             Kit.Build(_g, "hoard_runecache", x, z);
+            return Kit.ContainerAt(x, z);
+        }
+
+        /// <summary>The Rune Cache at (x, z), open in the inventory screen.</summary>
+        Container OpenCache(float x, float z)
+        {
+            Cache(x, z);
             _g.Run("use " + x + " " + z);
             return Kit.ContainerAt(x, z);
         }
@@ -27,10 +34,7 @@ namespace Hoard.Tests.Jobs
         /// no shelf marker. A prefab the game doesn't know stands for an item whose mod is missing.</summary>
         Container OldCache(float x, float z, params (string Prefab, int X, int Y)[] items)
         {
-            Kit.Build(_g, "piece_workbench", 328, 0);
-            Kit.Build(_g, "piece_enchantingtable", 332, 0);
-            Kit.Build(_g, "hoard_runecache", x, z);
-            Container c = Kit.ContainerAt(x, z);
+            Container c = Cache(x, z);
             var old = new Inventory("old", null, c.GetInventory().GetWidth(), c.GetInventory().GetHeight());
             foreach (var (prefab, cx, cy) in items)
             {
@@ -58,7 +62,7 @@ namespace Hoard.Tests.Jobs
             Assert.Equal("ShardLegendary", At(c, 3, 3)?.m_dropPrefab.name);   // column Shard, row Legendary
             Assert.Equal("EssenceMythic", At(c, 1, 4)?.m_dropPrefab.name);    // column Essence, row Mythic
             Assert.Contains("[msg] Only runestones, shard stones and enchanting materials go in a Rune Cache.", o);
-            Assert.Equal(0, Kit.Count(c.GetInventory(), "Stone"));
+            Assert.Equal(0, Kit.Count("Stone", c.GetInventory()));
             _g.Run("input Escape");
         }
 
@@ -138,12 +142,12 @@ namespace Hoard.Tests.Jobs
             Kit.Build(_g, "piece_chest_wood", 321, 6);
             _g.Run("use 321 6", "ctrl " + Kit.Cell(Kit.Give(_g, "ReagentAncient 2")), "input Escape");
             Kit.Give(_g, "ReagentAncient 1");
-            int dust = Kit.Count(Kit.Inv, "DustAncient");
+            int dust = Kit.Count("DustAncient");
             Assert.Contains("[msg] This item is kept from sacrifice.", _g.Run("sacrifice ReagentAncient 1 324 3"));
             _g.Run("sacrifice ReagentAncient 1", "sacrifice ReagentAncient 2 321 6");
-            Assert.Equal(2, Kit.Count(c.GetInventory(), "ReagentAncient"));
-            Assert.Equal(0, Kit.Count(Kit.ContainerAt(321, 6).GetInventory(), "ReagentAncient") + Kit.Count(Kit.Inv, "ReagentAncient"));
-            Assert.Equal(dust + 3, Kit.Count(Kit.Inv, "DustAncient"));
+            Assert.Equal(2, Kit.Count("ReagentAncient", c.GetInventory()));
+            Assert.Equal(0, Kit.Count("ReagentAncient", Kit.ContainerAt(321, 6).GetInventory()) + Kit.Count("ReagentAncient"));
+            Assert.Equal(dust + 3, Kit.Count("DustAncient"));
         }
 
         // J60: Recycle_N_Reclaim's Reclaim all does nothing on a Rune Cache.
@@ -154,7 +158,7 @@ namespace Hoard.Tests.Jobs
             _g.Run("ctrl " + Kit.Cell(Kit.Give(_g, "DustLegendary 4")));
             string o = _g.Run("reclaim", "input Escape");
             Assert.Contains("[msg] Reclaim all doesn't work on a Rune Cache.", o);
-            Assert.Equal(4, Kit.Count(c.GetInventory(), "DustLegendary"));
+            Assert.Equal(4, Kit.Count("DustLegendary", c.GetInventory()));
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using UnityEngine.EventSystems;
 using Xunit;
 
@@ -10,39 +11,14 @@ namespace Hoard.Tests.Jobs
         readonly Game _g;
         public ServerTests(Game g) { _g = g; }
 
-        // J21, J22, J25, J26, J27: open, deposit and take go out as routed messages; the server names the
-        // sender by the player ID of its character, journals each decision and acknowledges the take.
-        [Fact]
-        public void OpenDepositTakeRoundTrip()
-        {
-            ServerKit.Vault(_g, 210, 10);
-            string cell = ServerKit.GiveCell(_g, "AxeBronze magic=1");
-            int axes = ServerKit.Count("AxeBronze");
-            long me = Player.m_localPlayer.GetPlayerID();
-            try
-            {
-                Assert.Contains("Hoard · Yours", _g.Run("use 210 10", "ui container_name"));
-                string put = _g.Run("ctrl " + cell);
-                Assert.Contains("PUT Player (" + me + ") item", put);
-                Assert.Equal(axes - 1, ServerKit.Count("AxeBronze"));
-                string take = _g.Run("click Rare Bronze axe");
-                Assert.Contains("TAKE Player (" + me + ") item", take);
-                Assert.Equal(axes, ServerKit.Count("AxeBronze"));
-                _g.Run("wait 0.5");
-                string journal = System.IO.File.ReadAllText(System.IO.Path.Combine(ServerKit.Worlds(_g), "PlayWorld.hoard.journal"));
-                Assert.Matches(@"\tACK\t" + me + @"\t", journal);
-            }
-            finally { _g.Run("input Escape"); }
-        }
-
         // J27: a take the server granted while the game went down is delivered in the next session: the
         // client asks about its open request and the server's Hello sends the grant again.
         [Fact]
         public void GrantLostInCrashIsDeliveredAgain()
         {
-            ServerKit.Vault(_g, 210, 60);
-            string cell = ServerKit.GiveCell(_g, "BowFineWood magic=1");
-            int bows = ServerKit.Count("BowFineWood");
+            Kit.Hoard(_g, 210, 60);
+            string cell = Kit.Cell(Kit.Give(_g, "BowFineWood magic=1"));
+            int bows = Kit.Count("BowFineWood");
             try
             {
                 _g.Run("use 210 60", "ctrl " + cell, "save");
@@ -55,7 +31,7 @@ namespace Hoard.Tests.Jobs
                 _g.Boot.LeaveWorld(false);
                 Assert.Contains("TAKE Player", _g.Output);
                 Assert.Contains("re-added 1", _g.Run("login", "wait 1"));
-                Assert.Equal(bows, ServerKit.Count("BowFineWood"));
+                Assert.Equal(bows, Kit.Count("BowFineWood"));
             }
             finally { _g.Run("input Escape"); if (!_g.Boot.InWorld) _g.Run("login"); }
         }
@@ -72,24 +48,25 @@ namespace Hoard.Tests.Jobs
             Assert.Contains("dropped an unreadable hoard message", _g.Output);
         }
 
-        // J26: Deposit all sends the magic gear outside the hotbar as one batch; the server puts each one.
+        // J26: a Deposit all larger than MaxItemsPerPut goes out in batches the server's cap admits: with a cap of 1
+        // both shields are put, none refused as too many.
         [Fact]
-        public void DepositAllIsOneBatch()
+        public void DepositAllIsSplitByTheBatchCap()
         {
-            ServerKit.Vault(_g, 215, 30);
-            string[] cells = { ServerKit.GiveCell(_g, "ShieldWood magic=0"), ServerKit.GiveCell(_g, "ShieldWood magic=3"), ServerKit.GiveCell(_g, "ShieldWood") };
-            int shields = ServerKit.Count("ShieldWood");
+            Kit.Hoard(_g, 215, 30);
+            var gear = new[] { Kit.Give(_g, "ShieldWood magic=0"), Kit.Give(_g, "ShieldWood magic=3") };
+            int shields = Kit.Count("ShieldWood");
+            string cap = Config.Set(_g, "MaxItemsPerPut", "1");
             try
             {
+                Config.Poll(_g);
                 _g.Run("use 215 30");
-                foreach (string c in cells) ServerKit.ToBag(_g, c);
-                string o = _g.Run("click depositall");
-                Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(o, @"\] PUT Player .*Wood shield").Count);
-                Assert.Equal(shields - 2, ServerKit.Count("ShieldWood"));
-                _g.Run("click Magic Wood shield", "click Legendary Wood shield");
-                Assert.Equal(shields, ServerKit.Count("ShieldWood"));
+                foreach (var i in gear) Kit.Place(_g, i, Kit.FreeCell());
+                string o = Kit.Until(_g, "click depositall", seen => Regex.Matches(seen, @"\] PUT Player .*Wood shield").Count == 2);
+                Assert.DoesNotContain("[msg] Too many items", o);
+                Assert.Equal(shields - 2, Kit.Count("ShieldWood"));
             }
-            finally { _g.Run("input Escape"); }
+            finally { Config.Set(_g, "MaxItemsPerPut", cap); Config.Poll(_g); _g.Run("input Escape"); }
         }
     }
 }

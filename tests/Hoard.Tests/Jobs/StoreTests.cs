@@ -11,7 +11,7 @@ namespace Hoard.Tests.Jobs
         readonly Game _g;
         public StoreTests(Game g) { _g = g; }
 
-        string World(string suffix) => Path.Combine(ServerKit.Worlds(_g), "PlayWorld" + suffix);
+        string World(string suffix) => Path.Combine(Kit.Worlds(_g), "PlayWorld" + suffix);
 
         int Puts() => File.Exists(World(".hoard.journal")) ? File.ReadAllLines(World(".hoard.journal")).Count(l => l.Contains("\tPUT\t")) : 0;
 
@@ -20,20 +20,20 @@ namespace Hoard.Tests.Jobs
         [Fact]
         public void ChangesAreJournalledThenSnapshotted()
         {
-            ServerKit.Vault(_g, 220, 10);
-            string cell = ServerKit.GiveCell(_g, "Battleaxe magic=2");
+            Kit.Hoard(_g, 220, 10);
+            string cell = Kit.Cell(Kit.Give(_g, "Battleaxe magic=2"));
             try
             {
                 int puts = Puts();
                 string o = _g.Run("use 220 10", "ctrl " + cell);
                 Assert.Contains("PUT Player", o);
                 Assert.Equal(puts + 1, Puts());
-                Assert.Contains("[store] snapshot", _g.Run("wait 3"));
-                Assert.Contains("[store] snapshot", _g.Run("click Epic Battleaxe", "wait 3"));
+                Kit.Until(_g, "frames 1", seen => seen.Contains("[store] snapshot"));
+                Kit.Until(_g, "click Epic Battleaxe", seen => seen.Contains("[store] snapshot"));
                 Assert.True(File.Exists(World(".hoard.old")));
                 o = _g.Run("save");
                 string copy = System.Text.RegularExpressions.Regex.Match(o, @"copy (PlayWorld\.hoard\.\d{8}-\d{6})").Groups[1].Value;
-                Assert.True(copy.Length > 0 && File.Exists(Path.Combine(ServerKit.Worlds(_g), copy)), o);
+                Assert.True(copy.Length > 0 && File.Exists(Path.Combine(Kit.Worlds(_g), copy)), o);
             }
             finally { _g.Run("input Escape"); }
         }
@@ -44,9 +44,9 @@ namespace Hoard.Tests.Jobs
         [Fact]
         public void ReopensAndRecoversFromDamage()
         {
-            ServerKit.Vault(_g, 225, 30);
-            string cell = ServerKit.GiveCell(_g, "ShieldBronzeBuckler magic=3");
-            int bucklers = ServerKit.Count("ShieldBronzeBuckler");
+            Kit.Hoard(_g, 225, 30);
+            string cell = Kit.Cell(Kit.Give(_g, "ShieldBronzeBuckler magic=3"));
+            int bucklers = Kit.Count("ShieldBronzeBuckler");
             try
             {
                 Assert.Contains("PUT Player", _g.Run("save", "use 225 30", "ctrl " + cell, "input Escape", "wait 3"));
@@ -61,12 +61,12 @@ namespace Hoard.Tests.Jobs
                 File.WriteAllText(World(".hoard"), "not a snapshot");
                 o = _g.Run("login");
                 Assert.Contains("PlayWorld.hoard is damaged", o);
-                Assert.NotEmpty(Directory.GetFiles(ServerKit.Worlds(_g), "PlayWorld.hoard.corrupt-*"));
+                Assert.NotEmpty(Directory.GetFiles(Kit.Worlds(_g), "PlayWorld.hoard.corrupt-*"));
                 o = _g.Run("move 225 30", "use 225 30", "ui list");
                 Assert.Contains("Legendary Bronze buckler", o);
                 Assert.Contains("28 Block", o);
                 _g.Run("click Legendary Bronze buckler");
-                Assert.Equal(bucklers, ServerKit.Count("ShieldBronzeBuckler"));
+                Assert.Equal(bucklers, Kit.Count("ShieldBronzeBuckler"));
             }
             finally { _g.Run("input Escape"); if (!_g.Boot.InWorld) _g.Run("login"); }
         }

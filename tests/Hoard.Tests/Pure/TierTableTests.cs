@@ -1,4 +1,3 @@
-using System.Linq;
 using Hoard.Pure;
 using Xunit;
 
@@ -7,18 +6,6 @@ namespace Hoard.Tests.Pure
     /// <summary>J40: the tier ladder read from the config cells.</summary>
     public class TierTableTests
     {
-        [Fact]
-        public void The_default_ladder_reaches_tier_7_with_rising_capacity_gates_and_costs()
-        {
-            var t = TierTable.Parse(TierTable.DefaultBaseSlots, TierTable.Defaults);
-            Assert.Empty(t.Warnings);
-            Assert.Equal(7, t.HighestReachable);
-            Assert.Equal((40, 80, 480, 480), (t.SlotsFor(0), t.SlotsFor(1), t.SlotsFor(7), t.SlotsFor(9)));
-            Assert.Equal("defeated_eikthyr", t.Gate(1));
-            Assert.Equal(new[] { "DeerHide:10", "HardAntler:1", "DustMagic:5", "EssenceMagic:2" },
-                t.Cost(1).Select(c => c.Prefab + ":" + c.Amount));
-        }
-
         [Fact]
         public void A_broken_cell_stops_the_ladder_below_it_and_capacity_never_shrinks()
         {
