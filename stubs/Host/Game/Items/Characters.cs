@@ -1,6 +1,6 @@
 // Stand-in for the game's creatures and players: Character (name, boss key, health, on-screen messages),
 // Humanoid (an inventory and equipment slots), Player (the local player: id and name from its ZDO, custom
-// data, build requirements, resource payment, piece placement and removal, queued equip actions), the
+// data, build requirements, resource payment, piece placement and removal), the
 // MessageHud that shows messages, and the Hoverable / Interactable interfaces of things a player looks at.
 using System;
 using System.Collections.Generic;
@@ -188,7 +188,6 @@ public class Player : Humanoid
     [NonSerialized] private string m_playerName = "";
     [NonSerialized] private CraftingStation m_currentStation;
     [NonSerialized] private Piece m_buildPiece;
-    [NonSerialized] private readonly List<KeyValuePair<ItemDrop.ItemData, float>> m_equipQueue = new List<KeyValuePair<ItemDrop.ItemData, float>>();
 
     protected override void Awake()
     {
@@ -268,7 +267,8 @@ public class Player : Humanoid
     /// <summary>The piece selected for building.</summary>
     public Piece GetSelectedPiece() => m_buildPiece;
 
-    public void RemoveEquipAction(ItemDrop.ItemData item) => m_equipQueue.RemoveAll(e => e.Key == item);
+    /// <summary>Drops a queued equip action for the item (the stand-in equips at once, so none is ever queued).</summary>
+    public void RemoveEquipAction(ItemDrop.ItemData item) { }
 
     /// <summary>Builds the selected piece the way placing does: ward access (a refusal says "$msg_privatezone"), requirements (a refusal says
     /// "$msg_missingrequirement"), payment, then the networked object with this player as its creator.</summary>
