@@ -71,7 +71,7 @@ namespace Hoard.Tests.Jobs
                 finally { AzuCraftyBoxes.AzuCraftyBoxesPlugin.leaveOne.Value = AzuCraftyBoxes.AzuCraftyBoxesPlugin.Toggle.Off; }
                 string o = _g.Run("key defeated_eikthyr", "use 372 50", "ui upgradeline");
                 Assert.Contains("Deer hide " + (before["DeerHide"] + 6) + "/10", o);
-                o = _g.Run("click upgrade", "wait 1", "ui container_name", "input Escape");
+                o = Kit.Until(_g, "click upgrade", seen => seen.Contains("Tier 1"), "ui container_name") + _g.Run("input Escape");
                 Assert.Contains("DeerHide 10/10 (inventory 0 + containers 10)", o);
                 Assert.Contains(": 2 DeerHide", _g.Run("drawer 374 53"));
                 Assert.Contains("Tier 1", o);
