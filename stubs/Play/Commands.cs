@@ -43,7 +43,7 @@ namespace Hoard.Play
   input <button|key>               press a button (Inventory, Use...) or key (Escape)
   pad <button>                     press a gamepad button (JoyButtonA, JoyTabLeft...)
   console <line> | hoard ...       run a console line as typed in the F5 console
-  complete <line>                  the console's tab completions for a typed line (e.g. complete hoard re)
+  complete <line>                  the console's tab completions for a typed line (e.g. complete hoard re; a trailing space lists every option)
   key <globalkey>                  set a world key (e.g. defeated_eikthyr)
   craft <item> [<x> <y>]           press Craft on the item's recipe (or upgrade the item in that cell)
   sacrifice <item> [count] [<x> <z>]   EpicLoot's sacrifice at the enchanting table: a stack carried, or in the container there
@@ -61,9 +61,11 @@ namespace Hoard.Play
         /// <summary>Runs one line; false when the program should end.</summary>
         public bool Run(string line)
         {
-            line = (line ?? "").Trim();
+            line = (line ?? "").TrimStart();
             int hash = line.IndexOf(" #", StringComparison.Ordinal);
-            if (hash >= 0) line = line.Substring(0, hash).Trim();   // a trailing comment
+            if (hash >= 0) line = line.Substring(0, hash);   // a trailing comment
+            string typed = line;   // as typed, with the space a player leaves before Tab
+            line = line.TrimEnd();
             if (line.Length == 0 || line.StartsWith("#")) return true;
             string[] w = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
             string verb = w[0].ToLowerInvariant();
@@ -101,7 +103,7 @@ namespace Hoard.Play
                     case "pad": Input(rest, pad: true); break;
                     case "console": RunConsole(rest); break;
                     case "hoard": RunConsole(line); break;
-                    case "complete": Say("completions: " + string.Join(" ", (Console.instance ?? throw new PlayError("no console")).TabOptions(rest))); break;
+                    case "complete": Say("completions: " + string.Join(" ", (Console.instance ?? throw new PlayError("no console")).TabOptions(typed.Substring(w[0].Length).TrimStart()))); break;
                     case "craft": Craft(w); break;
                     case "sacrifice": Sacrifice(w); break;
                     case "drawer": Drawer(w); break;

@@ -30,6 +30,8 @@ namespace Hoard.Tests.Jobs
             Assert.Contains("[console] hoard: ", o);
             Assert.Contains("[console] usage: hoard stats", o);
             Assert.Contains("[play] completions: restore reattach", _g.Run("complete hoard re"));
+            Assert.Contains("[play] completions: stats journal restore export verify stores reattach", _g.Run("complete hoard "));
+            Assert.Contains("[play] completions: " + System.Environment.NewLine, _g.Run("complete hoard frob"));
         }
 
         // J44: stats counts the stored items.
