@@ -109,7 +109,7 @@ namespace Hoard.Pure
         public static ReattachSource SourceOf(StoreInfo s)
         {
             // Store 0 is always the shared store, whatever its binding says.
-            if (s.Id == 0 || s.Binding.Kind == BindingKind.None) return ReattachSource.Shared;
+            if (s.Id == 0 || s.Binding.Kind == BindingKind.Shared) return ReattachSource.Shared;
             // Any binding other than Ward or Player counts as a placeholder.
             return s.Binding.Kind == BindingKind.Ward ? ReattachSource.Ward
                 : s.Binding.Kind == BindingKind.Player ? ReattachSource.Personal : ReattachSource.Placeholder;
