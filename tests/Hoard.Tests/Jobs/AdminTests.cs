@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Hoard.Pure;
 using Xunit;
 
 namespace Hoard.Tests.Jobs
@@ -120,6 +121,21 @@ namespace Hoard.Tests.Jobs
             string o = _g.Run("hoard reattach " + store, "frames 10");
             Assert.Contains("[console] hoard reattached store " + store, o);
             Assert.Contains("ward at 330", _g.Run("hoard stores Player"));
+        }
+
+        // J50: a placeholder store (one the journal names but no BIND made) is reattached to a player with transfer.
+        [Fact]
+        public void ReattachGivesAPlaceholderStoreToAPlayer()
+        {
+            try
+            {
+                string seq = Regex.Match(_g.Run("logout"), @"\[store\] closed: .*, last seq (\d+)").Groups[1].Value;
+                var tier = new JournalEvent { Seq = long.Parse(seq) + 1, Kind = EventKind.Tier, Tier = 1, StoreId = 9000 };
+                File.AppendAllText(Path.Combine(Kit.Worlds(_g), "PlayWorld.hoard.journal"), StoreFormat.EncodeLine(tier, tier.Seq));
+                Assert.Contains("store 9000: placeholder, no owner, orphan", _g.Run("login", "hoard stores orphans"));
+                Assert.Contains("[console] hoard reattached store 9000 (was placeholder", _g.Run("hoard reattach 9000 transfer 4343", "frames 10"));
+            }
+            finally { if (!_g.Boot.InWorld) _g.Run("login"); }
         }
     }
 }
