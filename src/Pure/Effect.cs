@@ -1,5 +1,4 @@
 using System;
-using Hoard.ModelData;
 
 namespace Hoard.Pure
 {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Hoard.Pure;
-using HoardText;
 
 namespace Hoard.UI;
 

@@ -1,5 +1,4 @@
 using System;
-using HoardText;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

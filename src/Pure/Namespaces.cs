@@ -1,4 +1,0 @@
-// Namespaces that some files import but take nothing from.
-namespace Hoard.ModelData { }
-
-namespace HoardText { }
