@@ -15,14 +15,14 @@ namespace Hoard.Pure
         {
             // A null message is read as empty input.
             using (var input = new MemoryStream(gz ?? new byte[0], false))
-            using (var gz2 = new GZipStream(input, CompressionMode.Decompress))
+            using (var gzip = new GZipStream(input, CompressionMode.Decompress))
             using (var output = new MemoryStream())
             {
                 // The input is inflated in 64 KiB chunks, so at most one chunk is read past the
                 // point where the limit check stops it.
                 var chunk = new byte[64 * 1024];
                 int n;
-                while ((n = gz2.Read(chunk, 0, chunk.Length)) > 0)
+                while ((n = gzip.Read(chunk, 0, chunk.Length)) > 0)
                 {
                     // The check runs before the write, so output never exceeds max; a message that
                     // inflates to exactly max is accepted.

@@ -23,7 +23,7 @@ namespace Hoard.Pure
         public string MarkerKey { get; }
         public bool Started { get; private set; }
         public int Held { get; private set; }
-        public int Unsaved => _u.Count;
+        public int Unsaved => _unsaved.Count;
         public int Unbuildable => _unbuildable.Count;
 
         public int MaxPerPut = 10;
@@ -42,7 +42,7 @@ namespace Hoard.Pure
         private readonly Dictionary<ulong, long> _unbuildable = new Dictionary<ulong, long>();
 
         // Items above their log record, and what was merged into each on the way in.
-        private readonly Dictionary<ulong, TItem> _u = new Dictionary<ulong, TItem>();
+        private readonly Dictionary<ulong, TItem> _unsaved = new Dictionary<ulong, TItem>();
         private readonly Dictionary<ulong, List<ulong>> _carried = new Dictionary<ulong, List<ulong>>();
         private readonly HashSet<ulong> _lastCapture = new HashSet<ulong>();
         private readonly HashSet<ulong> _releasing = new HashSet<ulong>();
@@ -144,32 +144,32 @@ namespace Hoard.Pure
             Stats.Reconciles++;
             foreach (var r in Ordered())
             {
-                ulong r_id = r.ReqId;
-                bool marked = _loaded.Contains(r_id);
+                ulong reqId = r.ReqId;
+                bool marked = _loaded.Contains(reqId);
                 switch (r.State)
                 {
                     case ClientState.Sending:
-                        _query[r_id] = 0; // maybe delivered; ask, or re-send
+                        _query[reqId] = 0; // maybe delivered; ask, or re-send
                         break;
                     case ClientState.Accepted:
-                        _verify.Add(r_id); // the ack was lost or the server restarted mid-ack
-                        _query[r_id] = 0;
+                        _verify.Add(reqId); // the ack was lost or the server restarted mid-ack
+                        _query[reqId] = 0;
                         break;
                     case ClientState.Returned:
                         if (!marked) Forget(r);
                         break;
                     case ClientState.Received: // the server had this item and has handed it on
                     case ClientState.Applied:
-                        if (marked) BeginPrune(r); else _confirm[r_id] = 0; // committed, but don't know the server agreed
+                        if (marked) BeginPrune(r); else _confirm[reqId] = 0; // committed, but don't know the server agreed
                         break;
                     case ClientState.Pruning:
-                        if (marked) DropFromMarkerLater(r_id);
+                        if (marked) DropFromMarkerLater(reqId);
                         else if (r.IsPut) Forget(r); // pruning is only entered once the server is told
-                        else _query[r_id] = 0; // a grant may not have been told: ask the server
+                        else _query[reqId] = 0; // a grant may not have been told: ask the server
                         break;
                     case ClientState.Released:
                         if (marked) BeginPrune(r);
-                        else if (r.IsPut) Forget(r); else _query[r_id] = 0;
+                        else if (r.IsPut) Forget(r); else _query[reqId] = 0;
                         break;
                 }
             }
@@ -383,7 +383,7 @@ namespace Hoard.Pure
             // next OnSavedToDisk releases nothing.
             _lastCapture.Clear();
             if (!_inv.Present) return;
-            foreach (var id in new List<ulong>(_u.Keys))
+            foreach (var id in new List<ulong>(_unsaved.Keys))
                 if (!_releasing.Contains(id) && Repoint(id)) _lastCapture.Add(id);
         }
 
@@ -392,7 +392,7 @@ namespace Hoard.Pure
         {
             foreach (var id in _lastCapture)
                 if (!_releasing.Contains(id))
-                { _u.Remove(id); _carried.Remove(id); _releaseRetry.Remove(id); }
+                { _unsaved.Remove(id); _carried.Remove(id); _releaseRetry.Remove(id); }
         }
 
         /// <summary>Call when a capture was refused, and when load-time follow has not run since the save
@@ -400,7 +400,7 @@ namespace Hoard.Pure
         /// be back on the character before the game's own save writes.</summary>
         public void OnRespawned()
         {
-            foreach (var id in new List<ulong>(_u.Keys))
+            foreach (var id in new List<ulong>(_unsaved.Keys))
             {
                 if (_releasing.Contains(id)) continue;
                 var found = default(TItem);
@@ -408,7 +408,7 @@ namespace Hoard.Pure
                 // cannot be followed and is released.
                 if (_lastCapture.Contains(id))
                 {
-                    try { found = _inv.FindReloaded(_u[id]); }
+                    try { found = _inv.FindReloaded(_unsaved[id]); }
                     catch (Exception ex) { ReportFault("following an item across the respawn threw " + ex.GetType().Name + ": " + ex.Message); }
                 }
                 if (found != null) Track(id, found);
@@ -433,17 +433,17 @@ namespace Hoard.Pure
         {
             // Zero can serve as "not tracked" because NewId never returns 0 and grants with ReqId
             // 0 are discarded.
-            foreach (var kv in _u) if (ReferenceEquals(kv.Value, item)) return kv.Key;
+            foreach (var kv in _unsaved) if (ReferenceEquals(kv.Value, item)) return kv.Key;
             return 0;
         }
 
         private void CheckReleases(long now)
         {
-            if (_u.Count == 0 || !_inv.Present) return;
-            foreach (var id in new List<ulong>(_u.Keys))
+            if (_unsaved.Count == 0 || !_inv.Present) return;
+            foreach (var id in new List<ulong>(_unsaved.Keys))
             {
                 // The key list is a snapshot, so an entry may already be gone when it is reached.
-                if (_releasing.Contains(id) || !_u.ContainsKey(id)) continue;
+                if (_releasing.Contains(id) || !_unsaved.ContainsKey(id)) continue;
                 if (Repoint(id)) _releaseRetry.Remove(id);
                 else { long due; if (!_releaseRetry.TryGetValue(id, out due) || now >= due) Release(id); }
             }
@@ -453,14 +453,14 @@ namespace Hoard.Pure
         /// carry its custom data, including data an earlier in-game merge left hidden on this item.</summary>
         private void Track(ulong r, TItem item)
         {
-            _u[r] = item;
+            _unsaved[r] = item;
             try { _inv.Follow(item); }
             catch (Exception ex) { ReportFault("following an added item threw " + ex.GetType().Name + ": " + ex.Message); }
         }
 
         private bool Repoint(ulong r)
         {
-            var tracked = _u[r];
+            var tracked = _unsaved[r];
             if (ContainsSafely(tracked)) return true;
             TItem next;
             try { next = _inv.FindSuccessor(tracked); }
@@ -469,7 +469,7 @@ namespace Hoard.Pure
             // A successor is accepted only if it is a different object that is actually in the
             // inventory.
             if (ReferenceEquals(next, tracked) || !ContainsSafely(next)) return false;
-            foreach (var o in _u)
+            foreach (var o in _unsaved)
                 if (o.Key != r && ReferenceEquals(o.Value, next)) return false; // two records must not claim one item
             Track(r, next);
             return true;
@@ -477,8 +477,8 @@ namespace Hoard.Pure
 
         private void RepointAll()
         {
-            if (_u.Count == 0 || !_inv.Present) return;
-            foreach (var id in new List<ulong>(_u.Keys))
+            if (_unsaved.Count == 0 || !_inv.Present) return;
+            foreach (var id in new List<ulong>(_unsaved.Keys))
                 if (!_releasing.Contains(id)) Repoint(id);
         }
 
@@ -523,7 +523,7 @@ namespace Hoard.Pure
         {
             _releasing.Remove(r);
             _releaseRetry.Remove(r);
-            _u.Remove(r);
+            _unsaved.Remove(r);
             // What was absorbed into this item was released with it: its record reports it, and keeping
             // the list would merge the same data into whatever this item becomes next time.
             foreach (var id in lineage) _carried.Remove(id);
@@ -532,12 +532,12 @@ namespace Hoard.Pure
         private void TransferLineage(TItem item, ulong toPut)
         {
             List<ulong> moving = null;
-            // The iteration runs over a copy because matching entries are removed from _u as the
+            // The iteration runs over a copy because matching entries are removed from _unsaved as the
             // loop goes.
-            foreach (var kv in new List<KeyValuePair<ulong, TItem>>(_u))
+            foreach (var kv in new List<KeyValuePair<ulong, TItem>>(_unsaved))
             {
                 if (!ReferenceEquals(kv.Value, item) || _releasing.Contains(kv.Key)) continue;
-                _u.Remove(kv.Key);
+                _unsaved.Remove(kv.Key);
                 _releaseRetry.Remove(kv.Key);
                 (moving ?? (moving = new List<ulong>())).Add(kv.Key);
                 List<ulong> grandparents;

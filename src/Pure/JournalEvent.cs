@@ -77,12 +77,12 @@ namespace Hoard.Pure
         public override string ToString()
         {
             // The shared store (0) is left out of the text, so only other stores appear.
-            string land = StoreId == 0 ? "" : " store " + StoreId;
+            string store = StoreId == 0 ? "" : " store " + StoreId;
             string what = Kind == EventKind.Tier ? " tier " + Tier
                 : Kind == EventKind.Bind ? string.Format(" {0} {1} owner {2}", BindKind, Binding, Owner) : "";
             // ReqId is printed in hex, the same form OutcomeKey.ToString uses, so the two can be
             // matched in logs.
-            return string.Format("#{0} {1} player {2} req {3:x} item {4}{5}{6}", Seq, Kind, PlayerId, ReqId, ItemId, land, what);
+            return string.Format("#{0} {1} player {2} req {3:x} item {4}{5}{6}", Seq, Kind, PlayerId, ReqId, ItemId, store, what);
         }
     }
 }

@@ -33,16 +33,16 @@ namespace Hoard.Pure
             var r = new RecoveryResult();
             // Slots in order, newest first: the first usable one is loaded and the later ones are
             // fallbacks.
-            string[] supSegs = { p.Snapshot, p.Old, p.Old2 };
-            var supNames = new[] { ".hoard", ".old", ".old2" };
+            string[] slotPaths = { p.Snapshot, p.Old, p.Old2 };
+            var slotNames = new[] { ".hoard", ".old", ".old2" };
             SnapshotData chosen = null;
             int chosenIndex = -1;
             var oldFiles = new List<KeyValuePair<string, byte[]>>();
 
             // --- the snapshot (three slots) ---
-            for (int i = 0; i < supSegs.Length; i++)
+            for (int i = 0; i < slotPaths.Length; i++)
             {
-                string path = supSegs[i];
+                string path = slotPaths[i];
                 if (!fs.Exists(path)) continue;
                 string name = Path.GetFileName(path);
                 byte[] bytes;
@@ -99,7 +99,7 @@ namespace Hoard.Pure
             var model = chosen != null ? StoreFormat.ToModel(chosen) : new StoreModel();
             // Schema 0 means no snapshot was loaded.
             r.LoadedSchema = chosen != null ? chosen.Schema : (ushort)0;
-            r.Source = chosenIndex >= 0 ? supNames[chosenIndex] : "none";
+            r.Source = chosenIndex >= 0 ? slotNames[chosenIndex] : "none";
             r.SnapshotSeq = model.LastSeq;
             // Slot 0 is `.hoard`, so any other index is a fallback, and the journal must cover the
             // gap up to the newer snapshot.
@@ -295,11 +295,11 @@ namespace Hoard.Pure
             }
             r.LastWrittenSeq = maxSeq;
 
-            var j1 = false;
+            var pastBarrier = false;
             // Any slot at schema 2 or above means the store has already passed the barrier.
-            foreach (var v in r.SnapshotSchemas) if (v >= 2) j1 = true;
+            foreach (var v in r.SnapshotSchemas) if (v >= 2) pastBarrier = true;
             // With no accepted segment, the loaded snapshot's schema decides.
-            r.NeedsBarrier = !j1 && (active != null ? active.Scan.Version == 1 : r.LoadedSchema == 1);
+            r.NeedsBarrier = !pastBarrier && (active != null ? active.Scan.Version == 1 : r.LoadedSchema == 1);
             if (r.NeedsBarrier) r.V1Files = oldFiles;
 
             // --- backfill on a version-1 store only ---

@@ -134,8 +134,8 @@ namespace Hoard.Pure
                         // and to earlier PUTs in this batch.
                         if (Committed.Items.ContainsKey(e.ItemId) || !puts.Add(e.ItemId))
                             return "event " + i + " (" + e.Kind + "): item ID " + e.ItemId + " is already in use";
-                        var place = StoreMissing(e.StoreId, batchStores, bindStores);
-                        if (place != null) return "event " + i + " (" + e.Kind + "): " + place;
+                        var putErr = StoreMissing(e.StoreId, batchStores, bindStores);
+                        if (putErr != null) return "event " + i + " (" + e.Kind + "): " + putErr;
                         break;
                     case EventKind.Take:
                         StoredItem it;

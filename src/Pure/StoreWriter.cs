@@ -248,8 +248,8 @@ namespace Hoard.Pure
         internal void Append(AppendJob job)
         {
             // The field is read once, because the volatile value can be set between two reads.
-            string frozen = ReadOnly;
-            if (frozen != null) { job.Refused = true; job.Error = "the store is read-only: " + frozen; return; }
+            string readOnly = ReadOnly;
+            if (readOnly != null) { job.Refused = true; job.Error = "the store is read-only: " + readOnly; return; }
             {
                 string pending = _migrationPending;
                 if (pending != null)
@@ -437,10 +437,10 @@ namespace Hoard.Pure
         internal void Migrate(MigrationJob job)
         {
             {
-                string frozen = ReadOnly;
+                string readOnly = ReadOnly;
                 // Only read-only is checked here, because _migrationPending is what this job
                 // clears.
-                if (frozen != null) { job.Skipped = true; job.Error = "the store is read-only: " + frozen; return; }
+                if (readOnly != null) { job.Skipped = true; job.Error = "the store is read-only: " + readOnly; return; }
             }
             string stamp = job.Stamp;
             // This tries the stamp, then stamp-2 up to stamp-999, while a set by that name is
@@ -577,7 +577,7 @@ namespace Hoard.Pure
 
         /// <summary>The store-scoped form of the filter: store:12345, a
         /// leading or trailing token. False when there's no store token (or it doesn't
-        /// parse), so a filter like coal still means what it meant before the stores.</summary>
+        /// parse), so a filter like coal is matched as a plain filter.</summary>
         public static bool TryStoreFilter(ref string filter, out uint store)
         {
             store = 0;

@@ -462,8 +462,8 @@ namespace Hoard.Pure
         private string ServedOwner(Requester who, StoreChoice.Choice c)
         {
             if (c.Kind == ViewKind.NoWard) return "";
-            string keyName = c.StoreId >= 0 ? (_store.Committed.Store((uint)c.StoreId)?.OwnerName ?? "") : "";
-            return ServerTxn.OwnerNameOf(c, who.PlayerId, who.Name, keyName);
+            string knownName = c.StoreId >= 0 ? (_store.Committed.Store((uint)c.StoreId)?.OwnerName ?? "") : "";
+            return ServerTxn.OwnerNameOf(c, who.PlayerId, who.Name, knownName);
         }
 
         // ----------------------------------- the claim offer ---
@@ -654,7 +654,7 @@ namespace Hoard.Pure
                 // a window that missed a push is brought up to its
                 // store's committed state
                 if (sub.Stale) { Isolated(kv.Key, sub, () => Refresh(kv.Key, sub)); continue; }
-                Isolated(kv.Key, sub, () => RecheckSub(kv.Key, sub, out long un, out _, out _));
+                Isolated(kv.Key, sub, () => RecheckSub(kv.Key, sub, out _, out _, out _));
             }
         }
 
@@ -688,7 +688,7 @@ namespace Hoard.Pure
         private void SendTables()
         {
             // Each id ReadyPeers gives is used as a connection id.
-            foreach (long pid in _host.ReadyPeers()) SendTable(pid);
+            foreach (long uid in _host.ReadyPeers()) SendTable(uid);
         }
     }
 }

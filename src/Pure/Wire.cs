@@ -332,17 +332,17 @@ namespace Hoard.Pure
                 // A byte that names no MsgType falls through to the default case and throws.
                 var type = (MsgType)r.ReadByte();
 
-                Msg msgr;
+                Msg msg;
                 switch (type)
                 {
                     case MsgType.Hello:
-                        msgr = new HelloMsg();
+                        msg = new HelloMsg();
                         break;
 
                     case MsgType.Open:
                         // Object-initializer assignments run in textual order, so the order of
                         // these lines is the wire order.
-                        msgr = new OpenMsg
+                        msg = new OpenMsg
                         {
                             Vault = ReadPiece(r),
                             CachedEpoch = r.ReadInt32(),
@@ -353,11 +353,11 @@ namespace Hoard.Pure
                         };
                         break;
 
-                    case MsgType.Close: msgr = new CloseMsg(); break;
-                    case MsgType.Detail: msgr = new DetailMsg { ItemIds = ReadIds(r) }; break;
+                    case MsgType.Close: msg = new CloseMsg(); break;
+                    case MsgType.Detail: msg = new DetailMsg { ItemIds = ReadIds(r) }; break;
 
                     case MsgType.Take:
-                        msgr = new TakeMsg
+                        msg = new TakeMsg
                         {
                             ReqId = r.ReadUInt64(),
                             ItemId = r.ReadUInt64(),
@@ -383,20 +383,20 @@ namespace Hoard.Pure
                             // Token comes after the entries on the wire, so it is read only once
                             // the loop has consumed them. The vault was read into a local first
                             // for the same reason.
-                            msgr = new PutMsg { Vault = vault, Entries = entries, Token = r.ReadUInt64() };
+                            msg = new PutMsg { Vault = vault, Entries = entries, Token = r.ReadUInt64() };
                             break;
                         }
 
-                    case MsgType.Ack: msgr = new AckMsg { ReqIds = ReadIds(r) }; break;
-                    case MsgType.Query: msgr = new QueryMsg { ReqIds = ReadIds(r) }; break;
-                    case MsgType.Confirm: msgr = new ConfirmMsg { ReqIds = ReadIds(r) }; break;
+                    case MsgType.Ack: msg = new AckMsg { ReqIds = ReadIds(r) }; break;
+                    case MsgType.Query: msg = new QueryMsg { ReqIds = ReadIds(r) }; break;
+                    case MsgType.Confirm: msg = new ConfirmMsg { ReqIds = ReadIds(r) }; break;
 
                     case MsgType.Forget:
-                        msgr = new ForgetMsg { ReqIds = ReadIds(r) };
+                        msg = new ForgetMsg { ReqIds = ReadIds(r) };
                         break;
 
                     case MsgType.Upgrade:
-                        msgr = new UpgradeMsg
+                        msg = new UpgradeMsg
                         {
                             ReqId = r.ReadUInt64(),
                             FromTier = r.ReadInt32(),
@@ -406,7 +406,7 @@ namespace Hoard.Pure
                         break;
 
                     case MsgType.Claim:
-                        msgr = new ClaimMsg
+                        msg = new ClaimMsg
                         {
                             ReqId = r.ReadUInt64(),
                             Vault = ReadPiece(r),
@@ -416,7 +416,7 @@ namespace Hoard.Pure
                         break;
 
                     case MsgType.History:
-                        msgr = new HistoryMsg { Vault = ReadPiece(r), Token = r.ReadUInt64() };
+                        msg = new HistoryMsg { Vault = ReadPiece(r), Token = r.ReadUInt64() };
                         break;
 
                     case MsgType.Index:
@@ -453,12 +453,12 @@ namespace Hoard.Pure
                             m.Claimable = claimable;
                             m.Vault = ReadPiece(r);
                             m.OpenSeq = r.ReadUInt32();
-                            msgr = m;
+                            msg = m;
                             break;
                         }
 
                     case MsgType.IndexDelta:
-                        msgr = new IndexDeltaMsg
+                        msg = new IndexDeltaMsg
                         {
                             Epoch = r.ReadInt32(),
                             FromRev = r.ReadInt64(),
@@ -479,7 +479,7 @@ namespace Hoard.Pure
                         break;
 
                     case MsgType.OpenRefused:
-                        msgr = new OpenRefusedMsg { Reason = r.ReadString(), Vault = ReadPiece(r), OpenSeq = r.ReadUInt32() };
+                        msg = new OpenRefusedMsg { Reason = r.ReadString(), Vault = ReadPiece(r), OpenSeq = r.ReadUInt32() };
                         break;
 
                     case MsgType.DetailResp:
@@ -490,12 +490,12 @@ namespace Hoard.Pure
                             var items = new DetailItem[n];
                             for (var i = 0; i < n; i++)
                                 items[i] = new DetailItem { ItemId = r.ReadUInt64(), Blob = ReadBytes(r) };
-                            msgr = new DetailRespMsg { Items = items };
+                            msg = new DetailRespMsg { Items = items };
                             break;
                         }
 
                     case MsgType.Granted:
-                        msgr = new GrantedMsg
+                        msg = new GrantedMsg
                         {
                             ReqId = r.ReadUInt64(),
                             ItemId = r.ReadUInt64(),
@@ -505,7 +505,7 @@ namespace Hoard.Pure
                         break;
 
                     case MsgType.Refused:
-                        msgr = new RefusedMsg { ReqId = r.ReadUInt64(), Reason = r.ReadString() };
+                        msg = new RefusedMsg { ReqId = r.ReadUInt64(), Reason = r.ReadString() };
                         break;
 
                     case MsgType.PutResult:
@@ -523,7 +523,7 @@ namespace Hoard.Pure
                                     ItemId = r.ReadUInt64(),
                                     Reason = r.ReadString(),
                                 };
-                            msgr = new PutResultMsg { Results = results };
+                            msg = new PutResultMsg { Results = results };
                             break;
                         }
 
@@ -542,7 +542,7 @@ namespace Hoard.Pure
                                     ItemId = r.ReadUInt64(),
                                     Reason = r.ReadString(),
                                 };
-                            msgr = new QueryRespMsg { Results = results };
+                            msg = new QueryRespMsg { Results = results };
                             break;
                         }
 
@@ -554,12 +554,12 @@ namespace Hoard.Pure
                             var results = new ConfirmResult[n];
                             for (var i = 0; i < n; i++)
                                 results[i] = new ConfirmResult { ReqId = r.ReadUInt64(), Ok = r.ReadBoolean() };
-                            msgr = new ConfirmRespMsg { Results = results };
+                            msg = new ConfirmRespMsg { Results = results };
                             break;
                         }
 
                     case MsgType.UpgradeResp:
-                        msgr = new UpgradeRespMsg
+                        msg = new UpgradeRespMsg
                         {
                             ReqId = r.ReadUInt64(),
                             Ok = r.ReadBoolean(),
@@ -569,7 +569,7 @@ namespace Hoard.Pure
                         break;
 
                     case MsgType.ClaimResp:
-                        msgr = new ClaimRespMsg
+                        msg = new ClaimRespMsg
                         {
                             ReqId = r.ReadUInt64(),
                             Ok = r.ReadBoolean(),
@@ -586,7 +586,7 @@ namespace Hoard.Pure
                             var k = ReadCount(r, minItemBytes: 43);
                             var entries = new HistoryEntry[k];
                             for (var i = 0; i < k; i++) entries[i] = StoreFormat.ReadHistory(r);
-                            msgr = new HistoryRespMsg { Token = token, Total = total, Entries = entries };
+                            msg = new HistoryRespMsg { Token = token, Total = total, Entries = entries };
                             break;
                         }
 
@@ -600,7 +600,7 @@ namespace Hoard.Pure
                 if (ms.Position != ms.Length)
                     throw new InvalidDataException($"{type}: {ms.Length - ms.Position} trailing byte(s)");
 
-                return msgr;
+                return msg;
             }
         }
 
