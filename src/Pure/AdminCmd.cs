@@ -237,7 +237,7 @@ namespace Hoard.Pure
                 StoreInfo s = l.Store;
                 bool show;
                 if (f.Length == 0) show = true;
-                else if (orphans) { var st = StateOf(l); show = st == WardState.Orphan; }
+                else if (orphans) show = StateOf(l) == WardState.Orphan;
                 else show = byId ? s.Owner == pid && s.Owner != 0
                           : s.Owner != 0 && (string.Equals(s.OwnerName, f, StringComparison.OrdinalIgnoreCase) || ownerIds.Contains(s.Owner));
                 if (show) kept.Add(StoreLineText(l, names));

@@ -212,7 +212,7 @@ public readonly struct TierLook : IEquatable<TierLook>
     public override bool Equals(object obj) => obj is TierLook o && Equals(o);
     /// <summary>
     /// Stacks never exceeds 3, so multiplying Group by 8 keeps the fields apart, and every look For
-    /// produces hashes differently.
+    /// produces has its own hash.
     /// </summary>
     public override int GetHashCode() => (Group * 8 + Stacks) * 2 + (Pile ? 1 : 0);
     public override string ToString() => $"group {Group}, {Stacks} stack(s){(Pile ? " + pile" : "")}";

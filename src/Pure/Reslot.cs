@@ -129,7 +129,7 @@ namespace Hoard.Pure
             foreach (var key in keys)
             {
                 // Reverses Key: 20 gives Kind 3, Rarity 2.
-                int i = grid.IndexAt(ShelfMap.CellOf(key / 6, key % 6));
+                int i = grid.IndexAt(ShelfMap.CellOf(key / ShelfMap.ShelfRows, key % ShelfMap.ShelfRows));
                 if (i < 0 || items[i].Class != ShelfClass.Shelf || Key(items[i]) != key) return false;
             }
             // Stray items on shelf cells are tidy only when every loose cell is full.
@@ -151,7 +151,7 @@ namespace Hoard.Pure
         /// <summary>
         /// Unique only for Rarity 0..5: Kind 3 and Rarity 2 give 20.
         /// </summary>
-        private static int Key(in ShelfItem it) { return it.Kind * 6 + it.Rarity; }
+        private static int Key(in ShelfItem it) { return it.Kind * ShelfMap.ShelfRows + it.Rarity; }
 
         /// <summary>Item indices in grid order: by row, then column, then index.</summary>
         private static List<int> GridOrder(List<ShelfItem> items)
@@ -173,7 +173,7 @@ namespace Hoard.Pure
         {
             var soft = ShelfCell.None;
             for (int r = 0; r < h; r++)
-                for (int c = 0; c < 8; c++)
+                for (int c = 0; c < ShelfMap.Width; c++)
                 {
                     var cell = new ShelfCell(c, r);
                     if (taken.Contains(cell)) continue;

@@ -72,7 +72,7 @@ namespace Hoard.Pure
         {
             // The divisor 8 is the column count. Width 570: (570 - 10 - 64 - 8) / 8 = 61. Width
             // 700: 77.25 floors to 77, capped at 70. Narrow panels can yield less than MinSpace.
-            return Math.Min(VanillaSpace, (float)Math.Floor((panelWidth - EdgePad - LabelColumn - SideGap) / 8f));
+            return Math.Min(VanillaSpace, (float)Math.Floor((panelWidth - EdgePad - LabelColumn - SideGap) / ShelfMap.Width));
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ namespace Hoard.Pure
             public float Scale => Space / VanillaSpace;
             public float ElementSide => ElementSize * Scale;
 
-            public float ContentWidth  => LabelColumn + 8f * Space + SideGap;
+            public float ContentWidth  => LabelColumn + ShelfMap.Width * Space + SideGap;
             public float ContentHeight => ShelfLayout.ContentHeight(Space, Rows);
             public float ViewHeight    => PanelHeight - TitleBand - BottomPad;
 
@@ -136,7 +136,7 @@ namespace Hoard.Pure
             public LayoutRect RowLabel(int rarity)   => new LayoutRect(0f, CellY(rarity), LabelColumn, Space);
 
             /// <summary>the blank gap between the shelf block and the loose slots</summary>
-            public LayoutRect Divider => new LayoutRect(0f, HeaderRow + 6f * Space, ContentWidth,
+            public LayoutRect Divider => new LayoutRect(0f, HeaderRow + ShelfMap.ShelfRows * Space, ContentWidth,
                 Rows > ShelfMap.ShelfRows ? LooseGap : 0f);
 
             public override string ToString() =>

@@ -45,8 +45,7 @@ namespace Hoard.Pure
             {
                 // Field order and widths are part of the hash: int, long, int, int, int, 24 bytes
                 // in all. Changing either one changes every key's hash.
-                var h = Fnv.Add(Fnv.Add(Fnv.Add(Fnv.Add(Fnv.Add(Fnv.Offset, Prefab), Creator), Qx), Qy), Qz);
-                return h;
+                return Fnv.Add(Fnv.Add(Fnv.Add(Fnv.Add(Fnv.Add(Fnv.Offset, Prefab), Creator), Qx), Qy), Qz);
             }
         }
 

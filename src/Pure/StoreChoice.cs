@@ -277,8 +277,8 @@ namespace Hoard.Pure
         static Choice Unwarded(long requester, Func<StoreBinding, StoreLookup?> storeOf, WardSettings s)
         {
             // Vanilla mode always opens the shared store with id 0, without a lookup or a refusal.
-            if (s.UnwardedHoards == UnwardedHoards.Vanilla) return new Choice { Kind = ViewKind.Shared, Token = 1UL, Binding = StoreBinding.Shared, StoreId = 0 };
-            var c = new Choice { Kind = ViewKind.Personal, Token = 2UL, Binding = StoreBinding.ForPlayer(requester), Owner = requester };
+            if (s.UnwardedHoards == UnwardedHoards.Vanilla) return new Choice { Kind = ViewKind.Shared, Token = ViewToken.Shared, Binding = StoreBinding.Shared, StoreId = 0 };
+            var c = new Choice { Kind = ViewKind.Personal, Token = ViewToken.Personal, Binding = StoreBinding.ForPlayer(requester), Owner = requester };
             // An unidentified requester is refused before storeOf is called.
             if (requester == 0) { c.Refused = Refusal.Unavailable; return c; }
             StoreLookup? L = storeOf(c.Binding);

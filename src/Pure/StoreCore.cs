@@ -119,7 +119,7 @@ namespace Hoard.Pure
                 // A blob that can't be parsed is a problem, and the verifier is not called on it.
                 if (!ItemBlob.TryParse(blob, out var p, out var err)) { _problems.Add(what + ": can't be read (" + err + "), " + blob.Length + " B"); return; }
                 // A newer item format is only noted and kept, never handed to the verifier.
-                if (p.Opaque) { _opaque++; _notes.Add(what + ": item format " + p.Version + " (newer than " + 109 + ")"); return; }
+                if (p.Opaque) { _opaque++; _notes.Add(what + ": item format " + p.Version + " (newer than " + ItemBlob.KnownVersion + ")"); return; }
                 KeyValuePair<VerifyKind, string> v;
                 // A verifier that throws is counted as a problem instead of breaking the frame
                 // loop.

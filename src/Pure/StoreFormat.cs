@@ -394,8 +394,8 @@ namespace Hoard.Pure
             // are added.
             long total = r.ReadInt64();
             int count = r.ReadUInt16();
-            if (count > 100)
-                throw new InvalidDataException($"store {st.Id}: {count} History entries, more than {100}");
+            if (count > HistoryEntry.Max)
+                throw new InvalidDataException($"store {st.Id}: {count} History entries, more than {HistoryEntry.Max}");
             for (int i = 0; i < count; i++) st.History.Add(ReadHistory(r));
             st.HistoryTotal = total; // after the entries, which set it as a side effect
             return st;

@@ -24,11 +24,11 @@ public static class UpgradeRules
         if (table == null) throw new ArgumentNullException(nameof(table));
         // Out-of-range tiers are clamped, so -2 reads as tier 0 and 9 as tier 7, which then
         // reports the maximum.
-        var t = Math.Max(0, Math.Min(tier, 7));
+        var t = Math.Max(0, Math.Min(tier, TierTable.MaxTier));
         // Next tier and slots mirror the current tier until a reachable next tier is found, so
         // early returns still carry usable values.
         var s = new UpgradeState { Tier = t, NextTier = t, Slots = table.SlotsFor(t), NextSlots = table.SlotsFor(t) };
-        if (t >= 7) { s.Reason = "$hoard_upgrade_max"; return s; }
+        if (t >= TierTable.MaxTier) { s.Reason = "$hoard_upgrade_max"; return s; }
         int next = t + 1;
         s.NextTier = next;
         if (!table.CanReach(next)) { s.Reason = "$hoard_upgrade_invalid"; return s; }
