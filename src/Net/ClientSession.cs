@@ -160,7 +160,7 @@ namespace Hoard.Net
         private static readonly DepositHold<ItemDrop.ItemData> Hold = new DepositHold<ItemDrop.ItemData>();
 
         /// <summary>
-        /// Deposits the server was told about: sent, not yet reconciled.
+        /// Grants and returned deposits waiting for room in the inventory.
         /// </summary>
         public static int HeldGrants => _txn?.Held ?? 0;
 
@@ -171,7 +171,7 @@ namespace Hoard.Net
         public static int Depositing => _txn?.Depositing ?? 0;
 
         /// <summary>
-        /// Whether this stack is still being deposited.
+        /// Whether a take of this row's item is still waiting for its answer.
         /// </summary>
         public static bool IsTaking(ulong itemId)
         {
@@ -655,9 +655,9 @@ namespace Hoard.Net
             }
 
             // Ids go out at most 64 per message. For example, 150 ids send 64, 64 and 22.
-            for (int i = 0; i < unanswered.Count; i += 64)
+            for (int i = 0; i < unanswered.Count; i += ViewServer.MaxDetailIds)
             {
-                var part = unanswered.GetRange(i, Math.Min(64, unanswered.Count - i));
+                var part = unanswered.GetRange(i, Math.Min(ViewServer.MaxDetailIds, unanswered.Count - i));
                 Rpc.ToServer(new DetailMsg { ItemIds = part.ToArray() });
             }
         }
@@ -851,9 +851,9 @@ namespace Hoard.Net
                             again.Add(id);
                         }
                     }
-                    for (int i = 0; i < again.Count; i += 64)
+                    for (int i = 0; i < again.Count; i += ViewServer.MaxDetailIds)
                     {
-                        var part = again.GetRange(i, Math.Min(64, again.Count - i));
+                        var part = again.GetRange(i, Math.Min(ViewServer.MaxDetailIds, again.Count - i));
                         Rpc.ToServer(new DetailMsg { ItemIds = part.ToArray() });
                     }
 
@@ -1314,8 +1314,7 @@ namespace Hoard.Net
 
             _writerWaitLogged = false;
 
-            JournalLoad load = _writer.LoadNow(_journalPath);
-            OnLoaded(txn, load);
+            OnLoaded(txn, _writer.LoadNow(_journalPath));
         }
 
         // An inventory call threw during a step: logged, thinned out after the first ten.

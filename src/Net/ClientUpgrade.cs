@@ -42,15 +42,15 @@ namespace Hoard.Net
             {
                 // Read and cleared together, so a shortfall from one payment is never shown for a
                 // later upgrade.
-                string took = _shortNotice;
+                string shortNotice = _shortNotice;
                 _shortNotice = null;
-                if (took != null) Log.Warn("txn", "UPGRADE to tier " + tier + " confirmed by the server; " + what);
+                if (shortNotice != null) Log.Warn("txn", "UPGRADE to tier " + tier + " confirmed by the server; " + what);
                 else Log.Info("txn", "UPGRADE to tier " + tier + " confirmed by the server; " + what);
                 // Applied only while the view the request was made from is still open (same
                 // token). Math.Max keeps a late confirmation from lowering a tier already shown
                 // higher.
                 if (ClientSession.IsOpen && ClientSession.View.Token == token) ClientSession.OnTier(Math.Max(ClientSession.Tier, tier));
-                ClientSession.RaiseNotice(took != null ? took : "$hoard_upgrade_done");
+                ClientSession.RaiseNotice(shortNotice != null ? shortNotice : "$hoard_upgrade_done");
             };
             return c;
         }

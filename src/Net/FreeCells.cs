@@ -28,7 +28,7 @@ namespace Hoard.Net
                 {
                     // The current row is scanned for a slot-mapped cell before its cells are
                     // counted, so the row where mapping starts already counts only quick cells.
-                    if (!haveFirst) for (int x = 0; x < w && !haveFirst; x++) haveFirst = _slotAt(inv, new Vector2i(x, y), out int fs);
+                    if (!haveFirst) for (int x = 0; x < w && !haveFirst; x++) haveFirst = _slotAt(inv, new Vector2i(x, y), out int slot);
                     for (int x = 0; x < w; x++)
                     {
                         if (inv.GetItemAt(x, y) != null) continue;

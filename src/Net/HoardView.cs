@@ -12,7 +12,7 @@ namespace Hoard.Net
         /// <summary>The vault's tier and capacity.</summary>
         public int Tier;
         public int Capacity;
-        /// <summary>The store's total withdrawn-history size, as the server reported it.</summary>
+        /// <summary>The store's total history size, as the server reported it.</summary>
         public long HistoryTotal;
         /// <summary>
         /// Tier, Capacity and HistoryTotal are not compared, so a change in only those is still the

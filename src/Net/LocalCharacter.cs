@@ -9,7 +9,7 @@ using ItemData = ItemDrop.ItemData;
 
 namespace Hoard.Net
 {
-    /// <summary>The live player's inventory, for ServerHandler, on the main thread.</summary>
+    /// <summary>The live player's inventory, for the client transaction, on the main thread.</summary>
     internal sealed class LocalCharacter : IClientInventory<ItemData>
     {
         /// <summary>

@@ -253,10 +253,10 @@ namespace Hoard.Net
             {
                 Player player = Player.m_localPlayer;   // the host's own client is the peer, but its session is the ZDO ID
                 if (player == null) return false;
-                long id0 = player.GetPlayerID();
+                long playerId = player.GetPlayerID();
                 // A player ID of 0 counts as no identity yet, so the message waits.
-                if (id0 == 0) return false;
-                sender = new Sender(uid, id0, player.GetPlayerName(), player.transform.position);
+                if (playerId == 0) return false;
+                sender = new Sender(uid, playerId, player.GetPlayerName(), player.transform.position);
                 return true;
             }
             ZNetPeer peer = ZNet.instance.GetPeer(uid);

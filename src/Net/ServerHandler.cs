@@ -7,7 +7,7 @@ namespace Hoard.Net
 {
     /// Glue between the pure <see cref="Pure.ViewServer"/> (which decides), the
     /// <see cref="Store.WorldStore"/> (which journals and snapshots), and the
-    /// outside world (mods moving items, Jotunn sending packages).  Every host
+    /// outside world (mods moving items, the game's routed RPCs sending packages).  Every host
     /// callback from the view server is the literal body of the server half of
     /// the view protocol — the decision-to-side-effect mapping that must stay in
     /// one place.
@@ -29,7 +29,7 @@ namespace Hoard.Net
         /// <summary>
         /// Realtime deadline for the next sweep; it starts at zero, so the first Poll sweeps.
         /// </summary>
-        private float _nextPoll;
+        private float _nextSweep;
 
         /// <summary>Where a request from a sender at a vault lands; defaults to <see cref="DefaultTarget"/>.</summary>
         internal Func<Sender, Pure.PieceRef, Pure.StoreTarget> TargetFor;
@@ -118,8 +118,8 @@ namespace Hoard.Net
             View.Tick();
             // Example: a sweep at 10.0 s sets the deadline to 11.0 s, so calls at 10.2 and 10.9
             // only tick.
-            if (Time.realtimeSinceStartup < _nextPoll) return;
-            _nextPoll = Time.realtimeSinceStartup + 1f;
+            if (Time.realtimeSinceStartup < _nextSweep) return;
+            _nextSweep = Time.realtimeSinceStartup + 1f;
             View.Sweep();
         }
 
