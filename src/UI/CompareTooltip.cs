@@ -173,8 +173,8 @@ sealed class CompareTooltip
     void Arrange(RectTransform window, float rowTop, Pane? b)
     {
         Pane a = _a!;
-        Vector3[] noc = new Vector3[4];
-        window.GetWorldCorners(noc);
+        Vector3[] corners = new Vector3[4];
+        window.GetWorldCorners(corners);
         // 8 canvas units converted to world units through the window's scale.
         float gap = 8f * window.lossyScale.x;
 
@@ -189,7 +189,7 @@ sealed class CompareTooltip
         Rect bRect = b != null ? WorldRect(b.Box) : default;
         // Both boxes side by side, e.g. 300 + 8 + 280 = 588.
         float width = aRect.width + (b != null ? gap + bRect.width : 0f);
-        float left = noc[2].x + gap; // beside the window it would hide
+        float left = corners[2].x + gap; // beside the window it would hide
         // Too wide for the right edge, the pair slides left but no further than 4 from the left
         // edge. With screen 1920, width 588 and left 1500, left becomes 1328.
         if (left + width > Screen.width - 4f)

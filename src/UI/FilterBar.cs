@@ -25,7 +25,7 @@ namespace Hoard.UI
         private readonly QuerySpec _spec;
 
         private readonly TMP_InputField _search;
-        private readonly Button[] _chips = new Button[6];
+        private readonly Button[] _chips = new Button[ElUi.RarityCount];
         private readonly Button _type, _biome, _more, _clear;
 
         private readonly RectTransform _drawer;
@@ -307,8 +307,8 @@ namespace Hoard.UI
             {
                 // Steps by one slot width plus the 12 gap; with one draft and w = 292 the add
                 // button sits at x = 304.
-                float add = _slots[0].Root.sizeDelta.x;
-                UiKit.Place(_addStat, _drafts.Count * (add + 12f), RowH + 8f, 110f, RowH);
+                float slotW = _slots[0].Root.sizeDelta.x;
+                UiKit.Place(_addStat, _drafts.Count * (slotW + 12f), RowH + 8f, 110f, RowH);
             }
         }
 

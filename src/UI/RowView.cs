@@ -24,7 +24,7 @@ namespace Hoard.UI
         private static readonly Color HoverColor = new Color(0.45f, 0.33f, 0.16f, 0.5f);
         private static readonly Color SelectColor = new Color(0.65f, 0.45f, 0.18f, 0.6f);
 
-        private readonly TMP_Text[] _cells = new TMP_Text[5];
+        private readonly TMP_Text[] _cells = new TMP_Text[RowList.Cells];
         private IRowHost _host;
         private Image _bg;
         private Image _bar;
@@ -44,13 +44,13 @@ namespace Hoard.UI
             _icon.preserveAspect = true;
             UiKit.Place(_icon, 6f, 2f, h - 4f, h - 4f);
             // Cell 0 holds the name and is drawn one size larger than the other four.
-            for (var i = 0; i < 5; i++) _cells[i] = kit.Text(transform, "c" + i, i == 0 ? 17f : 15f, TextAlignmentOptions.MidlineLeft, null);
+            for (var i = 0; i < RowList.Cells; i++) _cells[i] = kit.Text(transform, "c" + i, i == 0 ? 17f : 15f, TextAlignmentOptions.MidlineLeft, null);
         }
 
         internal void Columns(float[] x, float[] w, bool[] on)
         {
             var icon = 32f;
-            for (var i = 0; i < 5; i++)
+            for (var i = 0; i < RowList.Cells; i++)
             {
                 var r = _cells[i];
                 // Cell 0 starts past the 32-wide icon plus a 6 gap. For example, x[0] = 10 and

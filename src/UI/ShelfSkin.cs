@@ -72,11 +72,11 @@ namespace Hoard.UI
             var done = new List<(MethodBase original, MethodInfo replacement)>();
             try
             {
-                var updatePrefix = AccessTools.Method(typeof(ShelfSkin), nameof(UpdateInventoryPostfix)) ?? throw new MissingMethodException("ShelfSkin.UpdateInventoryPostfix");
+                var updatePostfix = AccessTools.Method(typeof(ShelfSkin), nameof(UpdateInventoryPostfix)) ?? throw new MissingMethodException("ShelfSkin.UpdateInventoryPostfix");
                 // Runs last among postfixes so the shelf frames cells that other patches have
                 // already finished changing.
-                harmony.Patch(updateMi, postfix: new HarmonyMethod(updatePrefix, Priority.Last));
-                done.Add((updateMi, updatePrefix));
+                harmony.Patch(updateMi, postfix: new HarmonyMethod(updatePostfix, Priority.Last));
+                done.Add((updateMi, updatePostfix));
 
                 var showPrefix = AccessTools.Method(typeof(ShelfSkin), nameof(ShowPrefix)) ?? throw new MissingMethodException("ShelfSkin.ShowPrefix");
                 harmony.Patch(showMi, prefix: new HarmonyMethod(showPrefix));

@@ -134,13 +134,13 @@ namespace Hoard.UI
         {
             var containerObj = gui.m_container.gameObject;
             var parent = gui.m_crafting.parent;
-            bool src = containerObj.activeSelf;
-            if (src) containerObj.SetActive(false);   // an inactive prefab clones inert; the clone stays off below
+            bool wasActive = containerObj.activeSelf;
+            if (wasActive) containerObj.SetActive(false);   // an inactive prefab clones inert; the clone stays off below
             GameObject root;
             // The finally puts the source panel back to active even if Instantiate throws. The
             // clone keeps the inactive state it was copied with.
             try { root = UnityEngine.Object.Instantiate(containerObj, parent, false); }
-            finally { if (src) containerObj.SetActive(true); }
+            finally { if (wasActive) containerObj.SetActive(true); }
 
             root.name = "hoard_window";
             root.transform.SetSiblingIndex(gui.m_crafting.GetSiblingIndex() + 1); // above what the window lies on
@@ -148,7 +148,7 @@ namespace Hoard.UI
             // Twin must run before Strip. It follows sibling indexes taken from the untouched
             // original, and Strip's deletions shift the indexes inside the clone.
             var title = Twin(containerObj.transform, root.transform, gui.m_containerName != null ? gui.m_containerName.transform : null);
-            var showAll = Twin(containerObj.transform, root.transform, gui.m_takeAllButton != null ? gui.m_takeAllButton.transform : null);
+            var takeAll = Twin(containerObj.transform, root.transform, gui.m_takeAllButton != null ? gui.m_takeAllButton.transform : null);
             var stackAll = Twin(containerObj.transform, root.transform, gui.m_stackAllButton != null ? gui.m_stackAllButton.transform : null);
             var bar = Twin(containerObj.transform, root.transform, gui.ContainerGrid != null && gui.ContainerGrid.m_scrollbar != null ? gui.ContainerGrid.m_scrollbar.transform : null);
 
@@ -157,14 +157,14 @@ namespace Hoard.UI
             if (title == null || title.GetComponent<TMP_Text>() == null)
                 throw new InvalidOperationException("the container panel's title text wasn't found");
 
-            Strip(root, new[] { title, showAll, stackAll, bar });
+            Strip(root, new[] { title, takeAll, stackAll, bar });
 
             var ui = root.AddComponent<WindowView>();
             ui.Init(gui, root, title.GetComponent<TMP_Text>(),
-                showAll != null ? showAll.GetComponent<Button>() : null,
+                takeAll != null ? takeAll.GetComponent<Button>() : null,
                 stackAll != null ? stackAll.GetComponent<Button>() : null,
                 bar != null ? bar.GetComponent<Scrollbar>() : null);
-            Log.Info("ui", "Hoard window built from the vanilla container panel (buttons " + (showAll != null && stackAll != null ? "ok" : "flat") +
+            Log.Info("ui", "Hoard window built from the vanilla container panel (buttons " + (takeAll != null && stackAll != null ? "ok" : "flat") +
                 ", scrollbar " + (bar != null ? "ok" : "own") + ", tooltips " + (ui._tooltipPrefab != null ? "ok" : "off") + ")");
             return ui;
         }
@@ -267,8 +267,8 @@ namespace Hoard.UI
 
             foreach (string n in new[] { "Darken", "Bkg", "selected_frame" })
             {
-                var made = _rt.Find(n);
-                if (made != null) foreach (var g in made.GetComponentsInChildren<Graphic>(true)) g.raycastTarget = false;
+                var found = _rt.Find(n);
+                if (found != null) foreach (var g in found.GetComponentsInChildren<Graphic>(true)) g.raycastTarget = false;
             }
             var catcher = UiKit.Image(_rt, "catcher", new Color(0, 0, 0, 0), true);
             UiKit.Stretch((RectTransform)catcher.transform, 0f, 0f, 0f, 0f);
@@ -442,16 +442,16 @@ namespace Hoard.UI
             bool noted = _wardNote.text.Length > 0;
             if (_tabsShown | noted)
             {
-                float w = Pad;
+                float noteX = Pad;
                 if (_tabsShown)
                 {
                     UiKit.Place(_tabItems, Pad, headerH, 104f, 26f);
                     UiKit.Place(_tabHistory, 122f, headerH, 104f, 26f);
-                    w = 238f;
+                    noteX = 238f;
                 }
                 // The ward note fills the rest of the band: 846 - 238 = 608 wide beside the tabs,
                 // or 832 without them.
-                UiKit.Place(_wardNote, w, headerH, 846f - w, 26f);
+                UiKit.Place(_wardNote, noteX, headerH, 846f - noteX, 26f);
                 headerH += 30f;
             }
             _wardNote.gameObject.SetActive(noted);
@@ -464,9 +464,9 @@ namespace Hoard.UI
             }
 
             float footerTop = 566f;
-            bool blocked = _footer.text.Length > 0;
-            if (blocked) { UiKit.Place(_footer, Pad, 548f, 832f, 20f); footerTop -= 20f; }
-            _footer.gameObject.SetActive(blocked);
+            bool hasFooter = _footer.text.Length > 0;
+            if (hasFooter) { UiKit.Place(_footer, Pad, 548f, 832f, 20f); footerTop -= 20f; }
+            _footer.gameObject.SetActive(hasFooter);
 
             UiKit.Place(_itemsPage, 0f, headerH, W, footerTop - headerH);
 
@@ -481,7 +481,7 @@ namespace Hoard.UI
             float listH = (footerTop - headerH) - listTop;
             // The list height is rounded down to a multiple of 32, and is never below 32. With no
             // bands and the drawer shut: 566 - 74 - 64 = 428, which becomes 416.
-            listH = Mathf.Max(32f, Mathf.Floor(listH / 32f) * 32f);
+            listH = Mathf.Max(RowList.RowHeight, Mathf.Floor(listH / RowList.RowHeight) * RowList.RowHeight);
             UiKit.Place(_viewport, innerLeft, listTop, innerWidth, listH);
 
             if (_scroll != null)
@@ -613,7 +613,7 @@ namespace Hoard.UI
             var player = Extent(_gui.m_player, par);
             // When no visible rectangle is found under the player panel, its own rect stands in.
             if (!player.Valid) player = Box(_gui.m_player, par);
-            var pool = Box(_gui.m_container, par);
+            var chest = Box(_gui.m_container, par);
 
             _obstacles.Clear();
             if (_gui.m_crafting != null) Collect(_gui.m_crafting, par, _obstacles);
@@ -621,7 +621,7 @@ namespace Hoard.UI
 
             // The configured scale is kept within 0.5 to 2 before placing.
             float factor = Mathf.Clamp(Cfg.UiScale.Value, 0.5f, 2f);
-            var p = UiLogic.PlaceWindow(W, H, factor, space, player, pool, _obstacles, Margin, 8f);
+            var p = UiLogic.PlaceWindow(W, H, factor, space, player, chest, _obstacles, Margin, 8f);
             // An unchanged placement only restores the stored position. This undoes any follow
             // offset applied while the panels were moving.
             if (!force && _hasPlaced && !p.Differs(_placed))
@@ -1304,11 +1304,11 @@ namespace Hoard.UI
                 ? UiKit.L("$KEY_TabLeft") + " " + UiKit.L(_tab == WindowTab.Items ? "$hoard_ui_tab_history" : "$hoard_ui_tab_items") +
                   "   " + UiKit.L("$KEY_TabRight") + " " + UiKit.L("$hoard_ui_pad_switch")
                 : UiKit.L("$KEY_TabLeft") + "/" + UiKit.L("$KEY_TabRight") + " " + UiKit.L("$hoard_ui_pad_switch");
-            string jump = UiKit.L("$KEY_ButtonB") + " " + UiKit.L("$hoard_ui_pad_close");
-            if (_tab == WindowTab.History) return tabs + "   " + jump;
+            string close = UiKit.L("$KEY_ButtonB") + " " + UiKit.L("$hoard_ui_pad_close");
+            if (_tab == WindowTab.History) return tabs + "   " + close;
             string take = UiKit.L(_ties.ClaimSelected >= 0 ? "$hoard_claim_button" : "$hoard_ui_pad_take");
             return UiKit.L("$KEY_ButtonA") + " " + take + "   " + UiKit.L("$KEY_ButtonX") + " " + UiKit.L("$hoard_ui_pad_deposit") +
-                   "   " + UiKit.L("$KEY_ButtonY") + " " + UiKit.L("$hoard_ui_pad_sort") + "   " + tabs + "   " + jump;
+                   "   " + UiKit.L("$KEY_ButtonY") + " " + UiKit.L("$hoard_ui_pad_sort") + "   " + tabs + "   " + close;
         }
 
         // - Input blocking, hover and tooltips ----------------------------------------------------
