@@ -179,7 +179,7 @@ namespace Hoard.Pieces
 		}
 
 		/// <summary>
-		/// Patches WearNTear.ApplyDamage with a prefix at priority 800 that skips it for Hoard pieces.
+		/// Patches WearNTear.ApplyDamage with a prefix at Priority.First that skips it for Hoard pieces.
 		/// Returns null on success, else the reason.
 		/// </summary>
 		public static string Patch( Harmony harmony )
@@ -187,9 +187,8 @@ namespace Hoard.Pieces
 			MethodInfo method;
 			try { method = Bind.Method(typeof(WearNTear), "ApplyDamage", new Type[] { typeof(float), typeof(HitData) }, typeof(bool), false); }
 			catch(Exception e) { return "binding failed: " + Log.Innermost(e); }
-			// Harmony priority 800 is its "First" level, so this prefix runs before
-			// default-priority prefixes.
-			harmony.Patch(method, prefix: new HarmonyMethod(AccessTools.Method(typeof(Immunity), "ApplyDamagePrefix"), 800));
+			// Priority.First, so this prefix runs before default-priority prefixes.
+			harmony.Patch(method, prefix: new HarmonyMethod(AccessTools.Method(typeof(Immunity), "ApplyDamagePrefix"), Priority.First));
 			return null;
 		}
 

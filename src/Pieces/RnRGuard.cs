@@ -53,10 +53,9 @@ namespace Hoard.Pieces
 			{
 				MethodInfo method = Bind.Method(reclaimer, "RecycleInventoryForAllRecipes",
 					new[] { typeof(Inventory), typeof(string), typeof(Player) }, typeof(void), true);
-				// Priority 800 is Harmony's "First", so the guard runs before default-priority
-				// prefixes.
+				// Priority.First, so the guard runs before default-priority prefixes.
 				harmony.Patch(method, prefix: new HarmonyMethod(
-					AccessTools.Method(typeof(RnRGuard), nameof(Prefix)), priority: 800));
+					AccessTools.Method(typeof(RnRGuard), nameof(Prefix)), priority: Priority.First));
 				return null;
 			}
 			catch(Exception e) { return Log.Innermost(e); }

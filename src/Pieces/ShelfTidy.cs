@@ -63,9 +63,9 @@ namespace Hoard.Pieces
 
                 var setInUse = Bind.Method(typeof(Container), "SetInUse", new[] { typeof(bool) },
                     typeof(void), false);
-                // Priority 800 runs this prefix ahead of prefixes at normal priority.
+                // Priority.First runs this prefix ahead of prefixes at normal priority.
                 harmony.Patch(setInUse, prefix: new HarmonyMethod(AccessTools.Method(typeof(ShelfTidy),
-                    nameof(SetInUsePrefix)), 800));
+                    nameof(SetInUsePrefix)), Priority.First));
             }
             catch (Exception e) { return Log.Innermost(e); }
 
@@ -250,7 +250,7 @@ namespace Hoard.Pieces
                 if (sortInternal == null)
                     throw new MissingMethodException($"{sortModule.Name}.SortInternal(Inventory, UserConfig) not found");
                 harmony.Patch(sortInternal, prefix: new HarmonyMethod(AccessTools.Method(typeof(ShelfTidy),
-                    nameof(SortPrefix)), 800));
+                    nameof(SortPrefix)), Priority.First));
                 return null;
             }
             catch (Exception e) { return Log.Innermost(e); }
