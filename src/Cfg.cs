@@ -73,8 +73,8 @@ internal static class Cfg
             "The Hoard's build cost: Prefab:amount, comma-separated; - for free.");
         RuneCacheBuildCost = file.Bind(PiecesSection, "RuneCacheBuildCost", "FineWood:10, DustMagic:5",
             "The Rune Cache's build cost: Prefab:amount, comma-separated; - for free.");
-        RuneCacheFreeRows = file.Bind(PiecesSection, "RuneCacheFreeRows", 2,
-            new ConfigDescription("Free rows under the Rune Cache's six shelf rows.", new AcceptableValueRange<int>(0, 8)));
+        RuneCacheFreeRows = file.Bind(PiecesSection, "RuneCacheFreeRows", ShelfMap.DefaultFreeRows,
+            new ConfigDescription("Free rows under the Rune Cache's six shelf rows.", new AcceptableValueRange<int>(ShelfMap.MinFreeRows, ShelfMap.MaxFreeRows)));
         RuneCacheTableRange = file.Bind(PiecesSection, "RuneCacheTableRange", 10f,
             new ConfigDescription("How close (metres) an enchanting table must be to build a Rune Cache.", new AcceptableValueRange<float>(1f, 50f)));
 

@@ -170,7 +170,8 @@ internal static class Loc
         t["hoard_runecache_desc"] = "A wardrobe with a shelf slot for every enchanting material " +
             "(one stack each) and loose slots for shard stones and etched runestones. " +
             "Build near an enchanting table.";
-        // Shelf layout (RuneCacheLogic.UiText): $1 the material name, $2 the other material's.
+        // Shelf layout (ShelfRules' refusal tokens, ShelfSkinView's labels): $1 the material name,
+        // $2 the other material's.
         t["hoard_shelf_full"] = "$1: its shelf slot is full.";
         t["hoard_shelf_blocked"] = "$1: its shelf slot holds $2. Move it out first.";
         t["hoard_shelf_otherstack"] = "$1: its shelf slot holds a stack that can't merge with this one.";

@@ -31,13 +31,13 @@ namespace Hoard.Pieces
 		/// </summary>
 		public static void ApplyCost( bool vault, string why )
 		{
-			GameObject enabled = vault ? VaultPiece.Prefab : RuneCachePiece.Prefab;
+			GameObject go = vault ? VaultPiece.Prefab : RuneCachePiece.Prefab;
 			// An empty ObjectDB would make every item look missing and force the default fallback,
 			// so nothing is mapped yet.
-			if(enabled == null || ObjectDB.instance == null || ObjectDB.instance.m_items.Count == 0) return;
+			if(go == null || ObjectDB.instance == null || ObjectDB.instance.m_items.Count == 0) return;
 			string note;
 			List<Cost> costs = Resolve(vault ? Cfg.HoardBuildCost : Cfg.RuneCacheBuildCost, out note);
-			Piece prefab = enabled.GetComponent<Piece>();
+			Piece prefab = go.GetComponent<Piece>();
 			// The prefab covers future builds, and the loop below covers pieces already placed.
 			prefab.m_resources = Requirements(costs);
 			int live = 0;

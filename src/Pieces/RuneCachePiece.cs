@@ -24,12 +24,12 @@ namespace Hoard.Pieces
 		public static void Register( IFeature feature, bool rulesReady )
 		{
 			// The piece is registered either way, but it is only enabled when both hold.
-			bool tokenReady = Health.CoreOk && rulesReady;
+			bool buildable = Health.CoreOk && rulesReady;
 			PieceConfig cfg = new PieceConfig
 			{
 				Name = "$hoard_runecache", Description = "$hoard_runecache_desc",
 				PieceTable = PieceTables.Hammer, Category = PieceCategories.Misc,
-				Requirements = PieceKit.Requirements(Cfg.RuneCacheBuildCost), Enabled = tokenReady
+				Requirements = PieceKit.Requirements(Cfg.RuneCacheBuildCost), Enabled = buildable
 			};
 			CustomPiece cp = new CustomPiece("hoard_runecache", "piece_chest_warderobe", cfg);
 			GameObject go = cp.PiecePrefab;
@@ -53,7 +53,7 @@ namespace Hoard.Pieces
 			// An empty cache stays in place instead of being removed.
 			cont.m_autoDestroyEmpty = false;
 			// The width is fixed at 8, and only the height follows the free-rows setting.
-			cont.m_width = 8;
+			cont.m_width = ShelfMap.Width;
 			cont.m_height = ShelfMap.Height(Cfg.RuneCacheFreeRows.Value);
 			ZNetView nview = go.GetComponent<ZNetView>();
 			if(nview != null) nview.m_persistent = true;
@@ -73,7 +73,7 @@ namespace Hoard.Pieces
 				"hoard_runecache", Cfg.RuneCacheTableRange.Value, "piece_chest_warderobe", stripped, cont.m_width, cont.m_height, Cfg.RuneCacheFreeRows.Value,
 				PieceKit.Describe(cfg.Requirements),
 				cont.m_open != null && cont.m_closed != null ? cont.m_open.name + "/" + cont.m_closed.name : "none",
-				immune, tokenReady ? "" : "; NOT buildable (" + (Health.CoreOk ? "its rules are off" : "Hoard is off") + ")"));
+				immune, buildable ? "" : "; NOT buildable (" + (Health.CoreOk ? "its rules are off" : "Hoard is off") + ")"));
 		}
 	}
 }

@@ -164,7 +164,7 @@ namespace Hoard.Pieces
 
         public static string Patch(Harmony harmony)
         {
-            System.Reflection.MethodInfo original, removePostfixOriginal, rpcRemoveOriginal, dropItemOriginal,
+            System.Reflection.MethodInfo awakeOriginal, removePostfixOriginal, rpcRemoveOriginal, dropItemOriginal,
                 addItemOriginal, addItemAtOriginal, moveOriginal, moveAtOriginal, canAddOriginal, havePostfixOriginal;
 
             System.Reflection.MethodInfo messageOriginal = null;
@@ -175,7 +175,7 @@ namespace Hoard.Pieces
                 System.Type itemType = typeof(ItemDrop.ItemData);
                 // Every required target is bound before anything is patched, so a missing method
                 // leaves the game unpatched.
-                original = Bind.Method(typeof(Container), "Awake", Type.EmptyTypes, typeof(void), false);
+                awakeOriginal = Bind.Method(typeof(Container), "Awake", Type.EmptyTypes, typeof(void), false);
                 removePostfixOriginal = Bind.Method(typeof(Container), "CanBeRemoved", Type.EmptyTypes, typeof(bool), false);
                 rpcRemoveOriginal = Bind.Method(typeof(WearNTear), "RPC_Remove", new Type[] { typeof(long), typeof(bool) }, typeof(void), false);
                 dropItemOriginal = Bind.Method(typeof(InventoryGrid), "DropItem", new Type[] { typeof(Inventory), itemType, typeof(int), typeof(Vector2i) }, typeof(bool), false);
@@ -196,7 +196,7 @@ namespace Hoard.Pieces
             // Player.Message is optional. Without it only the hint texts are lost, not the rules.
             try { messageOriginal = Bind.Method(typeof(Player), "Message", new Type[] { typeof(MessageHud.MessageType),
                 typeof(string), typeof(int), typeof(Sprite), typeof(bool) }, typeof(void), false); }
-            catch (Exception m) { messageSkip = Log.Innermost(m); }
+            catch (Exception e) { messageSkip = Log.Innermost(e); }
 
             // Apply records every patch it installs; undo them all rather
             // than leave the half-built set in place.
@@ -204,20 +204,20 @@ namespace Hoard.Pieces
                 new List<(System.Reflection.MethodBase, System.Reflection.MethodInfo)>();
             try
             {
-                Apply(harmony, applied, original, null, "ContainerAwakePostfix");
+                Apply(harmony, applied, awakeOriginal, null, "ContainerAwakePostfix");
                 Apply(harmony, applied, removePostfixOriginal, null, "CanBeRemovedPostfix");
-                Apply(harmony, applied, rpcRemoveOriginal, "RpcRemovePrefix", null, priority: 800);
-                // Priority 800 is Harmony's Priority.First, so these prefixes run ahead of other
+                Apply(harmony, applied, rpcRemoveOriginal, "RpcRemovePrefix", null, priority: Priority.First);
+                // Priority.First, so these prefixes run ahead of other
                 // mods' prefixes at normal priority.
-                Apply(harmony, applied, dropItemOriginal, "DropItemPrefix", null, priority: 800);
+                Apply(harmony, applied, dropItemOriginal, "DropItemPrefix", null, priority: Priority.First);
                 // The finalizer is installed separately so it runs even when the original or
                 // another patch throws. Otherwise the judged scope would stay open.
                 Apply(harmony, applied, dropItemOriginal, null, null, finalizer: "DropItemFinalizer");
-                Apply(harmony, applied, addItemOriginal, "AddItemPrefix", null, priority: 800);
-                Apply(harmony, applied, addItemAtOriginal, "AddItemAtPrefix", null, priority: 800);
-                Apply(harmony, applied, moveOriginal, "MoveItemToThisPrefix", null, priority: 800);
-                Apply(harmony, applied, moveAtOriginal, "MoveItemToThisAtPrefix", null, priority: 800);
-                Apply(harmony, applied, canAddOriginal, "CanAddItemPrefix", null, priority: 800);
+                Apply(harmony, applied, addItemOriginal, "AddItemPrefix", null, priority: Priority.First);
+                Apply(harmony, applied, addItemAtOriginal, "AddItemAtPrefix", null, priority: Priority.First);
+                Apply(harmony, applied, moveOriginal, "MoveItemToThisPrefix", null, priority: Priority.First);
+                Apply(harmony, applied, moveAtOriginal, "MoveItemToThisAtPrefix", null, priority: Priority.First);
+                Apply(harmony, applied, canAddOriginal, "CanAddItemPrefix", null, priority: Priority.First);
                 Apply(harmony, applied, havePostfixOriginal, null, "HaveRequirementsPostfix");
             }
             catch (Exception e)
@@ -332,8 +332,8 @@ namespace Hoard.Pieces
                 harmony.Patch(exactRemove, prefix: new HarmonyMethod(pre), finalizer: new HarmonyMethod(fin));
                 applied.Add((exactRemove, pre));
                 applied.Add((exactRemove, fin));
-                // Priority 800 (First) lets this veto run ahead of other RemoveItem prefixes.
-                harmony.Patch(invRemove, prefix: new HarmonyMethod(skip, priority: 800));
+                // Priority.First lets this veto run ahead of other RemoveItem prefixes.
+                harmony.Patch(invRemove, prefix: new HarmonyMethod(skip, priority: Priority.First));
                 applied.Add((invRemove, skip));
                 return null;
             }
@@ -389,7 +389,6 @@ namespace Hoard.Pieces
             System.Collections.Generic.List<(System.Reflection.MethodBase original, System.Reflection.MethodInfo patch)> applied,
             System.Reflection.MethodInfo original, string prefix = null, string postfix = null, int priority = -1, string finalizer = null)
         {
-            HarmonyMethod p = null, q = null;
             if (finalizer != null)
             {
                 System.Reflection.MethodInfo fin = AccessTools.Method(typeof(RuneCacheRules), finalizer, null, null)
@@ -404,16 +403,14 @@ namespace Hoard.Pieces
                 System.Reflection.MethodInfo pre = AccessTools.Method(typeof(RuneCacheRules), prefix, null, null)
                     ?? throw new MissingMethodException("RuneCacheRules." + prefix);
                 // Priority -1 leaves Harmony's default priority.
-                p = new HarmonyMethod(pre, priority);
-                h.Patch(original, prefix: p);
+                h.Patch(original, prefix: new HarmonyMethod(pre, priority));
                 applied.Add((original, pre));
             }
             if (postfix != null)
             {
                 System.Reflection.MethodInfo post = AccessTools.Method(typeof(RuneCacheRules), postfix, null, null)
                     ?? throw new MissingMethodException("RuneCacheRules." + postfix);
-                q = new HarmonyMethod(post, priority);
-                h.Patch(original, postfix: q);
+                h.Patch(original, postfix: new HarmonyMethod(post, priority));
                 applied.Add((original, post));
             }
         }
@@ -497,7 +494,7 @@ namespace Hoard.Pieces
         private static bool AddItemPrefix(Inventory __instance, ItemDrop.ItemData item, ref bool __result)
         {
             if (!RuneCaches.IsRuneCache(__instance) || item == null) return true;
-            if (!ShelfRouting.Active) return Admit1(item, "AddItem", ref __result);
+            if (!ShelfRouting.Active) return AdmitUnrouted(item, "AddItem", ref __result);
             // No requested cell (ShelfCell.None) lets the plan choose the cell, and the add may be
             // forwarded.
             return RoutedAdd(__instance, item, ShelfCell.None, true, "AddItem", ref __result);
@@ -506,7 +503,7 @@ namespace Hoard.Pieces
         private static bool AddItemAtPrefix(Inventory __instance, ItemDrop.ItemData item, Vector2i pos, ref bool __result)
         {
             if (!RuneCaches.IsRuneCache(__instance) || item == null) return true;
-            if (!ShelfRouting.Active) return Admit1(item, "AddItem(pos)", ref __result);
+            if (!ShelfRouting.Active) return AdmitUnrouted(item, "AddItem(pos)", ref __result);
             // A positioned add routes from the requested cell and is never forwarded.
             return RoutedAdd(__instance, item, ShelfRouting.Cell(pos), false, "AddItem(pos)", ref __result);
         }
@@ -637,12 +634,12 @@ namespace Hoard.Pieces
             return false;
         }
 
-        private static bool Admit1(ItemDrop.ItemData item, string path, ref bool __result)
+        private static bool AdmitUnrouted(ItemDrop.ItemData item, string path, ref bool __result)
         {
             Verdict v = Admit(item);
             if (v.Accept) return true;
             __result = false;
-            // Admit1 never messages the player.
+            // AdmitUnrouted never messages the player.
             Refused(v.Reason, item, path, false);
             return false;
         }

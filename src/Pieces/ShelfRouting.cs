@@ -74,13 +74,13 @@ namespace Hoard.Pieces
             // later.
             if (ObjectDB.instance == null || ObjectDB.instance.m_items.Count == 0) return null;
             var prefabs = new List<KeyValuePair<string, string>>();
-            // There are 5 tiers of 6 materials, which gives the 30 in the log line below.
-            for (int t = 0; t < 5; t++)
-                for (int m = 0; m < 6; m++)
+            // There are 5 kinds in 6 rarities each, which gives the 30 in the log line below.
+            for (int kind = 0; kind < ShelfMap.ShelfColumns; kind++)
+                for (int rarity = 0; rarity < ShelfMap.ShelfRows; rarity++)
                 {
-                    string prefab = ShelfMap.PrefabName(t, m);
-                    GameObject have = ObjectDB.instance.GetItemPrefab(prefab);
-                    ItemDrop item = have != null ? have.GetComponent<ItemDrop>() : null;
+                    string prefab = ShelfMap.PrefabName(kind, rarity);
+                    GameObject go = ObjectDB.instance.GetItemPrefab(prefab);
+                    ItemDrop item = go != null ? go.GetComponent<ItemDrop>() : null;
                     if (item != null) prefabs.Add(new KeyValuePair<string, string>(prefab, item.m_itemData.m_shared.m_name));
                 }
             // An empty result is not cached either, so the next call scans again.
@@ -226,13 +226,13 @@ namespace Hoard.Pieces
             }
             try
             {
-                object getter = _mucGetOwner.Invoke(null, new object[] { item });
+                object owner = _mucGetOwner.Invoke(null, new object[] { item });
                 // An owner that MultiUserChest reports as invalid is refused.
-                if (getter == null || !(bool)_mucIsValid.Invoke(getter, null)) return false;
-                ZNetView nv = _mucZNetView.Invoke(getter, null) as ZNetView;
+                if (owner == null || !(bool)_mucIsValid.Invoke(owner, null)) return false;
+                ZNetView nv = _mucZNetView.Invoke(owner, null) as ZNetView;
                 if (nv == null || !nv.IsOwner()) return false;
                 // MultiUserChest's own ignore test is preferred; the raw ZDO flag is the fallback.
-                return _mucIgnore != null ? !(bool)_mucIgnore.Invoke(null, new object[] { getter }) : !Ignored(nv);
+                return _mucIgnore != null ? !(bool)_mucIgnore.Invoke(null, new object[] { owner }) : !Ignored(nv);
             }
             catch (Exception e)
             {
