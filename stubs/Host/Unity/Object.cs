@@ -91,8 +91,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
-            T clone = Clone(original, parent, false, c => { c.position = position; c.rotation = rotation; });
-            return clone;
+            return Clone(original, parent, false, c => { c.position = position; c.rotation = rotation; });
         }
 
         /// <summary>Deep-clones the GameObject tree of `original` (a GameObject or a component of one) under `parent`.</summary>
