@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Hoard.Tests.Jobs
 {
-    /// <summary>J43-J50: the `hoard` console command on the host, from the start (spot x 300..315 and z 60..90).</summary>
+    /// <summary>The `hoard` console command on the host, from the start (spot x 300..315 and z 60..90).</summary>
     [Collection("game")]
     public sealed class AdminTests
     {
@@ -22,7 +22,7 @@ namespace Hoard.Tests.Jobs
             return Regex.Match(o, @"\] PUT .* item (\d+) '").Groups[1].Value;
         }
 
-        // J43: `hoard` alone prints the usage; an unknown verb is named, with the usage; Tab offers the verbs.
+        // `hoard` alone prints the usage; an unknown verb is named, with the usage; Tab offers the verbs.
         [Fact]
         public void HelpAndUnknownVerbsPrintTheUsage()
         {
@@ -35,7 +35,7 @@ namespace Hoard.Tests.Jobs
             Assert.Contains("[play] completions: " + System.Environment.NewLine, _g.Run("complete hoard frob"));
         }
 
-        // J44: stats counts the stored items.
+        // stats counts the stored items.
         [Fact]
         public void StatsCountsTheStoredItems()
         {
@@ -46,7 +46,7 @@ namespace Hoard.Tests.Jobs
             Assert.Equal(before + 1, Items());
         }
 
-        // J45: journal lists an item's lines, narrowed to a store; a filter nothing matches says so.
+        // journal lists an item's lines, narrowed to a store; a filter nothing matches says so.
         [Fact]
         public void JournalListsAnItemsLines()
         {
@@ -61,7 +61,7 @@ namespace Hoard.Tests.Jobs
             Assert.Contains("no matching line", _g.Run("hoard journal " + id + " store:" + (int.Parse(store) + 1000), "frames 10"));
         }
 
-        // J46: restore grants the journal's copy to the player, noting the item is still in the Hoard; an absent player gets it later.
+        // restore grants the journal's copy to the player, noting the item is still in the Hoard; an absent player gets it later.
         [Fact]
         public void RestoreGrantsTheJournalsCopy()
         {
@@ -73,7 +73,7 @@ namespace Hoard.Tests.Jobs
             Kit.Until(_g, "hoard restore " + id + " 4242", seen => seen.Contains("delivered when they next join"));
         }
 
-        // J47: export writes one line per stored item.
+        // export writes one line per stored item.
         [Fact]
         public void ExportWritesEveryItem()
         {
@@ -83,7 +83,7 @@ namespace Hoard.Tests.Jobs
             Assert.Contains(File.ReadAllLines(path), l => l.Split('\t')[1] == id);
         }
 
-        // J48: verify reads every stored item back through the game.
+        // verify reads every stored item back through the game.
         [Fact]
         public void VerifyReadsEveryItemBack()
         {
@@ -93,7 +93,7 @@ namespace Hoard.Tests.Jobs
             Assert.DoesNotContain("PROBLEM", o);
         }
 
-        // J49: stores lists a player's store with its owner and binding; a ward store is an orphan as soon as its ward is removed.
+        // stores lists a player's store with its owner and binding; a ward store is an orphan as soon as its ward is removed.
         [Fact]
         public void StoresListsThePlayersStore()
         {
@@ -108,7 +108,7 @@ namespace Hoard.Tests.Jobs
             Assert.Matches("store " + store + ": ward at .*, orphan, ", _g.Run("remove 313 64", "hoard stores orphans"));
         }
 
-        // J50: reattach moves a switched-off ward's store to the ward where the admin stands; a live ward needs force.
+        // reattach moves a switched-off ward's store to the ward where the admin stands; a live ward needs force.
         [Fact]
         public void ReattachMovesAWardStoreToTheAdminsWard()
         {
@@ -123,7 +123,7 @@ namespace Hoard.Tests.Jobs
             Assert.Contains("ward at 330", _g.Run("hoard stores Player"));
         }
 
-        // J50: a placeholder store (one the journal names but no BIND made) is reattached to a player with transfer.
+        // a placeholder store (one the journal names but no BIND made) is reattached to a player with transfer.
         [Fact]
         public void ReattachGivesAPlaceholderStoreToAPlayer()
         {

@@ -3,14 +3,14 @@ using Xunit;
 
 namespace Hoard.Tests.Jobs
 {
-    /// <summary>J55-J60: the EpicLoot bridge and the other mods' bridges, from the start (spot x 350..390).</summary>
+    /// <summary>The EpicLoot bridge and the other mods' bridges, from the start (spot x 350..390).</summary>
     [Collection("game")]
     public sealed class BridgeTests
     {
         readonly Game _g;
         public BridgeTests(Game g) { _g = g; }
 
-        // J55: EpicLoot bound at start; a magic item goes in (plain and unidentified ones: J20); an EpicLoot call that
+        // EpicLoot bound at start; a magic item goes in (plain and unidentified ones: WindowTests.RefusedDepositsSayWhy); an EpicLoot call that
         // throws (unreadable magic data) counts as not magic.
         [Fact]
         public void MagicGearIsAdmittedAndPlainGearRefused()
@@ -30,7 +30,7 @@ namespace Hoard.Tests.Jobs
             Assert.Contains("an EpicLoot call threw", _g.Output);
         }
 
-        // J56: the row's columns come from EpicLoot: rarity name, damage with the enchantment, type and biome, effects.
+        // the row's columns come from EpicLoot: rarity name, damage with the enchantment, type and biome, effects.
         [Fact]
         public void RowsAreComputedFromEpicLoot()
         {
@@ -43,7 +43,7 @@ namespace Hoard.Tests.Jobs
             Assert.Matches("\"\\d+ Damage\"", o);
         }
 
-        // J58: AzuCraftyBoxes: the upgrade counts the materials in a nearby chest and item drawer (less one each with
+        // AzuCraftyBoxes: the upgrade counts the materials in a nearby chest and item drawer (less one each with
         // leave-one) and pays from them.
         [Fact]
         public void UpgradeCountsAndPaysFromNearbyChests()
@@ -80,7 +80,7 @@ namespace Hoard.Tests.Jobs
             finally { if (!had) Kit.RemoveGlobalKey("defeated_eikthyr"); }
         }
 
-        // J59 + J60: Deposit all skips AzuExtendedPlayerInventory's quick slots and QuickStackStore favourites;
+        // Deposit all skips AzuExtendedPlayerInventory's quick slots and QuickStackStore favourites;
         // the other mods are detected.
         [Fact]
         public void DepositAllSkipsExtensionSlotsAndFavourites()

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Hoard.Tests.Jobs
 {
-    /// <summary>J34-J38: the character's ledger (&lt;data&gt;/Hoard/*.hjl) across crashes, crafting and worlds.</summary>
+    /// <summary>The character's ledger (&lt;data&gt;/Hoard/*.hjl) across crashes, crafting and worlds.</summary>
     [Collection("game")]
     public sealed class ClientTests
     {
@@ -13,7 +13,7 @@ namespace Hoard.Tests.Jobs
         /// <summary>A crash: the game goes without saving the character or the world.</summary>
         void Crash() => _g.Boot.LeaveWorld(false);
 
-        // J34, J35, J27: the plug-in saves the character before a deposit (the world's save has the vault,
+        // the plug-in saves the character before a deposit (the world's save has the vault,
         // not the sword); after a crash the next session asks the server, which kept the sword, and
         // removes it from the character.
         [Fact]
@@ -35,7 +35,7 @@ namespace Hoard.Tests.Jobs
             finally { _g.Run("input Escape"); if (!_g.Boot.InWorld) _g.Run("login"); }
         }
 
-        // J35: in a session that saves nothing no save can hold the item, so depositing is off.
+        // in a session that saves nothing no save can hold the item, so depositing is off.
         [Fact]
         public void NoDepositWhenNothingIsSaved()
         {
@@ -53,8 +53,8 @@ namespace Hoard.Tests.Jobs
             finally { SaveSystem.SetSessionFlag(SaveSystemSessionFlags.DisableChanges, false); _g.Run("input Escape"); }
         }
 
-        // J35: a save whose cloud write fails is dumped to a local file and doesn't count as saved, so the
-        // deposit it was made for is refused (a worn item is worn again, J16); once the cloud takes writes again the
+        // a save whose cloud write fails is dumped to a local file and doesn't count as saved, so the
+        // deposit it was made for is refused (a worn item is worn again); once the cloud takes writes again the
         // deposit goes through.
         [Fact]
         public void NoDepositWhenTheCloudSaveFails()
@@ -84,7 +84,7 @@ namespace Hoard.Tests.Jobs
             finally { FileHelpers.CloudWritesFail = false; profile.m_fileSource = FileHelpers.FileSource.Local; _g.Run("input Escape"); }
         }
 
-        // J36: a sword taken back and then upgraded is followed to its upgraded copy, so the ledger keeps
+        // a sword taken back and then upgraded is followed to its upgraded copy, so the ledger keeps
         // it until a save holds it: after a crash (the last save predates the take) it is given back.
         [Fact]
         public void UpgradedItemIsFollowed()
@@ -105,7 +105,7 @@ namespace Hoard.Tests.Jobs
             finally { _g.Run("input Escape"); if (!_g.Boot.InWorld) _g.Run("login"); }
         }
 
-        // J37: a deposit made in another world before a crash is settled when the character comes back here.
+        // a deposit made in another world before a crash is settled when the character comes back here.
         [Fact]
         public void OtherWorldDepositIsSettled()
         {
@@ -131,7 +131,7 @@ namespace Hoard.Tests.Jobs
             }
         }
 
-        // J38: deposits and takes over sessions (each start settles what the last one left) make the
+        // deposits and takes over sessions (each start settles what the last one left) make the
         // ledger compact itself: the .hjl file shrinks.
         [Fact]
         public void LedgerCompacts()

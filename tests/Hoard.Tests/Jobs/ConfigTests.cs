@@ -7,14 +7,14 @@ using Xunit;
 
 namespace Hoard.Tests.Jobs
 {
-    /// <summary>Settings read again from the edited file (J2, J3) and the English texts (J4).</summary>
+    /// <summary>Settings read again from the edited file and the English texts.</summary>
     [Collection("game")]
     public sealed class ConfigTests
     {
         readonly Game _g;
         public ConfigTests(Game g) { _g = g; }
 
-        // J2: an edit of the file is picked up by the reload timer; the open window follows it (no History tab).
+        // an edit of the file is picked up by the reload timer; the open window follows it (no History tab).
         [Fact]
         public void EditedFileIsReadAgainOnTheTimer()
         {
@@ -31,7 +31,7 @@ namespace Hoard.Tests.Jobs
             Kit.Close(_g);
         }
 
-        // J3: a new cost applies to standing Hoards and the next build; an unknown item falls back to the default;
+        // a new cost applies to standing Hoards and the next build; an unknown item falls back to the default;
         // the Rune Cache height follows its free rows.
         [Fact]
         public void PieceCostsAndRuneCacheHeightFollowTheSettings()
@@ -63,7 +63,7 @@ namespace Hoard.Tests.Jobs
             }
         }
 
-        // J4: the English table: AddStore's ward-aware text replaces the first one, every stat and group label
+        // the English table: AddStore's ward-aware text replaces the first one, every stat and group label
         // exists, and the window and hover texts show no untranslated key.
         [Fact]
         public void EveryShownTextIsEnglish()

@@ -2,14 +2,14 @@ using Xunit;
 
 namespace Hoard.Tests.Jobs
 {
-    /// <summary>The Hoard and Rune Cache pieces (J5-J9), at this helper's spots outside its ward.</summary>
+    /// <summary>The Hoard and Rune Cache pieces, at spots of their own outside the player's ward.</summary>
     [Collection("game")]
     public sealed class PieceTests
     {
         readonly Game _g;
         public PieceTests(Game g) { _g = g; }
 
-        // J5: the Hammer builds a Hoard at a workbench for its cost: a persistent piece with no inventory.
+        // the Hammer builds a Hoard at a workbench for its cost: a persistent piece with no inventory.
         [Fact]
         public void BuildsAHoardAtAWorkbench()
         {
@@ -23,7 +23,7 @@ namespace Hoard.Tests.Jobs
             Assert.True(vault.GetComponent<ZNetView>().m_persistent);
         }
 
-        // J6 (+ J10's refusal): the hover names the store; in another's ward the reason replaces the prompt and
+        // the hover names the store; in another's ward the reason replaces the prompt and
         // E opens nothing.
         [Fact]
         public void HoverNamesTheStoreOrWhyNot()
@@ -40,7 +40,7 @@ namespace Hoard.Tests.Jobs
             finally { _g.Run("ward 120 84 owner=Player", "remove 120 84"); }
         }
 
-        // J7: the same hit leaves a Hoard and a Rune Cache whole and takes health off a workbench.
+        // the same hit leaves a Hoard and a Rune Cache whole and takes health off a workbench.
         [Fact]
         public void HoardPiecesTakeNoDamage()
         {
@@ -54,7 +54,7 @@ namespace Hoard.Tests.Jobs
             Assert.Contains("piece_workbench hit for 300: health 1000 -> 700", o);
         }
 
-        // J8: the vault shows its tier: at tier 0 the plain model; at tier 2 the next model and two coin stacks;
+        // the vault shows its tier: at tier 0 the plain model; at tier 2 the next model and two coin stacks;
         // at tier 5 the third model, three stacks and the pile.
         [Fact]
         public void VaultShowsItsTier()
@@ -85,7 +85,7 @@ namespace Hoard.Tests.Jobs
         /// <summary>Clicks Upgrade and lets the game run until the text shows.</summary>
         string Up(string until) => Kit.Until(_g, "click upgrade", seen => seen.Contains(until), "hover 146 47");
 
-        // J9: a Rune Cache is refused without an enchanting table in range, and built (8 wide, 6 + 2 rows) near one.
+        // a Rune Cache is refused without an enchanting table in range, and built (8 wide, 6 + 2 rows) near one.
         [Fact]
         public void RuneCacheNeedsAnEnchantingTable()
         {

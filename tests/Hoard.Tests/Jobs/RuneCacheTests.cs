@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Hoard.Tests.Jobs
 {
-    /// <summary>J51-J54, J57 and the Rune Cache side of J60, from the start (spot x 320..345, z 0..15).</summary>
+    /// <summary>The Rune Cache, and the other mods' dealings with it, from the start (spot x 320..345, z 0..15).</summary>
     [Collection("game")]
     public sealed class RuneCacheTests
     {
@@ -52,7 +52,7 @@ namespace Hoard.Tests.Jobs
             return c;
         }
 
-        // J51: materials land in their own shelf cell whatever cell they are dropped on; foreign items are refused.
+        // materials land in their own shelf cell whatever cell they are dropped on; foreign items are refused.
         [Fact]
         public void MaterialsGoToTheirShelfCellAndForeignItemsAreRefused()
         {
@@ -66,7 +66,7 @@ namespace Hoard.Tests.Jobs
             _g.Run("input Escape");
         }
 
-        // J52: a Rune Cache holding anything can't be removed; once empty it can.
+        // a Rune Cache holding anything can't be removed; once empty it can.
         [Fact]
         public void NonEmptyCacheIsNotRemoved()
         {
@@ -84,7 +84,7 @@ namespace Hoard.Tests.Jobs
             Assert.Contains("removing hoard_runecache", o);
         }
 
-        // J53: a cache saved before the shelf is re-slotted when its owner opens it; Sort tidies instead of sorting.
+        // a cache saved before the shelf is re-slotted when its owner opens it; Sort tidies instead of sorting.
         [Fact]
         public void OldCacheIsTidiedOnOpenAndSortKeepsTheShelf()
         {
@@ -98,7 +98,7 @@ namespace Hoard.Tests.Jobs
             _g.Run("input Escape");
         }
 
-        // J53: a cache whose save didn't load whole (an item of a missing mod) is neither converted nor sorted.
+        // a cache whose save didn't load whole (an item of a missing mod) is neither converted nor sorted.
         [Fact]
         public void IncompleteCacheIsLeftAlone()
         {
@@ -109,7 +109,7 @@ namespace Hoard.Tests.Jobs
             Assert.Equal("DustRare", At(c, 1, 7)?.m_dropPrefab.name);
         }
 
-        // J54: with RuneCacheShelfView on, an open Rune Cache shows the labelled shelf.
+        // with RuneCacheShelfView on, an open Rune Cache shows the labelled shelf.
         [Fact]
         public void ShelfViewSkinsAnOpenCache()
         {
@@ -132,7 +132,7 @@ namespace Hoard.Tests.Jobs
             }
         }
 
-        // J57: at the enchanting table, a material in a Rune Cache is refused and stays; the same material carried or
+        // at the enchanting table, a material in a Rune Cache is refused and stays; the same material carried or
         // in a plain chest nearby is sacrificed, and AzuCraftyBoxes' removal for it passes over the Rune Cache's stack.
         [Fact]
         public void CacheContentsAreKeptOutOfSacrifices()
@@ -150,7 +150,7 @@ namespace Hoard.Tests.Jobs
             Assert.Equal(dust + 3, Kit.Count("DustAncient"));
         }
 
-        // J60: Recycle_N_Reclaim's Reclaim all does nothing on a Rune Cache.
+        // Recycle_N_Reclaim's Reclaim all does nothing on a Rune Cache.
         [Fact]
         public void ReclaimAllIsRefusedOnACache()
         {

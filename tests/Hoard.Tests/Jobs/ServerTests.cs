@@ -4,14 +4,14 @@ using Xunit;
 
 namespace Hoard.Tests.Jobs
 {
-    /// <summary>J21-J27: requests carried to the server and judged there, as the start drives them.</summary>
+    /// <summary>Requests carried to the server and judged there, as the start drives them.</summary>
     [Collection("game")]
     public sealed class ServerTests
     {
         readonly Game _g;
         public ServerTests(Game g) { _g = g; }
 
-        // J27: a take the server granted while the game went down is delivered in the next session: the
+        // a take the server granted while the game went down is delivered in the next session: the
         // client asks about its open request and the server's Hello sends the grant again.
         [Fact]
         public void GrantLostInCrashIsDeliveredAgain()
@@ -36,7 +36,7 @@ namespace Hoard.Tests.Jobs
             finally { _g.Run("input Escape"); if (!_g.Boot.InWorld) _g.Run("login"); }
         }
 
-        // J21: an unreadable packet is dropped with one warning; nothing answers it.
+        // an unreadable packet is dropped with one warning; nothing answers it.
         [Fact]
         public void UnreadablePacketIsDropped()
         {
@@ -48,7 +48,7 @@ namespace Hoard.Tests.Jobs
             Assert.Contains("dropped an unreadable hoard message", _g.Output);
         }
 
-        // J26: a Deposit all larger than MaxItemsPerPut goes out in batches the server's cap admits: with a cap of 1
+        // a Deposit all larger than MaxItemsPerPut goes out in batches the server's cap admits: with a cap of 1
         // both shields are put, none refused as too many.
         [Fact]
         public void DepositAllIsSplitByTheBatchCap()

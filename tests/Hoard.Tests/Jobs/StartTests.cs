@@ -8,7 +8,7 @@ namespace Hoard.Tests.Jobs
         readonly Game _g;
         public StartTests(Game g) { _g = g; }
 
-        // J1: the start line and every feature installed.
+        // the start line and every feature installed.
         [Fact]
         public void StartsWithEveryFeature()
         {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Hoard.Tests.Jobs
 {
-    /// <summary>J28-J33: the world's store on disk under &lt;data&gt;/worlds, as the server keeps it.</summary>
+    /// <summary>The world's store on disk under &lt;data&gt;/worlds, as the server keeps it.</summary>
     [Collection("game")]
     public sealed class StoreTests
     {
@@ -15,7 +15,7 @@ namespace Hoard.Tests.Jobs
 
         int Puts() => File.Exists(World(".hoard.journal")) ? File.ReadAllLines(World(".hoard.journal")).Count(l => l.Contains("\tPUT\t")) : 0;
 
-        // J29, J30, J31: a deposit is in the journal when it is answered; a quiet moment later a snapshot
+        // a deposit is in the journal when it is answered; a quiet moment later a snapshot
         // replaces the last (kept as .old); saving the world adds a dated copy.
         [Fact]
         public void ChangesAreJournalledThenSnapshotted()
@@ -38,7 +38,7 @@ namespace Hoard.Tests.Jobs
             finally { _g.Run("input Escape"); }
         }
 
-        // J28, J32, J33: the store closes with the world and opens again with it; a torn journal tail
+        // the store closes with the world and opens again with it; a torn journal tail
         // is cut, a damaged snapshot is set aside and the rest rebuilds the store, whose rows are built
         // again from the stored items.
         [Fact]

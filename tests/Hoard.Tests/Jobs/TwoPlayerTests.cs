@@ -14,8 +14,8 @@ namespace Hoard.Tests.Jobs
     /// <summary>Three processes of the start on 127.0.0.1: a dedicated server and two clients, driven by typed lines.</summary>
     public sealed class TwoPlayerTests
     {
-        // J43 (admin over hoard_Admin / hoard_AdminResp), J21-J24 (requests carried, Open served, windows pushed,
-        // tables sent on join), J41 (ward store, permitted list), NetFeature: no client session on a dedicated server.
+        // admin over hoard_Admin / hoard_AdminResp; requests carried, Open served, windows pushed,
+        // tables sent on join; the ward store and its permitted list; NetFeature: no client session on a dedicated server.
         [Fact]
         public void DedicatedServerServesTwoPlayersInOneWardStore()
         {
@@ -85,7 +85,7 @@ namespace Hoard.Tests.Jobs
                     a.Until("ui hoard_window", "Hoard · Alice's ward");
                 }
 
-                // J60 MultiUserChest: Bob opens the Rune Cache Alice has open (she stays its owner); his adds come from
+                // MultiUserChest: Bob opens the Rune Cache Alice has open (she stays its owner); his adds come from
                 // his own inventory, an owned one, so they go in (else "Someone else is using this Rune Cache.").
                 foreach (string give in new[] { "give Wood 10", "give FineWood 30", "give SurtlingCore 1", "give GreydwarfEye 10", "give DustMagic 5" }) a.Do(give, "[play] gave");
                 a.Do("move 20 0", "[play] at");

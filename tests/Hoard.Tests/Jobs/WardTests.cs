@@ -2,7 +2,7 @@ using Xunit;
 
 namespace Hoard.Tests.Jobs
 {
-    /// <summary>J23, J39-J42: stores bound to wards, windows that follow ward changes, upgrades and claims.
+    /// <summary>Stores bound to wards, windows that follow ward changes, upgrades and claims.
     /// Wards stand at x 238..250 (radius 32) near z 10 and are taken down again; the upgrade's ward (245, 80,
     /// radius 10) stays.</summary>
     [Collection("game")]
@@ -11,7 +11,7 @@ namespace Hoard.Tests.Jobs
         readonly Game _g;
         public WardTests(Game g) { _g = g; }
 
-        // J41, J22, J23: outside wards a Hoard opens the player's own store; a ward put up around the open
+        // outside wards a Hoard opens the player's own store; a ward put up around the open
         // window turns it to the ward's store; another's ward refuses the open and closes it; a permitted
         // player opens it while the ward is on, and only the owner once it is off.
         [Fact]
@@ -40,7 +40,7 @@ namespace Hoard.Tests.Jobs
             finally { _g.Run("input Escape"); Kit.Unward(_g, 245, 10); }
         }
 
-        // J39, J24: tier 1's cost and boss key; Upgrade is off before the key, then takes the materials
+        // tier 1's cost and boss key; Upgrade is off before the key, then takes the materials
         // and doubles the slots; the stores table re-sent to the client gives the vault its tier's coins.
         [Fact]
         public void UpgradeTakesCostsAndRaisesTier()
@@ -72,7 +72,7 @@ namespace Hoard.Tests.Jobs
             }
         }
 
-        // J40: the ladder is read from the config file again when it changes: an edited tier 1 is what
+        // the ladder is read from the config file again when it changes: an edited tier 1 is what
         // the window offers, and a broken tier 2 cell leaves only tiers 0-1 reachable.
         [Fact]
         public void TierLadderFollowsConfig()
@@ -98,7 +98,7 @@ namespace Hoard.Tests.Jobs
             }
         }
 
-        // J42: the owner's store left behind by a removed ward is offered at their new storeless ward;
+        // the owner's store left behind by a removed ward is offered at their new storeless ward;
         // Claim brings its items there.
         [Fact]
         public void ClaimKeptStoreAtNewWard()

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Hoard.Tests.Jobs
 {
-    /// <summary>The Hoard window (J10-J20), at the Hoard Kit.Open walks to, in the player's own ward: its store holds
+    /// <summary>The Hoard window, at the Hoard Kit.Open walks to, in the player's own ward: its store holds
     /// only these tests' items.</summary>
     [Collection("game")]
     public sealed class WindowTests
@@ -15,7 +15,7 @@ namespace Hoard.Tests.Jobs
         readonly Game _g;
         public WindowTests(Game g) { _g = g; }
 
-        // J10: E on the Hoard brings up the window on the ward's store.
+        // E on the Hoard brings up the window on the ward's store.
         [Fact]
         public void OpensTheWindowOnTheWardStore()
         {
@@ -27,7 +27,7 @@ namespace Hoard.Tests.Jobs
             Kit.Close(_g);
         }
 
-        // J11: walking out of AccessRange, opening a chest, closing the inventory and the Hoard's removal each close
+        // walking out of AccessRange, opening a chest, closing the inventory and the Hoard's removal each close
         // the window.
         [Fact]
         public void ClosesOnWalkingAwayOpeningAChestOrClosingTheInventory()
@@ -47,7 +47,7 @@ namespace Hoard.Tests.Jobs
             Assert.DoesNotContain("hoard_window", _g.Run("use 105 72", "remove 105 72", "ui"));
         }
 
-        // J12: a header click sorts and is written to ui_<id>.hui; another character has its own, and coming back
+        // a header click sorts and is written to ui_<id>.hui; another character has its own, and coming back
         // restores it.
         [Fact]
         public void SortIsRememberedPerCharacter()
@@ -74,7 +74,7 @@ namespace Hoard.Tests.Jobs
             Kit.Close(_g);
         }
 
-        // J13: the search narrows the list to matching rows, a search matching nothing says so, Clear brings all back;
+        // the search narrows the list to matching rows, a search matching nothing says so, Clear brings all back;
         // the Type popup offers the Tools group with a stored torch's type, and picking it lists the torch alone;
         // "Set pieces only" keeps the set's pieces.
         [Fact]
@@ -109,7 +109,7 @@ namespace Hoard.Tests.Jobs
             Kit.Close(_g);
         }
 
-        // J13: the drawer's stat rows compare the shown values; a value that isn't a number filters nothing; at most
+        // the drawer's stat rows compare the shown values; a value that isn't a number filters nothing; at most
         // three rows; the drawer's state is remembered.
         [Fact]
         public void DrawerStatRowsFilterOnShownValues()
@@ -138,7 +138,7 @@ namespace Hoard.Tests.Jobs
 
         static float Damage(string row) => float.Parse(Regex.Match(row, "\\| ([\\d.]+) Damage").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
 
-        // J14: resting on a row shows the item's tooltip, with the worn item of its slot beside it unless
+        // resting on a row shows the item's tooltip, with the worn item of its slot beside it unless
         // TooltipCompare is off.
         [Fact]
         public void TooltipComparesWithTheEquippedItem()
@@ -170,7 +170,7 @@ namespace Hoard.Tests.Jobs
             }
         }
 
-        // J15 (+ J21, J25, J27): a click on a row, or a drag of it onto a cell of the inventory, takes the item back into
+        // a click on a row, or a drag of it onto a cell of the inventory, takes the item back into
         // the inventory and the row goes; the server names the taker by its character's player ID and journals the
         // take's ACK; with no room the grant waits.
         [Fact]
@@ -218,7 +218,7 @@ namespace Hoard.Tests.Jobs
             Kit.Close(_g);
         }
 
-        // J16: Ctrl-click deposits (an equipped item is unequipped first, and stays worn when the deposit is refused);
+        // Ctrl-click deposits (an equipped item is unequipped first, and stays worn when the deposit is refused);
         // an item carried on the cursor is deposited by a press on the window.
         [Fact]
         public void DepositsOneItemByCtrlClickOrDragAndPress()
@@ -254,7 +254,7 @@ namespace Hoard.Tests.Jobs
             Kit.Close(_g);
         }
 
-        // J17: Deposit all takes the enchanted gear of the backpack; the hotbar and worn items stay.
+        // Deposit all takes the enchanted gear of the backpack; the hotbar and worn items stay.
         [Fact]
         public void DepositAllSkipsTheHotbarAndWornItems()
         {
@@ -282,7 +282,7 @@ namespace Hoard.Tests.Jobs
             }
         }
 
-        // J18: the History tab lists the deposit, newest first.
+        // the History tab lists the deposit, newest first.
         [Fact]
         public void HistoryTabListsTheDeposit()
         {
@@ -293,7 +293,7 @@ namespace Hoard.Tests.Jobs
             Kit.Close(_g);
         }
 
-        // J19: with a gamepad, LB takes the list, Y cycles the sort, A takes the selected row, RB gives it back.
+        // with a gamepad, LB takes the list, Y cycles the sort, A takes the selected row, RB gives it back.
         [Fact]
         public void GamepadDrivesTheList()
         {
@@ -313,7 +313,7 @@ namespace Hoard.Tests.Jobs
             finally { Kit.Close(_g); }
         }
 
-        // J20 (+ J55's refusals): the status line gives the hint; refused deposits say why on screen and leave the item.
+        // the status line gives the hint; refused deposits say why on screen and leave the item.
         [Fact]
         public void RefusedDepositsSayWhy()
         {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Hoard.Tests.Pure
 {
-    /// <summary>J34-J38: the client's ledger: reconcile at Start after a crash, the deposit order,
+    /// <summary>The client's ledger: reconcile at Start after a crash, the deposit order,
     /// another world's settle, and the journal file format.</summary>
     public class ClientTxnTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Hoard.Tests.Pure
 {
-    /// <summary>J12-J13: the Hoard list's filter and sort (Query.Run with a QuerySpec).</summary>
+    /// <summary>The Hoard list's filter and sort (Query.Run with a QuerySpec).</summary>
     public class QueryTests
     {
         static Row R(ulong id, string name, string type, int rarity, int quality, params Effect[] effects) =>

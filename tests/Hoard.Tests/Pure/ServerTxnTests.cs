@@ -29,7 +29,7 @@ namespace Hoard.Tests.Pure
         public string UnknownItem(IReadOnlyList<Cost> costs) => null;
     }
 
-    /// <summary>J25-J27, J39 (server half), J41-J42: ServerTxn's decisions against a StoreState,
+    /// <summary>ServerTxn's decisions against a StoreState,
     /// with the live-world checks faked.</summary>
     public class ServerTxnTests
     {

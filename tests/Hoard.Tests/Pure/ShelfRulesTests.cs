@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Hoard.Tests.Pure
 {
-    /// <summary>J51: which Rune Cache cell an item goes to, and which moves are refused (ShelfRules, ShelfMap).</summary>
+    /// <summary>Which Rune Cache cell an item goes to, and which moves are refused (ShelfRules, ShelfMap).</summary>
     public class ShelfRulesTests
     {
         static readonly int H = ShelfMap.Height(2);

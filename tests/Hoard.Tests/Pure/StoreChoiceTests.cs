@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Hoard.Tests.Pure
 {
-    /// <summary>J41 (and J22's choice): which store a Hoard opens for whom (StoreChoice.Resolve).</summary>
+    /// <summary>Which store a Hoard opens for whom (StoreChoice.Resolve).</summary>
     public class StoreChoiceTests
     {
         const long Ann = 5, Bo = 6, Cy = 7;

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Hoard.Tests.Pure
 {
-    /// <summary>J28-J30, J22-J23: the store opened, written, snapshotted, recovered and listed (StoreCore + Recovery
+    /// <summary>The store opened, written, snapshotted, recovered and listed (StoreCore + Recovery
     /// + StoreWriter in its non-threaded mode, on an in-memory disk).</summary>
     public class StoreCoreTests
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Hoard.Tests.Pure
 {
-    /// <summary>J28-J30: the snapshot and journal formats read back what was written.</summary>
+    /// <summary>The snapshot and journal formats read back what was written.</summary>
     public class StoreFormatTests
     {
         static readonly WardKey Ward = WardKey.From(11, 5, 10.25f, 2f, -3.5f);

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Hoard.Tests.Pure
 {
-    /// <summary>J40: the tier ladder read from the config cells.</summary>
+    /// <summary>The tier ladder read from the config cells.</summary>
     public class TierTableTests
     {
         [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Hoard.Tests.Pure
 {
-    /// <summary>J21-J23: requests through ViewServer (HoldGate, ServerTxn) into a real StoreCore, and the
+    /// <summary>Requests through ViewServer (HoldGate, ServerTxn) into a real StoreCore, and the
     /// windows it keeps up to date. The host fake stands in for ServerHandler/WorldStore.</summary>
     public class ViewServerTests : IViewHost
     {
@@ -93,7 +93,7 @@ namespace Hoard.Tests.Pure
         }
     }
 
-    /// <summary>J21: a player's requests held behind a pending store change.</summary>
+    /// <summary>A player's requests held behind a pending store change.</summary>
     public class HoldGateTests
     {
         [Fact]
